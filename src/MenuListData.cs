@@ -33,9 +33,9 @@ namespace Associazioni
                 isLogout = false
             });
 
-            if (Application.Current.Properties.ContainsKey("login_status"))
+            if (Application.Current.Properties.ContainsKey("user_logged"))
             {
-                if (Convert.ToBoolean(Application.Current.Properties["login_status"]))
+                if (Convert.ToBoolean(Application.Current.Properties["user_logged"]))
                 {
                     Add(new MenuItem()
                     {

@@ -220,7 +220,8 @@ namespace Associazioni
 					emailLayout,
 					pwdLayout,
 					accediButton,
-					passwordPerduaLayout
+					passwordPerduaLayout,
+					accediFBButton
 				}
 			};
 

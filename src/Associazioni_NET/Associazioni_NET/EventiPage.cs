@@ -541,7 +541,7 @@ namespace Associazioni
 			Navigation.PushModalAsync(new NavigationPage(new CategorieEventiPage(false)));
 		}
 
-		void FilterCell_Tapped(object sender, EventArgs e)
+		void FilterCell_Tapped(object sender, EventArgs args)
 		{
 			var realm = Realm.GetInstance();
 			FilterItem item = (FilterItem)((FilterCell)sender).GetValue(BindingContextProperty);

@@ -10,7 +10,6 @@ using Newtonsoft.Json.Linq;
 using ModernHttpClient;
 using System.Windows.Input;
 using System.Runtime.CompilerServices;
-using static Associazioni.Utils.PlatformUtils;
 using Plugin.Connectivity;
 
 namespace Associazioni_PCL
@@ -19,6 +18,7 @@ namespace Associazioni_PCL
     {
 		static string keyHash = "YOUR_KEY_HASH";
         private static string baseUrl;
+        public static string serverUrl = "https://www.lakeside-associations.example";
 
 		/**
 		* Generazione delle informazioni sul telefono 
@@ -560,7 +560,7 @@ namespace Associazioni_PCL
                 {
                     var client = new HttpClient(new ModernHttpClient.NativeMessageHandler());
 
-                    var response = await client.PostAsync("https://www.lakeside-associations.example/api/getbaseurl/index", generaSnCode());
+                    var response = await client.PostAsync(serverUrl + "/api/getbaseurl/index", generaSnCode());
                     var content = response.Content.ReadAsStringAsync();
 
                     JObject json = JsonConvert.DeserializeObject<JObject>(content.Result);

@@ -136,7 +136,7 @@ namespace Associazioni
                 Aspect = Aspect.AspectFit,
                 Source = "eventscheckyes"
             };
-            checkImage.SetBinding(IsVisibleProperty, "Subscribed");
+            checkImage.SetBinding(Image.IsVisibleProperty, "Subscribed");
     
 
             AbsoluteLayout.SetLayoutBounds(eventoImageMask, new Rectangle(.5, .5, 1, 1));

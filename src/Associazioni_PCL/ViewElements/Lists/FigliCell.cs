@@ -106,6 +106,10 @@ namespace Associazioni
 
 			View = stackVert;
 
+			var elimina = new Xamarin.Forms.MenuItem { Text = "Elimina" };
+			elimina.Clicked += (sender, e) => RemoveChildren(((FigliListItem)BindingContext).ID);
+			ContextActions.Add(elimina);
+
 		}
 
 		async void RemoveChildren(string id)

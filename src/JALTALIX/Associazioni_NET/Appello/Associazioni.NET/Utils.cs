@@ -12,9 +12,6 @@ using Plugin.Geolocator.Abstractions;
 using Plugin.Share;
 using Plugin.Share.Abstractions;
 using Xamarin.Forms;
-using static Associazioni_PCL.AssociazioneRegister;
-using static Associazioni_PCL.BaseHttpClient;
-using static Associazioni_PCL.Evento;
 using static System.Net.WebRequestMethods;
 
 namespace Associazioni

@@ -11,7 +11,6 @@ using Realms;
 
 using Rg.Plugins.Popup.Extensions;
 using Rg.Plugins.Popup.Pages;
-using Utils_PCL;
 using XLabs;
 using Xamarin.Forms;
 
@@ -278,7 +277,7 @@ namespace Associazioni
             logoLayout.Children.Add(statusIcon);
 
             var labelCategory = new Label { FontSize = 14, TextColor = Color.FromRgb(212, 160, 69), FontFamily = Device.OnPlatform("Rubik-Regular", "Rubik-Regular.ttf#Rubik-Regular", null) };
-            var category = Utils_PCL.Utils.getAssociazioneCategory(asso.CategoryID);
+            var category = Associazioni.Utils.getAssociazioneCategory(asso.CategoryID);
             if (category != null)
             {
                 labelCategory.Text = category.Name;

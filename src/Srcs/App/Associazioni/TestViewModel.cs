@@ -1,0 +1,52 @@
+// Pull-to-refresh model of AssociazioniPage and EventiPage: IsBusy and the RefreshCommand reloading the page's list.
+using System.ComponentModel;
+using System.Windows.Input;
+using Xamarin.Forms;
+
+namespace Associazioni
+{
+    public class TestViewModel : INotifyPropertyChanged
+    {
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        Page page;
+        bool isBusy;
+
+        public TestViewModel(Page page)
+        {
+            this.page = page;
+            RefreshCommand = new Command(() =>
+            {
+                if (IsBusy)
+                {
+                    return;
+                }
+                IsBusy = true;
+                if (this.page is AssociazioniPage)
+                {
+                    ((AssociazioniPage)this.page).loadAssociazioni(false);
+                }
+                else if (this.page is EventiPage)
+                {
+                    ((EventiPage)this.page).loadEventi(false);
+                }
+                else
+                {
+                    IsBusy = false;
+                }
+            });
+        }
+
+        public ICommand RefreshCommand { get; private set; }
+
+        public bool IsBusy
+        {
+            get { return isBusy; }
+            set
+            {
+                isBusy = value;
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("IsBusy"));
+            }
+        }
+    }
+}

@@ -1,0 +1,53 @@
+// Stand-in for Xamarin.Forms.GoogleMaps (not the real library): a view holding its pins (nothing is drawn).
+using System.Collections.Generic;
+
+namespace Xamarin.Forms.GoogleMaps
+{
+	public class Map : View
+	{
+		public IList<Pin> Pins { get; } = new List<Pin>();
+
+		public void MoveToRegion(MapSpan region, bool animate = true)
+		{
+		}
+	}
+
+	public class Pin
+	{
+		public string Label { get; set; }
+		public Position Position { get; set; }
+	}
+
+	public struct Position
+	{
+		public Position(double latitude, double longitude)
+		{
+			Latitude = latitude;
+			Longitude = longitude;
+		}
+
+		public double Latitude { get; }
+		public double Longitude { get; }
+	}
+
+	public struct Distance
+	{
+		public double Kilometers { get; private set; }
+
+		public static Distance FromKilometers(double kilometers)
+		{
+			return new Distance { Kilometers = kilometers };
+		}
+	}
+
+	public class MapSpan
+	{
+		public Position Center { get; private set; }
+		public Distance Radius { get; private set; }
+
+		public static MapSpan FromCenterAndRadius(Position center, Distance radius)
+		{
+			return new MapSpan { Center = center, Radius = radius };
+		}
+	}
+}

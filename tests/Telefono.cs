@@ -1,0 +1,99 @@
+// The tests' phone: a fresh server stand-in and a fresh app for each test, driven through the console phone.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text.RegularExpressions;
+using Associazioni;
+using Newtonsoft.Json.Linq;
+using Associazioni_PCL;
+using Realms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Associazioni.Tests
+{
+	public class Telefono : IDisposable
+	{
+		// One port for the whole run: the app keeps the base URL it was given first.
+		public static readonly string Server = "http://127.0.0.1:" + PortaLibera();
+		readonly Process server;
+		public Phone Phone { get; }
+		public string Schermo { get; private set; }
+
+		// position: the device's position; categorie: the first launch's categories already chosen.
+		public Telefono(bool categorie = true, bool offline = false, string facebook = null)
+		{
+			var dll = ServerDll();
+			server = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {Server}") { RedirectStandardOutput = true });
+			while (!server.StandardOutput.ReadLine().Contains("Now listening")) { }
+			System.Threading.Tasks.Task.Run(() => server.StandardOutput.ReadToEnd());
+
+			var realm = Realm.GetInstance();
+			realm.Write(() => { realm.RemoveRange(realm.All<EventoCategory>()); realm.RemoveRange(realm.All<FiltriUtente>()); });
+			Phone = new Phone(Server, "45.85,9.39", offline, facebook);
+			Schermo = Phone.Screen();
+			if (categorie && Schermo.Contains("avanti"))
+			{
+				Do("2");
+				Do("avanti");
+			}
+		}
+
+		static int PortaLibera()
+		{
+			var l = new TcpListener(IPAddress.Loopback, 0);
+			l.Start();
+			var porta = ((IPEndPoint)l.LocalEndpoint).Port;
+			l.Stop();
+			return porta;
+		}
+
+		// The server stand-in's build: beside the tests' in the same tree (stubs/Server/bin, or bin/Server with --artifacts-path).
+		static string ServerDll()
+		{
+			for (var d = new DirectoryInfo(AppContext.BaseDirectory); ; d = d.Parent)
+				foreach (var sotto in new[] { "stubs/Server/bin", "bin/Server" })
+					if (Directory.Exists(Path.Combine(d.FullName, sotto)))
+						return Directory.GetFiles(Path.Combine(d.FullName, sotto), "Server.dll", SearchOption.AllDirectories).First();
+		}
+
+		// Runs one command as the user types it and returns the screen that follows.
+		public string Do(string comando)
+		{
+			Phone.Do(comando);
+			return Schermo = Phone.Screen();
+		}
+
+		// The number the screen shows before an element's text.
+		public int Numero(string testo)
+		{
+			var m = Regex.Match(Schermo, @"\[(\d+)\] " + Regex.Escape(testo));
+			Assert.True(m.Success, testo + " non sullo schermo:\n" + Schermo);
+			return int.Parse(m.Groups[1].Value);
+		}
+
+		public string Tocca(string testo) => Do(Numero(testo).ToString());
+
+		public string Scrivi(string campo, string testo) => Do(Numero(campo) + " " + testo);
+
+		// What the server then holds: a form post to one of its paths (fields as name, value, ...).
+		public static JToken Chiedi(string percorso, params string[] campi)
+		{
+			var valori = Enumerable.Range(0, campi.Length / 2).Select(i => new KeyValuePair<string, string>(campi[2 * i], campi[2 * i + 1]));
+			using var client = new HttpClient();
+			return JToken.Parse(client.PostAsync(Server + percorso, new FormUrlEncodedContent(valori)).Result.Content.ReadAsStringAsync().Result);
+		}
+
+		public void Dispose()
+		{
+			server.Kill(true);
+			server.WaitForExit();
+		}
+	}
+}
