@@ -82,6 +82,17 @@ namespace Associazioni.Tests
 
 		public string Scrivi(string campo, string testo) => Do(Numero(campo) + " " + testo);
 
+		// The seeded user (data.json): its id for Chiedi, and its log in from the PROFILO tab.
+		public const string Mario = "3f2b8c1e-5d4a-4c7b-9e21-7a6d0c9b1f01";
+
+		public string Accedi()
+		{
+			Tocca("PROFILO");
+			Scrivi("Email", "mario.rossi@example.com");
+			Scrivi("Password", "password1");
+			return Tocca("ACCEDI");
+		}
+
 		// What the server then holds: a form post to one of its paths (fields as name, value, ...).
 		public static JToken Chiedi(string percorso, params string[] campi)
 		{

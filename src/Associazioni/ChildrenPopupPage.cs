@@ -67,11 +67,6 @@ namespace Associazioni
 					var iscritto = iscritti.FirstOrDefault(u => string.Equals(u.ID, membro.ID, StringComparison.OrdinalIgnoreCase));
 					utenti.Add(iscritto ?? new UserAssociazioni { ID = membro.ID, FirstName = membro.FirstName, LastName = membro.LastName, CustomEmail = membro.Email });
 				}
-				if (utenti.Count == 0)
-				{
-					DisplayAlert("Attenzione", "Seleziona almeno un componente della famiglia.", "OK");
-					return;
-				}
 				associazione.Users = utenti;
 				listener.salvaAssociazione(associazione);
 			};

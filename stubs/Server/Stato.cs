@@ -278,7 +278,8 @@ public class Stato
 		return new
 		{
 			user = r.Utente.Copia(), associazioni = Iscritte(r), followed = Seguite(r),
-			family = r.Utente.Famiglia.Select(p => p.Copia()), events = EventiUtente(r)
+			family = r.Utente.Famiglia.Select(p => p.Copia()), events = EventiUtente(r),
+			r.Utente.DeviceToken // the push token the device registered (the app ignores it; the tests read it)
 		};
 	}
 }

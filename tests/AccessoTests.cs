@@ -1,0 +1,183 @@
+// Jobs 10-12 and 19-22: log in (email, Facebook), recover the password, log out, side menu, push device, no connection; and the request signature.
+using System;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using Associazioni_PCL;
+using Xunit;
+
+namespace Associazioni.Tests
+{
+	public class AccessoTests
+	{
+		// Job 10: log in with email and password, the profile replaces the login form.
+		[Fact]
+		public void Login_conEmailEPassword()
+		{
+			using var t = new Telefono();
+			t.Tocca("PROFILO");
+			t.Scrivi("Email", "mario.rossi@example.com");
+			t.Scrivi("Password", "password1");
+			Assert.Contains("Mario Rossi", t.Tocca("ACCEDI"));
+			Assert.Contains("LOGOUT", t.Schermo);
+			Assert.DoesNotContain("ACCEDI", t.Schermo);
+		}
+
+		// Rule of job 10: empty fields and a wrong password are warned, and the user stays logged out.
+		[Fact]
+		public void Login_campiVuotiEPasswordSbagliata()
+		{
+			using var t = new Telefono();
+			t.Tocca("PROFILO");
+			Assert.Contains("Campi richiesti mancanti", t.Tocca("ACCEDI"));
+			t.Do("Ok");
+			t.Scrivi("Email", "mario.rossi@example.com");
+			Assert.Contains("Campi richiesti mancanti", t.Tocca("ACCEDI"));
+			t.Do("Ok");
+			t.Scrivi("Password", "sbagliata");
+			Assert.Contains("Errore in fase di login. Riprovare.", t.Tocca("ACCEDI"));
+			Assert.Contains("ACCEDI", t.Do("Ok"));
+			Assert.DoesNotContain("LOGOUT", t.Schermo);
+		}
+
+		// Job 11: recover the password from the popup; the server answers that the email was sent.
+		[Fact]
+		public void RecuperaPassword_conEmail()
+		{
+			using var t = new Telefono();
+			t.Tocca("PROFILO");
+			Assert.Contains("inserisci qui sotto l'indirizzo email", t.Tocca("RECUPERA PASSWORD"));
+			t.Scrivi("Email", "mario.rossi@example.com");
+			Assert.Contains("Ti abbiamo inviato un'email", t.Tocca("RECUPERA PASSWORD"));
+			Assert.Contains("ACCEDI", t.Do("Ok"));
+		}
+
+		// Rule of job 11: an empty or malformed email is warned in the popup, an unknown one by the server.
+		[Fact]
+		public void RecuperaPassword_emailControllata()
+		{
+			using var t = new Telefono();
+			t.Tocca("PROFILO");
+			t.Tocca("RECUPERA PASSWORD");
+			Assert.Contains("Email non valida", t.Tocca("RECUPERA PASSWORD"));
+			t.Do("OK");
+			t.Scrivi("Email", "mario.rossi");
+			Assert.Contains("Email non valida", t.Tocca("RECUPERA PASSWORD"));
+			t.Do("OK");
+			t.Scrivi("Email", "nessuno@example.com");
+			Assert.Contains("non corrisponde a nessun utente", t.Tocca("RECUPERA PASSWORD"));
+		}
+
+		// Job 12: log in with Facebook after the consents; the server holds the new user with its Facebook id and marketing consent.
+		[Fact]
+		public void Login_conFacebook()
+		{
+			using var t = new Telefono(facebook: "anna.bianchi@example.com,Anna,Bianchi");
+			t.Tocca("PROFILO");
+			t.Tocca("ACCEDI CON FACEBOOK");
+			t.Tocca("Autorizzo al trattamento");
+			t.Tocca("Autorizzo la Banca");
+			t.Tocca("Consento al trattamento");
+			t.Tocca("CONTINUA");
+			Assert.Contains("Anna Bianchi", t.Schermo);
+			Assert.Contains("LOGOUT", t.Schermo);
+			var id = Convert.ToString(Xamarin.Forms.Application.Current.Properties["user_id"]);
+			var utente = Telefono.Chiedi("/api/appuser/ShowUserProfile", "user", id)["user"];
+			Assert.Equal("anna.bianchi@example.com", (string)utente["Email"]);
+			Assert.False(string.IsNullOrEmpty((string)utente["facebookID"]));
+			Assert.True((bool)utente["AcceptMarketing"]);
+		}
+
+		// Rule of job 12: the required consents are asked before Facebook; with no Facebook identity the user stays logged out.
+		[Fact]
+		public void LoginFacebook_consensiRichiestiEAnnullato()
+		{
+			using var t = new Telefono();
+			t.Tocca("PROFILO");
+			t.Tocca("ACCEDI CON FACEBOOK");
+			Assert.Contains("Per continuare devi accettare", t.Tocca("CONTINUA"));
+			t.Do("OK");
+			t.Tocca("Autorizzo al trattamento");
+			Assert.Contains("Per continuare devi accettare", t.Tocca("CONTINUA"));
+			t.Do("OK");
+			t.Tocca("Consento al trattamento");
+			Assert.Contains("Email:", t.Tocca("CONTINUA"));
+			Assert.DoesNotContain("LOGOUT", t.Schermo);
+		}
+
+		// Job 19: log out with the profile's button and from the side menu: the login form comes back.
+		[Fact]
+		public void Logout_dalProfiloEDalMenu()
+		{
+			using var t = new Telefono();
+			t.Accedi();
+			Assert.Contains("Email:", t.Tocca("LOGOUT"));
+			Assert.DoesNotContain("Mario Rossi", t.Schermo);
+			Assert.Contains("Mario Rossi", t.Accedi());
+			t.Do("menu");
+			Assert.Contains("Email:", t.Tocca("Logout"));
+			Assert.Contains("Login", t.Do("menu"));
+		}
+
+		// Job 20: the side menu shows Login when logged out, Profilo and Logout when logged in; Info opens its page.
+		[Fact]
+		public void MenuLaterale_secondoLoginEInfo()
+		{
+			using var t = new Telefono();
+			t.Do("menu");
+			Assert.Contains("Login", t.Schermo);
+			Assert.DoesNotContain("Logout", t.Schermo);
+			Assert.Contains("Email:", t.Tocca("Login"));
+			t.Scrivi("Email", "mario.rossi@example.com");
+			t.Scrivi("Password", "password1");
+			t.Tocca("ACCEDI");
+			t.Do("menu");
+			Assert.Contains("Profilo", t.Schermo);
+			Assert.Contains("Logout", t.Schermo);
+			Assert.DoesNotContain("Login", t.Schermo);
+			Assert.Contains("Pagina Info", t.Tocca("Info"));
+		}
+
+		// Job 21: after the login the server holds the device's push token for the user.
+		[Fact]
+		public void Login_registraDispositivoPush()
+		{
+			using var t = new Telefono();
+			Assert.Null((string)Telefono.Chiedi("/api/appuser/ShowUserProfile", "user", Telefono.Mario)["DeviceToken"]);
+			t.Accedi();
+			Assert.Equal("console-" + Environment.MachineName, (string)Telefono.Chiedi("/api/appuser/ShowUserProfile", "user", Telefono.Mario)["DeviceToken"]);
+		}
+
+		// Job 22: with no connection the app says so.
+		[Fact]
+		public void SenzaConnessione_avviso()
+		{
+			using var t = new Telefono(offline: true);
+			Assert.Contains("Nessuna connessione a Internet rilevata", t.Schermo);
+		}
+
+		// Rule of every request: the signature (sn, model, os, customer, app_version, code = MD5 of serial + key + ddMMyyyy), the user only when logged in.
+		[Fact]
+		public void FirmaRichieste_generaSnCode()
+		{
+			using var t = new Telefono();
+			var campi = Campi();
+			Assert.Equal(Environment.MachineName, campi["sn"]);
+			Assert.Equal("console", campi["model"]);
+			Assert.Equal("Android", campi["os"]);
+			Assert.Equal("1", campi["customer"]);
+			Assert.Equal("1.0", campi["app_version"]);
+			var md5 = MD5.HashData(Encoding.UTF8.GetBytes(Environment.MachineName + "YOUR_KEY_HASH" + DateTime.Now.ToString("ddMMyyyy")));
+			Assert.Equal(Convert.ToHexString(md5).ToLowerInvariant(), campi["code"]);
+			Assert.False(campi.ContainsKey("user"));
+			t.Accedi();
+			Assert.Equal(Telefono.Mario, Campi()["user"]);
+		}
+
+		static System.Collections.Generic.Dictionary<string, string> Campi()
+		{
+			var testo = Services.generaSnCode().ReadAsStringAsync().Result;
+			return testo.Split('&').Select(c => c.Split('=')).ToDictionary(c => c[0], c => Uri.UnescapeDataString(c[1].Replace('+', ' ')));
+		}
+	}
+}
