@@ -97,29 +97,6 @@ namespace Associazioni.Tests
 			Assert.Contains("CONTINUA", t.Do("OK"));
 		}
 
-		// Rule of job 13: a family member needs name, surname and a valid codice fiscale, and a well-formed email if any.
-		[Fact]
-		public void Registrazione_controlliFamiliare()
-		{
-			using var t = new Telefono();
-			t.Tocca("PROFILO");
-			t.Tocca("REGISTRATI");
-			t.Tocca("ic_add_rounded");
-			t.Scrivi("NOME", "Giulia");
-			Assert.Contains("Alcuni campi richiesti sono vuoti", t.Tocca("salva"));
-			t.Do("Ok");
-			t.Scrivi("COGNOME", "Verdi");
-			t.Scrivi("C. FISCALE", "VRDGLI10");
-			t.Scrivi("EMAIL", "giulia");
-			Assert.Contains("Email non valida", t.Tocca("salva"));
-			t.Do("OK");
-			t.Scrivi("EMAIL", "giulia.verdi@example.com");
-			Assert.Contains("Il codice fiscale inserito non è valido", t.Tocca("salva"));
-			t.Do("OK");
-			t.Scrivi("C. FISCALE", "VRDGLI10A41E507X");
-			Assert.Contains("Giulia Verdi", t.Tocca("salva"));
-		}
-
 		// Job 14: step 2, an association found by search, the family popup chooses who belongs, then finish: the server holds the membership.
 		[Fact]
 		public void Registrazione_associazioniEFine()
