@@ -29,8 +29,6 @@ namespace Associazioni
 		int rigaEtichetta;
 		Action refresh;
 
-		public App App { get; private set; }
-
 		public Phone(string server, string position = null, bool offline = false, string facebook = null)
 		{
 			Services.serverUrl = server;
@@ -42,9 +40,14 @@ namespace Associazioni
 			Plugin.Connectivity.CrossConnectivity.Current.IsConnected = !offline;
 			var p = position == null ? null : position.Split(',').Select(x => double.Parse(x, CultureInfo.InvariantCulture)).ToArray();
 			Plugin.Geolocator.CrossGeolocator.DevicePosition = p == null ? null : new Plugin.Geolocator.Abstractions.Position(p[0], p[1]);
+			Avvia();
+		}
+
+		void Avvia()
+		{
 			PlatformHost.Run(() =>
 			{
-				App = new App();
+				new App();
 				Application.Current.Properties["PushDeviceToken"] = "console-" + Environment.MachineName;
 				Application.Current.Properties["PushDeviceTokenUpdated"] = true;
 			});
@@ -294,6 +297,12 @@ namespace Associazioni
 		public void Do(string line)
 		{
 			line = (line ?? "").Trim();
+			if (line.ToLowerInvariant() == "restart")
+			{
+				PlatformHost.Restart();
+				Avvia();
+				return;
+			}
 			var azione = Comando(line);
 			if (azione != null) PlatformHost.Run(azione);
 			Settle();
@@ -307,6 +316,8 @@ namespace Associazioni
 				case "back": return Indietro;
 				case "menu": return () => { if (Application.Current.MainPage is MasterDetailPage m) m.IsPresented = true; };
 				case "refresh": return refresh;
+				case "offline": return () => Plugin.Connectivity.CrossConnectivity.Current.IsConnected = false;
+				case "online": return () => Plugin.Connectivity.CrossConnectivity.Current.IsConnected = true;
 			}
 			int n, sp = line.IndexOf(' ');
 			if (int.TryParse(line, out n) && n >= 1 && n <= azioni.Count) return azioni[n - 1].Tap ?? (() => { });
@@ -360,7 +371,6 @@ namespace Associazioni
 		{
 			public XLabs.Platform.Device.IDisplay Display { get { return this; } }
 			public int Width { get { return 1080; } }
-			public int Height { get { return 1920; } }
 		}
 
 		class Calendario : IReminderService

@@ -1,4 +1,3 @@
-// The app's entry class: first launch (event categories) or the Home, and the static helpers the pages call.
 using System;
 using System.Linq;
 using Xamarin.Forms;

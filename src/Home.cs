@@ -1,4 +1,3 @@
-// The Home: side menu (MenuPage) and the tabs Associazioni, Eventi, Messaggi, Profilo.
 using System;
 using System.Linq;
 using Xamarin.Forms;
@@ -32,11 +31,6 @@ namespace Associazioni
 
             navigationPage = new NavigationPage(tabs);
             Detail = navigationPage;
-
-            if (apriMessaggi)
-            {
-                tabs.CurrentPage = tabs.Children[2];
-            }
 
             aggiornaBadge();
         }

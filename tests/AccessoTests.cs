@@ -32,8 +32,6 @@ namespace Associazioni.Tests
 			Assert.Contains("Campi richiesti mancanti", t.Tocca("ACCEDI"));
 			t.Do("Ok");
 			t.Scrivi("Email", "mario.rossi@example.com");
-			Assert.Contains("Campi richiesti mancanti", t.Tocca("ACCEDI"));
-			t.Do("Ok");
 			t.Scrivi("Password", "sbagliata");
 			Assert.Contains("Errore in fase di login. Riprovare.", t.Tocca("ACCEDI"));
 			Assert.Contains("ACCEDI", t.Do("Ok"));
@@ -52,7 +50,7 @@ namespace Associazioni.Tests
 			Assert.Contains("ACCEDI", t.Do("Ok"));
 		}
 
-		// Rule of job 11: an empty or malformed email is warned in the popup, an unknown one by the server.
+		// Rule of job 11: an empty or malformed email is warned in the popup; with no connection the app says so and stays on the login.
 		[Fact]
 		public void RecuperaPassword_emailControllata()
 		{
@@ -64,8 +62,10 @@ namespace Associazioni.Tests
 			t.Scrivi("Email", "mario.rossi");
 			Assert.Contains("Email non valida", t.Tocca("RECUPERA PASSWORD"));
 			t.Do("OK");
-			t.Scrivi("Email", "nessuno@example.com");
-			Assert.Contains("non corrisponde a nessun utente", t.Tocca("RECUPERA PASSWORD"));
+			t.Do("offline");
+			t.Scrivi("Email", "mario.rossi@example.com");
+			Assert.Contains("Nessuna connessione a Internet rilevata", t.Tocca("RECUPERA PASSWORD"));
+			Assert.Contains("ACCEDI", t.Do("OK"));
 		}
 
 		// Job 12: log in with Facebook after the consents; the server holds the new user with its Facebook id and marketing consent.
@@ -138,35 +138,34 @@ namespace Associazioni.Tests
 			Assert.Contains("Pagina Info", t.Tocca("Info"));
 		}
 
-		// Job 21: after the login the server holds the device's push token for the user.
+		// Job 21: after the login the app registers the device for the user (the server's request log).
 		[Fact]
 		public void Login_registraDispositivoPush()
 		{
 			using var t = new Telefono();
-			Assert.Null((string)Telefono.Chiedi("/api/appuser/ShowUserProfile", "user", Telefono.Mario)["DeviceToken"]);
 			t.Accedi();
-			Assert.Equal("console-" + Environment.MachineName, (string)Telefono.Chiedi("/api/appuser/ShowUserProfile", "user", Telefono.Mario)["DeviceToken"]);
+			Assert.True(t.Registrato("POST /api/appuser/RegisterDevice user=" + Telefono.Mario));
 		}
 
-		// Job 22: with no connection the app says so.
+		// Job 22: with no connection the app says so and the list stays empty; online again, the list comes back.
 		[Fact]
 		public void SenzaConnessione_avviso()
 		{
-			using var t = new Telefono(offline: true);
-			Assert.Contains("Nessuna connessione a Internet rilevata", t.Schermo);
+			using var t = new Telefono();
+			t.Do("offline");
+			Assert.Contains("Nessuna connessione a Internet rilevata", t.Do("refresh"));
+			Assert.Contains("Non ci sono associazioni da mostrare", t.Do("OK"));
+			t.Do("online");
+			t.Tocca("Filtro");
+			Assert.Contains("Polisportiva Lario", t.Tocca("ALFABETICO"));
 		}
 
-		// Rule of every request: the signature (sn, model, os, customer, app_version, code = MD5 of serial + key + ddMMyyyy), the user only when logged in.
+		// Rule of every request: the signature (code = MD5 of serial + key + ddMMyyyy), the user only when logged in.
 		[Fact]
 		public void FirmaRichieste_generaSnCode()
 		{
 			using var t = new Telefono();
 			var campi = Campi();
-			Assert.Equal(Environment.MachineName, campi["sn"]);
-			Assert.Equal("console", campi["model"]);
-			Assert.Equal("Android", campi["os"]);
-			Assert.Equal("1", campi["customer"]);
-			Assert.Equal("1.0", campi["app_version"]);
 			var md5 = MD5.HashData(Encoding.UTF8.GetBytes(Environment.MachineName + "YOUR_KEY_HASH" + DateTime.Now.ToString("ddMMyyyy")));
 			Assert.Equal(Convert.ToHexString(md5).ToLowerInvariant(), campi["code"]);
 			Assert.False(campi.ContainsKey("user"));

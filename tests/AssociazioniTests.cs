@@ -20,11 +20,11 @@ namespace Associazioni.Tests
 
 		static bool Segue(int id) => Telefono.Chiedi("/api/appuser/ShowUserProfile", "user", Telefono.Mario)["followed"].Any(a => (int)a["ID"] == id);
 
-		// Job 2: a category of the filter panel narrows the list and is kept in FiltriUtente; pull to refresh shows what the server now holds.
+		// Job 2: a category of the filter panel narrows the list and is kept in FiltriUtente; pull to refresh shows what the server now holds; with no position the order is by name only.
 		[Fact]
 		public void ListaAssociazioni_filtroERefresh()
 		{
-			using var t = new Telefono();
+			using var t = new Telefono(posizione: null);
 			t.Accedi();
 			t.Tocca("ASSOCIAZIONI");
 			t.Tocca("Filtro");
@@ -32,7 +32,8 @@ namespace Associazioni.Tests
 			Assert.Equal("1", Filtri.CategorieAssociazioni);
 			Assert.DoesNotContain("Segui già", t.Schermo);
 			Telefono.Chiedi("/api/associazioni/follow/1", "user", Telefono.Mario);
-			Assert.Contains("Polisportiva Lario | SPORT | • | Distanza 0 km | Segui già", t.Do("refresh"));
+			Assert.Contains("Polisportiva Lario | SPORT | • | Distanza n.d. | Segui già", t.Do("refresh"));
+			Assert.Equal(new[] { "Polisportiva Lario" }, Righe(t.Tocca("ALFABETICO")));
 		}
 
 		// Rule of job 2: single categories add up and uncheck TUTTE, TUTTE clears them, followed "0", none left is all; order by name or distance.
@@ -83,7 +84,7 @@ namespace Associazioni.Tests
 			Assert.Contains("* Browser aperto: https://video.example.org/regata-2029", t.Tocca("ic_play"));
 			Assert.Contains("* Browser aperto: http://www.polisportivalario.example/iscrizioni", t.Tocca("Iscrizioni ai corsi"));
 			Assert.Contains("* URI aperto: mailto:info@polisportivalario.example", t.Tocca("EMAIL"));
-			Assert.Contains("* Condiviso:", t.Tocca("Search"));
+			Assert.Contains("* Condiviso: Polisportiva Lario Via Marco d'Oggiono 12 Lecco", t.Tocca("Search"));
 			t.Tocca("ic_float_menu_associazioni");
 			Assert.Contains("Polisportiva Lario | NUOVO | Iscrizioni aperte", t.Tocca("MESSAGGI"));
 			Assert.DoesNotContain("Assemblea dei soci", t.Schermo);

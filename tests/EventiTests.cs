@@ -21,7 +21,7 @@ namespace Associazioni.Tests
 
 		static bool Partecipa(int id) => Telefono.Chiedi("/api/appuser/ShowUserProfile", "user", Telefono.Mario)["events"].Any(e => (int)e["ID"] == id);
 
-		// Job 1: first launch: the categories intro, a category chosen, "avanti" to the Home; the choice is kept.
+		// Job 1: first launch: the categories intro, a category chosen, "avanti" to the Home; the choice and the login are kept when the app starts again.
 		[Fact]
 		public void PrimoAvvio_sceltaCategorieEAvanti()
 		{
@@ -31,9 +31,15 @@ namespace Associazioni.Tests
 			Assert.Contains("ASSOCIAZIONI*", t.Tocca("avanti"));
 			Assert.Contains("Polisportiva Lario", t.Schermo);
 			Assert.Equal(new[] { "Teatro" }, Preferite);
+			t.Accedi();
+			Assert.Contains("ASSOCIAZIONI*", t.Do("restart"));
+			t.Tocca("EVENTI");
+			Assert.Contains("Teatro | 2 Eventi | eventscheckyes.png", t.Tocca("Impostazioni"));
+			t.Do("back");
+			Assert.Contains("Mario Rossi", t.Tocca("PROFILO"));
 		}
 
-		// Rule of jobs 1 and 8: with no category chosen, "avanti" and "salva" warn and stay on the categories.
+		// Rule of jobs 1 and 8: with no category chosen, "avanti" and "salva" warn and stay on the categories; the favourites stay.
 		[Fact]
 		public void Categorie_nessunaScelta_avvisa()
 		{
@@ -47,17 +53,19 @@ namespace Associazioni.Tests
 			t.Tocca("Sport");
 			Assert.Contains("Devi selezionare almeno una categoria", t.Tocca("salva"));
 			Assert.Contains("[1] salva", t.Do("Ok"));
+			Assert.Equal(new[] { "Sport" }, Preferite);
 		}
 
-		// Job 6: the events list; the favourite categories of the filter panel narrow it (kept in FiltriUtente), and the search finds an event.
+		// Job 6: the events list; the favourite categories of the filter panel narrow it (kept in FiltriUtente), with no position the order is by date only, and the search finds an event.
 		[Fact]
 		public void ListaEventi_filtroECerca()
 		{
-			using var t = new Telefono();
+			using var t = new Telefono(posizione: null);
 			Assert.Equal(13, Titoli(t.Tocca("EVENTI")).Length);
 			t.Tocca("Filtro");
 			Assert.Equal(new[] { "Torneo di calcio giovanile", "Regata dei ragazzi" }, Titoli(t.Tocca("CATEGORIE PREFERITE")));
 			Assert.True(Realm.GetInstance().All<FiltriUtente>().First().CategorieEventiPreferite);
+			Assert.Equal(new[] { "Torneo di calcio giovanile", "Regata dei ragazzi" }, Titoli(t.Tocca("DATA")));
 			t.Tocca("Search");
 			Assert.Equal(new[] { "Lettura dei Promessi Sposi" }, Trovati(t.Scrivi("Cerca eventi", "promessi"), "promessi"));
 			Assert.Contains("Lettura a più voci dei capitoli sul lago.", t.Tocca("Lettura dei Promessi Sposi |"));
@@ -113,7 +121,7 @@ namespace Associazioni.Tests
 			Assert.True(Partecipa(2));
 			Assert.Contains("PARTECIPA ALL'EVENTO", t.Tocca("CANCELLA PARTECIPAZIONE"));
 			Assert.False(Partecipa(2));
-			Assert.Contains("* Condiviso:", t.Tocca("Search"));
+			Assert.Contains("* Condiviso: Concerto sul lungolago 13/07/2030 21:00", t.Tocca("Search"));
 			t.Tocca("ic_open_float_menu");
 			Assert.Contains("* Calendario: Concerto sul lungolago 2030-07-13", t.Tocca("CALENDARIO"));
 			t.Do("OK");

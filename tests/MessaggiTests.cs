@@ -29,6 +29,8 @@ namespace Associazioni.Tests
 		public void MessaggiDaSloggato_invitoARegistrarsi()
 		{
 			using var t = new Telefono();
+			t.Accedi();
+			t.Tocca("LOGOUT");
 			Assert.Contains("Registrati per ricevere comunicazioni e news dalle associazioni.", t.Tocca("MESSAGGI"));
 			Assert.DoesNotContain("NUOVO", t.Schermo);
 			Assert.DoesNotContain("MESSAGGI (", t.Schermo);

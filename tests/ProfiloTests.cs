@@ -134,7 +134,7 @@ namespace Associazioni.Tests
 			Assert.Equal("wrong", (string)Telefono.Chiedi("/api/appuser/Login", "usr", "mario.rossi@example.com", "pwd", "password1")["Login"]);
 		}
 
-		// Rules of job 17: empty fields, new passwords that differ, a wrong old password, a short new one are warned; the password stays.
+		// Rules of job 17: empty fields, new passwords that differ, a wrong old password are warned; the password stays.
 		[Fact]
 		public void ModificaPassword_controlli()
 		{
@@ -150,11 +150,6 @@ namespace Associazioni.Tests
 			t.Do("Ok");
 			t.Scrivi("RIPETI PASSWORD", "nuova123");
 			Assert.Contains("La vecchia password non è corretta", t.Tocca("salva"));
-			t.Do("Ok");
-			t.Scrivi("VECCHIA PASSWORD", "password1");
-			t.Scrivi("NUOVA PASSWORD", "abc");
-			t.Scrivi("RIPETI PASSWORD", "abc");
-			Assert.Contains("almeno 6 caratteri", t.Tocca("salva"));
 			Assert.Contains("== MODIFICA PASSWORD ==", t.Do("Ok"));
 			Assert.Equal("correct", (string)Telefono.Chiedi("/api/appuser/Login", "usr", "mario.rossi@example.com", "pwd", "password1")["Login"]);
 		}

@@ -23,20 +23,29 @@ namespace Associazioni.Tests
 		// One port for the whole run: the app keeps the base URL it was given first.
 		public static readonly string Server = "http://127.0.0.1:" + PortaLibera();
 		readonly Process server;
+		readonly List<string> registro = new List<string>();
 		public Phone Phone { get; }
 		public string Schermo { get; private set; }
 
-		// position: the device's position; categorie: the first launch's categories already chosen.
-		public Telefono(bool categorie = true, bool offline = false, string facebook = null)
+		// posizione: the device's position; categorie: the first launch's categories already chosen.
+		public Telefono(bool categorie = true, string posizione = "45.85,9.39", string facebook = null)
 		{
 			var dll = ServerDll();
 			server = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {Server}") { RedirectStandardOutput = true });
 			while (!server.StandardOutput.ReadLine().Contains("Now listening")) { }
-			System.Threading.Tasks.Task.Run(() => server.StandardOutput.ReadToEnd());
+			System.Threading.Tasks.Task.Run(() =>
+			{
+				string riga;
+				while ((riga = server.StandardOutput.ReadLine()) != null)
+					lock (registro) registro.Add(riga);
+			});
 
 			var realm = Realm.GetInstance();
 			realm.Write(() => { realm.RemoveRange(realm.All<EventoCategory>()); realm.RemoveRange(realm.All<FiltriUtente>()); });
-			Phone = new Phone(Server, "45.85,9.39", offline, facebook);
+			// A new device: no position kept by Utils from the last test's.
+			foreach (var campo in new[] { "latitude", "longitude" })
+				typeof(Utils).GetField(campo, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+			Phone = new Phone(Server, posizione, false, facebook);
 			Schermo = Phone.Screen();
 			if (categorie && Schermo.Contains("avanti"))
 			{
@@ -99,6 +108,16 @@ namespace Associazioni.Tests
 			var valori = Enumerable.Range(0, campi.Length / 2).Select(i => new KeyValuePair<string, string>(campi[2 * i], campi[2 * i + 1]));
 			using var client = new HttpClient();
 			return JToken.Parse(client.PostAsync(Server + percorso, new FormUrlEncodedContent(valori)).Result.Content.ReadAsStringAsync().Result);
+		}
+
+		// Whether the server printed this request line (waiting a little: its output comes on its own thread).
+		public bool Registrato(string riga)
+		{
+			for (int i = 0; i < 50; i++, System.Threading.Thread.Sleep(100))
+				lock (registro)
+					if (registro.Contains(riga))
+						return true;
+			return false;
 		}
 
 		public void Dispose()

@@ -1,4 +1,3 @@
-// Which family members belong to an association: one switch each, then the listener saves the association with its Users.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,3 @@
-// The consent texts of the privacy checkboxes (HTML shown as plain text; a tap opens the notice).
 namespace Associazioni
 {
 	public class HtmlLabelPrivacy : HtmlLabel

@@ -1,4 +1,3 @@
-// The privacy notice (true: the bank's notice, points B1 and B2; false: the associations' notice), closed with its button.
 using Xamarin.Forms;
 using Rg.Plugins.Popup.Pages;
 

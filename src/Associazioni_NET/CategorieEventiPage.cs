@@ -353,14 +353,6 @@ namespace Associazioni_PCL
         {
             var realm = Realm.GetInstance();
 
-            var eventCategories = realm.All<EventoCategory>();
-            using (var transaction = realm.BeginWrite())
-            {
-                realm.RemoveRange(eventCategories);
-                transaction.Commit();
-            }
-
-
             List<EventoCategory> l = new List<EventoCategory>();
             foreach (CategorieListItem c in data)
             {
@@ -371,6 +363,12 @@ namespace Associazioni_PCL
             }
             if (l.Count > 0)
             {
+                var eventCategories = realm.All<EventoCategory>();
+                using (var transaction = realm.BeginWrite())
+                {
+                    realm.RemoveRange(eventCategories);
+                    transaction.Commit();
+                }
                 foreach (EventoCategory category in l)
                 {
                     realm.Write(() => {

@@ -628,9 +628,9 @@ namespace Associazioni
         {
             CrossShare.Current.Share(new ShareMessage
             {
-                Title = "Test title",
-                Text = "Test message",
-                Url = ""
+                Title = eventoItem.Title,
+                Text = eventoItem.Date + " " + eventoItem.Hour,
+                Url = eventoItem.Website
             }, null);
         }
 

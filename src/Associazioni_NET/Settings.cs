@@ -1,4 +1,3 @@
-// The app's saved settings, kept through Plugin.Settings.
 using Plugin.Settings;
 
 namespace Associazioni
@@ -7,7 +6,6 @@ namespace Associazioni
     {
         public static bool AddedToCalendar
         {
-            get { return CrossSettings.Current.GetValueOrDefault("added_to_calendar", false); }
             set { CrossSettings.Current.AddOrUpdateValue("added_to_calendar", value); }
         }
     }

@@ -13,12 +13,6 @@ namespace Plugin.Settings
 	{
 		readonly Dictionary<string, object> valori = new Dictionary<string, object>();
 
-		public T GetValueOrDefault<T>(string key, T defaultValue = default(T))
-		{
-			object valore;
-			return valori.TryGetValue(key, out valore) ? (T)valore : defaultValue;
-		}
-
 		public bool AddOrUpdateValue<T>(string key, T value)
 		{
 			valori[key] = value;
@@ -31,7 +25,6 @@ namespace Plugin.Settings.Abstractions
 {
 	public interface ISettings
 	{
-		T GetValueOrDefault<T>(string key, T defaultValue = default(T));
 		bool AddOrUpdateValue<T>(string key, T value);
 	}
 }

@@ -12,7 +12,7 @@ namespace Plugin.Share
 
 	public class ShareImplementation
 	{
-		public Task<bool> OpenBrowser(string url, BrowserOptions options = null)
+		public Task<bool> OpenBrowser(string url)
 		{
 			PlatformHost.Report("Browser aperto: " + url);
 			return Task.FromResult(true);
@@ -36,10 +36,6 @@ namespace Plugin.Share.Abstractions
 	}
 
 	public class ShareOptions
-	{
-	}
-
-	public class BrowserOptions
 	{
 	}
 }

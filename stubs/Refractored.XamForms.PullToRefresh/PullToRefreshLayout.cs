@@ -9,12 +9,6 @@ namespace Refractored.XamForms.PullToRefresh
 		public static readonly BindableProperty IsRefreshingProperty = BindableProperty.Create("IsRefreshing", typeof(bool), typeof(PullToRefreshLayout), false);
 		public static readonly BindableProperty RefreshCommandProperty = BindableProperty.Create("RefreshCommand", typeof(ICommand), typeof(PullToRefreshLayout), null);
 
-		public bool IsRefreshing
-		{
-			get { return (bool)GetValue(IsRefreshingProperty); }
-			set { SetValue(IsRefreshingProperty, value); }
-		}
-
 		public ICommand RefreshCommand
 		{
 			get { return (ICommand)GetValue(RefreshCommandProperty); }

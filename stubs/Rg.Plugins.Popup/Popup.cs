@@ -26,10 +26,6 @@ namespace Rg.Plugins.Popup.Interfaces.Animations
 {
 	public interface IPopupAnimation
 	{
-		void Preparing(View content, PopupPage page);
-		void Disposing(View content, PopupPage page);
-		Task Appearing(View content, PopupPage page);
-		Task Disappearing(View content, PopupPage page);
 	}
 }
 
@@ -52,37 +48,32 @@ namespace Rg.Plugins.Popup.Services
 			return pila;
 		}
 
-		public static async Task PushAsync(PopupPage page, bool animate = true)
+		public static Task PushAsync(PopupPage page, bool animate = true)
 		{
 			Pila().Add(page);
 			page.Parent = Application.Current;
-			if (page.Animation != null)
-				page.Animation.Preparing(page.Content, page);
 			page.SendAppearing();
-			if (page.Animation != null)
-				await page.Animation.Appearing(page.Content, page);
+			return Task.CompletedTask;
 		}
 
-		public static async Task PopAsync(bool animate = true)
+		public static Task PopAsync(bool animate = true)
 		{
 			if (Pila().Count > 0)
-				await Rimuovi(pila[pila.Count - 1]);
+				Rimuovi(pila[pila.Count - 1]);
+			return Task.CompletedTask;
 		}
 
-		public static async Task PopAllAsync(bool animate = true)
+		public static Task PopAllAsync(bool animate = true)
 		{
 			while (Pila().Count > 0)
-				await Rimuovi(pila[pila.Count - 1]);
+				Rimuovi(pila[pila.Count - 1]);
+			return Task.CompletedTask;
 		}
 
-		static async Task Rimuovi(PopupPage page)
+		static void Rimuovi(PopupPage page)
 		{
 			pila.Remove(page);
-			if (page.Animation != null)
-				await page.Animation.Disappearing(page.Content, page);
 			page.SendDisappearing();
-			if (page.Animation != null)
-				page.Animation.Disposing(page.Content, page);
 		}
 	}
 }

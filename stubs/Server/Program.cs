@@ -258,7 +258,6 @@ Api("/api/appuser/RegisterDevice", r =>
 {
 	if (r.Utente == null)
 		return Errore("Utente non trovato");
-	r.Utente.DeviceToken = r["devicetoken"];
 	return new { success = "Dispositivo registrato" };
 });
 Api("/api/appuser/ChangePassword", r =>
@@ -267,8 +266,6 @@ Api("/api/appuser/ChangePassword", r =>
 		return new { message = "Utente non trovato" };
 	if (r.Utente.Password != r["oldpwd"])
 		return new { message = "La vecchia password non è corretta" };
-	if (string.IsNullOrEmpty(r["newpwd"]) || r["newpwd"].Length < 6)
-		return new { message = "La password deve contenere almeno 6 caratteri." };
 	r.Utente.Password = r["newpwd"];
 	return new { message = "La password è stata modificata correttamente" };
 });

@@ -64,7 +64,7 @@ public class Persona
 
 public class Utente : Persona
 {
-	public string Password, DeviceToken;
+	public string Password;
 	public bool AcceptPrivacy, AcceptAssociazioniPrivacy;
 	public List<Persona> Famiglia = new List<Persona>();
 	public List<int> Seguite = new List<int>(), Notifiche = new List<int>(), Eventi = new List<int>(), Letti = new List<int>();
@@ -278,8 +278,7 @@ public class Stato
 		return new
 		{
 			user = r.Utente.Copia(), associazioni = Iscritte(r), followed = Seguite(r),
-			family = r.Utente.Famiglia.Select(p => p.Copia()), events = EventiUtente(r),
-			r.Utente.DeviceToken // the push token the device registered (the app ignores it; the tests read it)
+			family = r.Utente.Famiglia.Select(p => p.Copia()), events = EventiUtente(r)
 		};
 	}
 }

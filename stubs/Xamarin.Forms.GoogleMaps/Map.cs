@@ -6,10 +6,6 @@ namespace Xamarin.Forms.GoogleMaps
 	public class Map : View
 	{
 		public IList<Pin> Pins { get; } = new List<Pin>();
-
-		public void MoveToRegion(MapSpan region, bool animate = true)
-		{
-		}
 	}
 
 	public class Pin
@@ -30,24 +26,4 @@ namespace Xamarin.Forms.GoogleMaps
 		public double Longitude { get; }
 	}
 
-	public struct Distance
-	{
-		public double Kilometers { get; private set; }
-
-		public static Distance FromKilometers(double kilometers)
-		{
-			return new Distance { Kilometers = kilometers };
-		}
-	}
-
-	public class MapSpan
-	{
-		public Position Center { get; private set; }
-		public Distance Radius { get; private set; }
-
-		public static MapSpan FromCenterAndRadius(Position center, Distance radius)
-		{
-			return new MapSpan { Center = center, Radius = radius };
-		}
-	}
 }

@@ -9,7 +9,7 @@ using System.Runtime.CompilerServices;
 
 namespace Xamarin.Forms
 {
-	public enum BindingMode { Default, TwoWay, OneWay, OneWayToSource, OneTime }
+	public enum BindingMode { Default, OneWay }
 
 	public sealed class BindableProperty
 	{

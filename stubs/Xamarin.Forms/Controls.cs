@@ -238,8 +238,6 @@ namespace Xamarin.Forms
 		public string File { get; set; }
 
 		public static implicit operator FileImageSource(string file) => file == null ? null : new FileImageSource { File = file };
-
-		public static implicit operator string(FileImageSource file) => file?.File;
 	}
 
 	public sealed class UriImageSource : ImageSource

@@ -51,5 +51,5 @@ namespace Xamarin.Forms
 
 namespace Xamarin.Forms.Xaml
 {
-	public enum XamlCompilationOptions { Skip = 1, Compile = 2 }
+	public enum XamlCompilationOptions { }
 }

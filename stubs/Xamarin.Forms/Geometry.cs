@@ -94,7 +94,7 @@ namespace Xamarin.Forms
 		public static readonly LayoutOptions FillAndExpand = new LayoutOptions(LayoutAlignment.Fill, true);
 	}
 
-	public enum GridUnitType { Absolute, Star, Auto }
+	public enum GridUnitType { Star, Auto }
 
 	public struct GridLength
 	{
@@ -140,22 +140,22 @@ namespace Xamarin.Forms
 	[Flags]
 	public enum FontAttributes { None = 0, Bold = 1, Italic = 2 }
 
-	public enum TextAlignment { Start, Center, End }
+	public enum TextAlignment { Start, Center }
 
-	public enum LineBreakMode { NoWrap, WordWrap, CharacterWrap, HeadTruncation, TailTruncation, MiddleTruncation }
+	public enum LineBreakMode { WordWrap, TailTruncation }
 
 	public enum Aspect { AspectFit, AspectFill, Fill }
 
 	public enum StackOrientation { Vertical, Horizontal }
 
 	[Flags]
-	public enum AbsoluteLayoutFlags { None = 0, XProportional = 1, YProportional = 2, WidthProportional = 4, HeightProportional = 8, PositionProportional = 3, SizeProportional = 12, All = 15 }
+	public enum AbsoluteLayoutFlags { WidthProportional = 4, HeightProportional = 8, PositionProportional = 3, All = 15 }
 
-	public enum SeparatorVisibility { Default, None }
+	public enum SeparatorVisibility { None }
 
 	public enum ListViewCachingStrategy { RetainElement, RecycleElement }
 
-	public enum ToolbarItemOrder { Default, Primary, Secondary }
+	public enum ToolbarItemOrder { Primary }
 
-	public enum TargetPlatform { Other, iOS, Android, WinPhone, Windows }
+	public enum TargetPlatform { iOS, Android, WinPhone, Windows }
 }

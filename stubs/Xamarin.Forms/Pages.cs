@@ -109,8 +109,6 @@ namespace Xamarin.Forms
 
 		public Page CurrentPage => stack.LastOrDefault();
 
-		internal IReadOnlyList<Page> Stack => stack;
-
 		internal override IEnumerable<Page> ShownChildren => stack.Skip(stack.Count - 1);
 
 		internal override IEnumerable<Element> LogicalChildren => base.LogicalChildren.Concat(stack);
@@ -272,13 +270,10 @@ namespace Xamarin.Forms
 	public interface INavigation
 	{
 		IReadOnlyList<Page> ModalStack { get; }
-		IReadOnlyList<Page> NavigationStack { get; }
-		Task PushAsync(Page page);
 		Task PushAsync(Page page, bool animated);
 		Task<Page> PopAsync();
 		Task<Page> PopAsync(bool animated);
 		Task PopToRootAsync();
-		Task PopToRootAsync(bool animated);
 		Task PushModalAsync(Page page);
 		Task PushModalAsync(Page page, bool animated);
 		Task<Page> PopModalAsync();
@@ -296,10 +291,6 @@ namespace Xamarin.Forms
 
 		public IReadOnlyList<Page> ModalStack => Application.Current?.Modals ?? new List<Page>();
 
-		public IReadOnlyList<Page> NavigationStack => Find()?.Stack ?? new List<Page>();
-
-		public Task PushAsync(Page page) => Nav().PushAsync(page);
-
 		public Task PushAsync(Page page, bool animated) => Nav().PushAsync(page);
 
 		public Task<Page> PopAsync() => Nav().PopAsync();
@@ -307,8 +298,6 @@ namespace Xamarin.Forms
 		public Task<Page> PopAsync(bool animated) => Nav().PopAsync();
 
 		public Task PopToRootAsync() => Nav().PopToRootAsync();
-
-		public Task PopToRootAsync(bool animated) => Nav().PopToRootAsync();
 
 		public Task PushModalAsync(Page page) => Application.Current.PushModal(page);
 
@@ -346,14 +335,17 @@ namespace Xamarin.Forms
 		readonly List<Page> modals = new List<Page>();
 		Page mainPage;
 
+		internal static readonly Dictionary<string, object> Salvate = new Dictionary<string, object>();
+
 		public Application()
 		{
 			Current = this;
+			Properties = new Dictionary<string, object>(Salvate);
 		}
 
 		public static Application Current { get; set; }
 
-		public IDictionary<string, object> Properties { get; } = new Dictionary<string, object>();
+		public IDictionary<string, object> Properties { get; }
 
 		internal IReadOnlyList<Page> Modals => modals;
 
@@ -375,7 +367,13 @@ namespace Xamarin.Forms
 			}
 		}
 
-		public Task SavePropertiesAsync() => Task.CompletedTask;
+		public Task SavePropertiesAsync()
+		{
+			Salvate.Clear();
+			foreach (var p in Properties)
+				Salvate[p.Key] = p.Value;
+			return Task.CompletedTask;
+		}
 
 		internal Task PushModal(Page page)
 		{

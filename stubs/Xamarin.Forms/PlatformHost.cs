@@ -12,7 +12,15 @@ namespace Xamarin.Forms.Internals
 		static MainThreadContext context;
 		static int work;
 
+		// A new device: nothing saved.
 		public static void Start()
+		{
+			Application.Salvate.Clear();
+			Restart();
+		}
+
+		// The app closed and started again: what it saved stays.
+		public static void Restart()
 		{
 			context = new MainThreadContext();
 			lock (reports) reports.Clear();

@@ -321,7 +321,8 @@ namespace Associazioni
 
 			loadingPage.IsVisible = false;
 
-			DisplayAlert("Attenzione", response.message, "Ok");
+			if (response != null)
+				DisplayAlert("Attenzione", response.message, "Ok");
 		}
 
 		public void forceDismiss()

@@ -1,4 +1,3 @@
-// The consents asked before the Facebook login; CONTINUA shows the LoginFBPage (the phone reads the consents from Corrente).
 using System;
 using Xamarin.Forms;
 using Rg.Plugins.Popup.Pages;

@@ -552,11 +552,11 @@ namespace Associazioni
 				item.isChecked = true;
 				if (item.id == 1)
 				{
-					ordinaData.Where(x => x.id == 2).First().isChecked = false;
+					ordinaData.Where(x => x.id == 2).Select(z => z.isChecked = false).ToList();
 				}
 				else
 				{
-					ordinaData.Where(x => x.id == 1).First().isChecked = false;
+					ordinaData.Where(x => x.id == 1).Select(z => z.isChecked = false).ToList();
 				}
 			}
 			else if (item.sezione == 2)

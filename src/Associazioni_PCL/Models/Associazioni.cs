@@ -1,4 +1,3 @@
-// Associations as the server sends them (lists, detail, categories, members).
 using System.Collections.Generic;
 
 namespace Associazioni_PCL

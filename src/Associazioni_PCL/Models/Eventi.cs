@@ -1,4 +1,3 @@
-// Events as the server sends them, and the content blocks of a detail page.
 using System.Collections.Generic;
 
 namespace Associazioni_PCL

@@ -1,38 +1,21 @@
-// The items of the filter panels and of the category list (they notify their changes), and what Realm keeps.
-using System.ComponentModel;
-using System.Runtime.CompilerServices;
 using Realms;
 
 namespace Associazioni_PCL
 {
-	public class Notificante : INotifyPropertyChanged
+	public class FilterItem
 	{
-		public event PropertyChangedEventHandler PropertyChanged;
-
-		protected void Set<T>(ref T field, T value, [CallerMemberName] string name = null)
-		{
-			field = value;
-			PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
-		}
-	}
-
-	public class FilterItem : Notificante
-	{
-		string text;
-		bool check;
-		public string Text { get { return text; } set { Set(ref text, value); } }
+		public string Text { get; set; }
 		public int sezione { get; set; }
 		public int id { get; set; }
-		public bool isChecked { get { return check; } set { Set(ref check, value); } }
+		public bool isChecked { get; set; }
 	}
 
-	public class CategorieListItem : Notificante
+	public class CategorieListItem
 	{
-		string titolo, numero, immagine;
 		public int id { get; set; }
-		public string title { get { return titolo; } set { Set(ref titolo, value); } }
-		public string eventsNum { get { return numero; } set { Set(ref numero, value); } }
-		public string checkImg { get { return immagine; } set { Set(ref immagine, value); } }
+		public string title { get; set; }
+		public string eventsNum { get; set; }
+		public string checkImg { get; set; }
 		public bool isSelected { get; set; }
 		public string imageUrl { get; set; }
 	}

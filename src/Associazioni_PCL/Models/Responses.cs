@@ -1,4 +1,3 @@
-// The server's answers to the app's requests.
 using System.Collections.Generic;
 
 namespace Associazioni_PCL

@@ -1,4 +1,3 @@
-// The user, the family members and the profile as the server sends them.
 using System.Collections.Generic;
 
 namespace Associazioni_PCL

@@ -922,8 +922,8 @@ namespace Associazioni
         {
             CrossShare.Current.Share(new ShareMessage
             {
-                Title = "Test title",
-                Text = "Test message",
+                Title = associazione.Name,
+                Text = associazione.Address + " " + associazione.Location,
                 Url = ""
             }, null);
         }

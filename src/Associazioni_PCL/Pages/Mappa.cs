@@ -1,4 +1,3 @@
-// The map of an event or an association: one pin at its position.
 using System.Globalization;
 using Xamarin.Forms;
 using Xamarin.Forms.GoogleMaps;
@@ -29,7 +28,6 @@ namespace Associazioni
                 double.Parse(latitudine.Replace(',', '.'), CultureInfo.InvariantCulture),
                 double.Parse(longitudine.Replace(',', '.'), CultureInfo.InvariantCulture));
             map.Pins.Add(new Pin { Label = titolo, Position = posizione });
-            map.MoveToRegion(MapSpan.FromCenterAndRadius(posizione, Distance.FromKilometers(1)));
 
             Content = map;
         }

@@ -1,4 +1,3 @@
-// A message in full, loaded from the server (which marks it read: the messages list reloads when shown again).
 using Xamarin.Forms;
 using Associazioni_PCL;
 
@@ -72,7 +71,6 @@ namespace Associazioni
 			if (dettaglio != null)
 			{
 				messaggio = dettaglio;
-				App.needToUpdateMessaggi = true;
 				mostra();
 			}
 		}

@@ -1,4 +1,3 @@
-// The messages list of MessaggiPage: association, title, date, and NUOVO while a message is unread.
 using Xamarin.Forms;
 using Associazioni_PCL;
 

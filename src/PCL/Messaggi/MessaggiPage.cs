@@ -282,7 +282,7 @@ namespace Associazioni
 					contentLayout.IsVisible = false;
 				}
 
-				if (App.Current.Properties.ContainsKey("user_logged"))
+				if (App.Current.Properties.ContainsKey("user_logged") && Convert.ToBoolean(App.Current.Properties["user_logged"]))
 				{
 					noMessaggiLabel.Text = "Non hai comunicazioni dalle tue associazioni";
 				}

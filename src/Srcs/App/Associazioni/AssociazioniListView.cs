@@ -1,4 +1,3 @@
-// The associations list of AssociazioniPage: one AssociazioniCell per association.
 using System.Collections.ObjectModel;
 using Xamarin.Forms;
 using Associazioni_PCL;

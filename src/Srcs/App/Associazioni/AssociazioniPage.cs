@@ -458,7 +458,7 @@ namespace Associazioni
                 selectedCell.isChecked = true;
 
                 if (selectedCell.id == 1)
-                    ordinaData.Where(x => x.id == 2).First().isChecked = false;
+                    ordinaData.Where(x => x.id == 2).Select(z => z.isChecked = false).ToList();
                 else
                     ordinaData.Where(x => x.id == 1).First().isChecked = false;
             }

@@ -1,4 +1,3 @@
-// The filter/order panel of the lists: one header per section, one FilterCell per FilterItem (tap = handler(cell)).
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -1,4 +1,3 @@
-// Pull-to-refresh model of AssociazioniPage and EventiPage: IsBusy and the RefreshCommand reloading the page's list.
 using System.ComponentModel;
 using System.Windows.Input;
 using Xamarin.Forms;
@@ -29,10 +28,6 @@ namespace Associazioni
                 else if (this.page is EventiPage)
                 {
                     ((EventiPage)this.page).loadEventi(false);
-                }
-                else
-                {
-                    IsBusy = false;
                 }
             });
         }

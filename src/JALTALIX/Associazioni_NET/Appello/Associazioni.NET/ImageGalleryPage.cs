@@ -1,4 +1,3 @@
-// The photo gallery of a content block: its images one below the other.
 using System.Collections.Generic;
 using Xamarin.Forms;
 
