@@ -25,5 +25,4 @@ namespace Xamarin.Forms.GoogleMaps
 		public double Latitude { get; }
 		public double Longitude { get; }
 	}
-
 }
