@@ -11,6 +11,11 @@ namespace Associazioni
 			bool offline = false;
 			for (int i = 0; i < args.Length; i++)
 			{
+				if (i + 1 == args.Length && (args[i] == "--server" || args[i] == "--position" || args[i] == "--facebook"))
+				{
+					server = null;
+					break;
+				}
 				switch (args[i])
 				{
 					case "--server": server = args[++i]; break;

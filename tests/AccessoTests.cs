@@ -23,7 +23,7 @@ namespace Associazioni.Tests
 			Assert.DoesNotContain("ACCEDI", t.Schermo);
 		}
 
-		// Rule of job 10: empty fields and a wrong password are warned, and the user stays logged out.
+		// Rule of job 10: empty fields, a wrong password and no connection are warned, and the user stays logged out on the login form.
 		[Fact]
 		public void Login_campiVuotiEPasswordSbagliata()
 		{
@@ -36,6 +36,7 @@ namespace Associazioni.Tests
 			Assert.Contains("Errore in fase di login. Riprovare.", t.Tocca("ACCEDI"));
 			Assert.Contains("ACCEDI", t.Do("Ok"));
 			Assert.DoesNotContain("LOGOUT", t.Schermo);
+			t.ToccaSenzaRete("ACCEDI");
 		}
 
 		// Job 11: recover the password from the popup; the server answers that the email was sent.
@@ -147,7 +148,7 @@ namespace Associazioni.Tests
 			Assert.True(t.Registrato("POST /api/appuser/RegisterDevice user=" + Telefono.Mario));
 		}
 
-		// Job 22: with no connection the app says so and the list stays empty; online again, the list comes back.
+		// Job 22: with no connection the app says so and the list stays empty; online again, the list comes back; a detail that can't load goes back to its list.
 		[Fact]
 		public void SenzaConnessione_avviso()
 		{
@@ -158,6 +159,23 @@ namespace Associazioni.Tests
 			t.Do("online");
 			t.Tocca("Filtro");
 			Assert.Contains("Polisportiva Lario", t.Tocca("ALFABETICO"));
+			t.Tocca("Filtro");
+			t.Tocca("EVENTI");
+			Assert.Contains("== EVENTI ==", t.ToccaSenzaRete("13/07/2030 | 18:00 | Festa del Lago"));
+			t.Tocca("ASSOCIAZIONI");
+			Assert.Contains("== ASSOCIAZIONI ==", t.ToccaSenzaRete("Polisportiva Lario"));
+		}
+
+		// Rule of job 22: no connection at the first launch's "avanti": the app says so and the Home is usable, online again the list comes after the log in.
+		[Fact]
+		public void SenzaConnessione_primoAvvio()
+		{
+			using var t = new Telefono(categorie: false);
+			t.Tocca("Teatro");
+			t.ToccaSenzaRete("avanti");
+			t.Do("online");
+			t.Accedi();
+			Assert.Contains("Polisportiva Lario", t.Tocca("ASSOCIAZIONI"));
 		}
 
 		// Rule of every request: the signature (code = MD5 of serial + key + ddMMyyyy), the user only when logged in.

@@ -36,7 +36,7 @@ namespace Associazioni.Tests
 			Assert.Equal(new[] { "Polisportiva Lario" }, Righe(t.Tocca("ALFABETICO")));
 		}
 
-		// Rule of job 2: single categories add up and uncheck TUTTE, TUTTE clears them, followed "0", none left is all; order by name or distance.
+		// Rule of job 2: single categories add up and uncheck TUTTE, TUTTE clears them, followed "0", none left is all; order by name or distance; the saved ones still count after a restart.
 		[Fact]
 		public void FiltriAssociazioni_tutteCategorieSeguiteOrdine()
 		{
@@ -56,6 +56,12 @@ namespace Associazioni.Tests
 			Assert.Equal("-1", Filtri.CategorieAssociazioni);
 			Assert.Equal(new[] { "Circolo Culturale Manzoni", "Polisportiva Lario", "Coro Le Grigne", "Croce Azzurra Valsassina", "Amici del Lago" }, Righe(t.Tocca("DISTANZA")));
 			Assert.Equal("2", Filtri.OrdineAssociazioni);
+			t.Tocca("CULTURA");
+			t.Do("restart");
+			t.Tocca("Filtro");
+			Assert.Equal(new[] { "Circolo Culturale Manzoni", "Coro Le Grigne", "Croce Azzurra Valsassina" }, Righe(t.Tocca("SOCIALE")));
+			Assert.Equal(new[] { "2", "2,3" }, new[] { Filtri.OrdineAssociazioni, Filtri.CategorieAssociazioni });
+			t.Tocca("TUTTE");
 			Assert.Equal(new[] { "Amici del Lago", "Circolo Culturale Manzoni", "Coro Le Grigne", "Croce Azzurra Valsassina", "Polisportiva Lario" }, Righe(t.Tocca("ALFABETICO")));
 		}
 
@@ -79,6 +85,8 @@ namespace Associazioni.Tests
 		{
 			using var t = new Telefono();
 			Assert.Contains("promuove lo sport per tutte le età", t.Tocca("Polisportiva Lario"));
+			Assert.Contains(Telefono.Server + "/images/polisportiva_campo.jpg?w=1080&h=250&f=0", t.Immagini());
+			Assert.Contains(Telefono.Server + "/images/vela_1.jpg?w=1080&h=250&f=0", t.Immagini());
 			Assert.Contains("Foto 3 di 3", t.Tocca("ic_search"));
 			t.Do("back");
 			Assert.Contains("* Browser aperto: https://video.example.org/regata-2029", t.Tocca("ic_play"));

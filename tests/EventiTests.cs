@@ -71,7 +71,7 @@ namespace Associazioni.Tests
 			Assert.Contains("Lettura a più voci dei capitoli sul lago.", t.Tocca("Lettura dei Promessi Sposi |"));
 		}
 
-		// Rule of job 6: a category takes its sub-categories and unchecks TUTTI and the favourites, the favourites clear the categories, followed "0", order by date or distance.
+		// Rule of job 6: a category takes its sub-categories and unchecks TUTTI and the favourites, the favourites clear the categories, followed "0", order by date or distance; the saved ones still count after a restart.
 		[Fact]
 		public void FiltriEventi_tuttiPreferiteSeguiteOrdine()
 		{
@@ -90,6 +90,11 @@ namespace Associazioni.Tests
 			Assert.Equal(13, Titoli(t.Tocca("TUTTI")).Length);
 			Assert.Equal(new[] { "Lettura dei Promessi Sposi", "Festa del Lago", "Raccolta fondi per l'ambulanza" }, Titoli(t.Tocca("ASSOCIAZIONI SEGUITE/ISCRITTO")));
 			Assert.Equal("0", Realm.GetInstance().All<FiltriUtente>().First().CategorieEventi);
+			t.Do("restart");
+			t.Tocca("EVENTI");
+			t.Tocca("Filtro");
+			t.Tocca("SPORT");
+			Assert.Equal(new[] { "2", "0,1" }, new[] { Realm.GetInstance().All<FiltriUtente>().First().OrdineEventi, Realm.GetInstance().All<FiltriUtente>().First().CategorieEventi });
 		}
 
 		// Rule of the searches: the next page is asked as the rows appear, until the server has no more.
@@ -129,6 +134,7 @@ namespace Associazioni.Tests
 			t.Do("back");
 			Assert.Contains("* URI aperto: geo:0,0?q=45.8529,9.3921", t.Tocca("ic_menu_nav"));
 			Assert.Contains("Scopri i 2 sottoeventi", t.Tocca("13/07/2030 18:00 Festa del Lago"));
+			Assert.Single(Regex.Matches(t.Schermo, "SITO WEB EVENTO"));
 			Assert.Contains("== EVENTO ==\n[1] Search\nRegata dei ragazzi", t.Tocca("Regata dei ragazzi").Replace("\r", ""));
 		}
 

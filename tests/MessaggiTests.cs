@@ -7,7 +7,7 @@ namespace Associazioni.Tests
 	{
 		static int NonLetti() => (int)Telefono.Chiedi("/api/messages/count", "user", Telefono.Mario)["count"];
 
-		// Job 9: after log in the tab shows the unread count; the list has the followed and joined associations' messages, a detail read is no longer new (the server holds it).
+		// Job 9: after log in the tab shows the unread count; the list has the followed and joined associations' messages, a detail read is no longer new (the server holds it); with no connection the list is not left loading.
 		[Fact]
 		public void Messaggi_badgeListaEDettaglio()
 		{
@@ -22,6 +22,10 @@ namespace Associazioni.Tests
 			Assert.Contains("L'assemblea annuale dei soci è convocata il 15 marzo alle 18:30.", t.Tocca("Circolo Culturale Manzoni | NUOVO | Assemblea dei soci"));
 			Assert.Contains("Circolo Culturale Manzoni | Assemblea dei soci | 15/03/2025", t.Do("back"));
 			Assert.Equal(1, NonLetti());
+			t.Tocca("PROFILO");
+			t.Tocca("LOGOUT");
+			t.Accedi();
+			t.ToccaSenzaRete("MESSAGGI");
 		}
 
 		// Rule of job 9: logged out there are no messages and no badge, only the invitation to register.

@@ -23,7 +23,7 @@ namespace Associazioni.Tests
 		// The GESTISCI just above MODIFICA DATI PERSONALI: the joined associations' (the first one is the followed ones').
 		static string GestisciIscritte(Telefono t) => t.Do((t.Numero("MODIFICA DATI PERSONALI") - 1).ToString());
 
-		// Job 15: the profile counts the events you take part in, the associations you follow and those you joined, as the server holds them.
+		// Job 15: the profile counts the events you take part in, the associations you follow and those you joined, as the server holds them; with no connection it keeps them.
 		[Fact]
 		public void Profilo_conteggi()
 		{
@@ -33,6 +33,9 @@ namespace Associazioni.Tests
 			Assert.Contains("PARTECIPERAI A" + A_capo + p["events"].Count() + A_capo, t.Schermo);
 			Assert.Contains("SEGUI" + A_capo + p["followed"].Count() + A_capo + "associazione", t.Schermo);
 			Assert.Contains("SEI ISCRITTO A" + A_capo + p["associazioni"].Count() + A_capo + "associazione", t.Schermo);
+			t.Tocca("EVENTI");
+			t.ToccaSenzaRete("PROFILO");
+			Assert.Contains("Mario Rossi", t.Schermo);
 		}
 
 		// Job 15: the events you take part in, cancelled from there: the list, the server and the count follow.
@@ -61,30 +64,37 @@ namespace Associazioni.Tests
 			Assert.Contains("SEGUI" + A_capo + "0", t.Do("back"));
 		}
 
-		// Job 15: joined associations: add one found by search, choosing who belongs in the family popup.
+		// Job 15: joined associations: with none yet, add one found by search, choosing who belongs in the family popup.
 		[Fact]
 		public void Profilo_associazioniIscritte_aggiungiDallaRicerca()
 		{
-			using var t = Accesso();
-			GestisciIscritte(t);
+			using var t = new Telefono();
+			Telefono.Chiedi("/api/appuser/SaveAssociazione", "user", Telefono.Mario, "associazione", "{\"ID\":2,\"Users\":[]}");
+			t.Accedi();
+			Assert.Contains("Non sei iscritto a nessuna associazione.", GestisciIscritte(t));
 			t.Tocca("ic_add.png");
 			t.Scrivi("Cerca associazione", "Coro");
 			Assert.Contains("Chi della tua famiglia", t.Do("Coro Le Grigne"));
 			t.Tocca("Mario Rossi");
 			Assert.Contains("Coro Le Grigne Mario Rossi", t.Tocca("SALVA"));
+			Assert.DoesNotContain("Non sei iscritto", t.Schermo);
 			Assert.Contains(Profilo()["associazioni"], a => (int)a["ID"] == 5);
-			Assert.Contains("SEI ISCRITTO A" + A_capo + "2", t.Do("back"));
+			Assert.Contains("SEI ISCRITTO A" + A_capo + "1", t.Do("back"));
 		}
 
-		// Job 15: joined associations: the members popup adds a family member, the switch turns notifications off.
+		// Job 15: joined associations: a confirmed member shows the email, one added by the members popup waits for confirmation (no connection: the page is not left loading); the switch turns notifications off.
 		[Fact]
 		public void Profilo_associazioniIscritte_componentiENotifiche()
 		{
 			using var t = Accesso();
 			GestisciIscritte(t);
+			Assert.Contains("Circolo Culturale Manzoni Mario Rossi mario.rossi@example.com", t.Schermo);
 			t.Do("Circolo Culturale Manzoni");
 			Assert.Contains("Luca Rossi: on", t.Tocca("Luca Rossi"));
-			Assert.Contains("Circolo Culturale Manzoni Mario Rossi In attesa di conferma... Luca Rossi", t.Tocca("SALVA"));
+			t.ToccaSenzaRete("SALVA");
+			t.Do("online");
+			Assert.Contains("Luca Rossi: on", t.Do("Circolo Culturale Manzoni"));
+			Assert.Contains("Circolo Culturale Manzoni Mario Rossi mario.rossi@example.com Luca Rossi In attesa di conferma...", t.Tocca("SALVA"));
 			Assert.Contains(Profilo()["associazioni"][0]["Users"], u => (string)u["ID"] == Luca);
 			Assert.Contains("ABILITA NOTIFICHE PUSH: off", t.Tocca("ABILITA NOTIFICHE PUSH"));
 			Assert.False((bool)Profilo()["associazioni"][0]["Users"][0]["EnableNotifications"]);
@@ -103,6 +113,19 @@ namespace Associazioni.Tests
 			var utente = Profilo()["user"];
 			Assert.Equal(new[] { "Marco", "333 7654321" }, new[] { (string)utente["FirstName"], (string)utente["Phone"] });
 			Assert.True((bool)utente["AcceptMarketing"]);
+		}
+
+		// Rule of job 16: a user with no surname saved edits another field: the change is saved.
+		[Fact]
+		public void ModificaDatiPersonali_senzaCognome()
+		{
+			using var t = new Telefono();
+			Telefono.Chiedi("/api/appuser/SaveProfile", "user", Telefono.Mario, "profile", "{\"Email\":\"mario.rossi@example.com\",\"FirstName\":\"Mario\",\"CodiceFiscale\":\"RSSMRA75C12E507K\"}");
+			t.Accedi();
+			t.Tocca("MODIFICA DATI PERSONALI");
+			t.Scrivi("TELEFONO", "333 7654321");
+			t.Tocca("salva");
+			Assert.Equal("333 7654321", (string)Profilo()["user"]["Phone"]);
 		}
 
 		// Rule of job 16: an email already used by another user is refused by the server and warned; nothing is saved.
@@ -134,7 +157,7 @@ namespace Associazioni.Tests
 			Assert.Equal("wrong", (string)Telefono.Chiedi("/api/appuser/Login", "usr", "mario.rossi@example.com", "pwd", "password1")["Login"]);
 		}
 
-		// Rules of job 17: empty fields, new passwords that differ, a wrong old password are warned; the password stays.
+		// Rules of job 17: empty fields, new passwords that differ, a wrong old password, no connection are warned; the password stays.
 		[Fact]
 		public void ModificaPassword_controlli()
 		{
@@ -151,6 +174,8 @@ namespace Associazioni.Tests
 			t.Scrivi("RIPETI PASSWORD", "nuova123");
 			Assert.Contains("La vecchia password non è corretta", t.Tocca("salva"));
 			Assert.Contains("== MODIFICA PASSWORD ==", t.Do("Ok"));
+			t.ToccaSenzaRete("salva");
+			t.Do("online");
 			Assert.Equal("correct", (string)Telefono.Chiedi("/api/appuser/Login", "usr", "mario.rossi@example.com", "pwd", "password1")["Login"]);
 		}
 
@@ -174,13 +199,18 @@ namespace Associazioni.Tests
 			Assert.Contains("Anna Rossi | RSSNNA10A41E507Q", t.Do("back"));
 		}
 
-		// Job 18: edit a family member.
+		// Job 18: edit a family member (no connection: the list is not left loading).
 		[Fact]
 		public void ComponentiFamiglia_modifica()
 		{
 			using var t = Accesso();
 			t.Tocca("GESTISCI COMPONENTI FAMIGLIA");
 			Assert.Contains("== MODIFICA COMPONENTE ==", t.Do("Luca Rossi"));
+			t.Scrivi("NOME", "Lucio");
+			t.Scrivi("EMAIL", "lucio.rossi@example.com");
+			t.ToccaSenzaRete("salva");
+			t.Do("online");
+			t.Do("RSSLCU05H20E507T");
 			t.Scrivi("NOME", "Lucio");
 			t.Scrivi("EMAIL", "lucio.rossi@example.com");
 			Assert.Contains("Lucio Rossi | RSSLCU05H20E507T", t.Tocca("salva"));

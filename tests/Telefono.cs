@@ -42,9 +42,10 @@ namespace Associazioni.Tests
 
 			var realm = Realm.GetInstance();
 			realm.Write(() => { realm.RemoveRange(realm.All<EventoCategory>()); realm.RemoveRange(realm.All<FiltriUtente>()); });
-			// A new device: no position kept by Utils from the last test's.
-			foreach (var campo in new[] { "latitude", "longitude" })
+			// A new device: no position nor categories kept by Utils from the last test's.
+			foreach (var campo in new[] { "latitude", "longitude", "associazioniCategories", "eventiCategories" })
 				typeof(Utils).GetField(campo, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+			App.needToUpdateEventi = App.needToUpdateAssocizioni = App.needToUpdateMessaggi = false;
 			Phone = new Phone(Server, posizione, false, facebook);
 			Schermo = Phone.Screen();
 			if (categorie && Schermo.Contains("avanti"))
@@ -89,7 +90,39 @@ namespace Associazioni.Tests
 
 		public string Tocca(string testo) => Do(Numero(testo).ToString());
 
+		// The sources of the images on the page shown (the screen names no image that has a text).
+		public List<string> Immagini()
+		{
+			var immagini = new List<string>();
+			Raccogli(Xamarin.Forms.Application.Current.MainPage, immagini);
+			return immagini;
+		}
+
+		static void Raccogli(object v, List<string> immagini)
+		{
+			switch (v)
+			{
+				case Xamarin.Forms.MasterDetailPage m: Raccogli(m.Detail, immagini); break;
+				case Xamarin.Forms.NavigationPage n: Raccogli(n.CurrentPage, immagini); break;
+				case Xamarin.Forms.TabbedPage t: Raccogli(t.CurrentPage, immagini); break;
+				case Xamarin.Forms.ContentPage c: Raccogli(c.Content, immagini); break;
+				case Xamarin.Forms.ScrollView s: Raccogli(s.Content, immagini); break;
+				case Xamarin.Forms.ContentView c: Raccogli(c.Content, immagini); break;
+				case Xamarin.Forms.Layout<Xamarin.Forms.View> l: foreach (var figlio in l.Children) Raccogli(figlio, immagini); break;
+				case Xamarin.Forms.Image i when i.Source is Xamarin.Forms.UriImageSource u: immagini.Add(u.Uri.ToString()); break;
+			}
+		}
+
 		public string Scrivi(string campo, string testo) => Do(Numero(campo) + " " + testo);
+
+		// Taps with no connection: the app says so, and after the answer the screen is not left loading.
+		public string ToccaSenzaRete(string testo)
+		{
+			Do("offline");
+			Assert.Contains("Nessuna connessione a Internet rilevata", Tocca(testo));
+			Assert.DoesNotContain("Caricamento...", Do("OK"));
+			return Schermo;
+		}
 
 		// The seeded user (data.json): its id for Chiedi, and its log in from the PROFILO tab.
 		public const string Mario = "3f2b8c1e-5d4a-4c7b-9e21-7a6d0c9b1f01";

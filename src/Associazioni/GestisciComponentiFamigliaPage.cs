@@ -219,6 +219,16 @@ namespace Associazioni
 					}
 
 				}
+				profile.family = response.family;
+			}
+			else
+			{
+				Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
+				{
+					loadingIndicator.IsEnabled = false;
+					loadingIndicator.IsRunning = false;
+					loadingPage.IsVisible = false;
+				});
 			}
 
 		}

@@ -377,7 +377,7 @@ namespace Associazioni
 
 				this.searchedList = await Services.searchAssociazioni (testoEscaped, da.ToString (), a.ToString (),null);
 
-				if (this.searchedList != null) 
+				if (this.searchedList != null && testoDaCercare == this.testoDaCercare) 
 				{
 					foreach (var newAssText in this.searchedList)
 					{
@@ -407,7 +407,7 @@ namespace Associazioni
 				HeightRequest = 61,
 				WidthRequest = 62,
 				Aspect = Aspect.AspectFill,
-				Source = this.baseUrl + "/" + asso.Image + "?w=128&h=142f=0"
+				Source = this.baseUrl + "/" + asso.Image + "?w=128&h=142&f=0"
 			};
 
 			var associazioneImageLayoutAbs = new AbsoluteLayout {
@@ -687,7 +687,7 @@ namespace Associazioni
 		{
 			if ( this.associazioniListData.Any( X => X.ID == associazione.ID ) )
 			{
-				this.associazioniListData.Remove (associazione);
+				this.associazioniListData.Remove (this.associazioniListData.First (X => X.ID == associazione.ID));
 				this.associazioniListData.Add (associazione);
 
 				var sl = this.associazioniLayout.Children.Where (X => ((Tag)((StackLayout)X).BindingContext).tag == associazione.ID).FirstOrDefault ();

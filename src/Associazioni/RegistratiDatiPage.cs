@@ -458,6 +458,11 @@ namespace Associazioni
 					return;
 				}
 
+				if(!string.IsNullOrEmpty(userFiscalEntry.Text) && !Regex.IsMatch(userFiscalEntry.Text, codiceFiscaleRegex, RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(250))) {
+					DisplayAlert("Attenzione", "Il codice fiscale inserito non è valido.", "OK");
+					return;
+				}
+
 				if(userPasswordEntry.Text.Length < 6) {
 					DisplayAlert("Attenzione", "La password deve contenere almeno 6 caratteri.", "OK");
 					return;

@@ -42,6 +42,7 @@ namespace Associazioni
                 userId = Convert.ToString(Application.Current.Properties["user_id"]);
             }
 
+            isNotificationsEnabled = false;
             if (!string.IsNullOrEmpty(userId))
             {
                 var currentUser = (BindingContext as AssociazioniListItem).Users.Where(arg => arg.ID.ToUpper() == userId.ToUpper()).FirstOrDefault();
@@ -55,7 +56,7 @@ namespace Associazioni
             switcher.IsToggled = isNotificationsEnabled;
             switcher.Toggled += switcher_Toggled;
 
-            associazioneImage.Source = baseUrl + "/" + item.Image + "?w=128&h=142f=0";
+            associazioneImage.Source = baseUrl + "/" + item.Image + "?w=128&h=142&f=0";
 
             var category = Utils.getAssociazioneCategory(item.CategoryID);
             if (category != null)
@@ -64,7 +65,7 @@ namespace Associazioni
             }
             else
             {
-                topLabel.Text = "Sport";
+                topLabel.Text = "";
             }
 
             base.OnBindingContextChanged();

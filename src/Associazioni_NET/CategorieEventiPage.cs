@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Threading.Tasks;
 using Realms;
 using Xamarin.Forms;
 using XLabs.Ioc;
@@ -39,9 +40,9 @@ namespace Associazioni_PCL
         private String baseUrl;
         private Image categoryImage;
 
-        protected override void OnBindingContextChanged()
+        protected override async void OnBindingContextChanged()
         {
-            getBaseUrl();
+            await getBaseUrl();
 
             var item = (CategorieListItem)BindingContext;
             if (item != null)
@@ -140,7 +141,7 @@ namespace Associazioni_PCL
             View = rootLayout ;
         }
 
-        private async void getBaseUrl()
+        private async Task getBaseUrl()
 		{
 			baseUrl = await Services.getBaseUrl();
 		}

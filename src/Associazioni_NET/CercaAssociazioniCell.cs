@@ -27,6 +27,10 @@ namespace Associazioni
             {
                 associazioneCategory.Text = category.Name.ToUpper();
             }
+            else
+            {
+                associazioneCategory.Text = "";
+            }
 
             if (item.Distance != null && item.Distance.Length > 0)
             {

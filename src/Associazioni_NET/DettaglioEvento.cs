@@ -412,8 +412,13 @@ namespace Associazioni
 
         private void lanciaTurnByTurn()
         {
-            double doubleLat = double.Parse(eventoItem.Position.Latitude, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture);
-            double doubleLon = double.Parse(eventoItem.Position.Longitude, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture);
+            if ((eventoItem.Position == null) || string.IsNullOrEmpty(eventoItem.Position.Latitude) || string.IsNullOrEmpty(eventoItem.Position.Longitude))
+            {
+                DisplayAlert("Attenzione", "Posizione dell'associazione non disponibile. Riprovare.", "OK");
+                return;
+            }
+            double doubleLat = double.Parse(eventoItem.Position.Latitude, NumberStyles.Float, CultureInfo.InvariantCulture);
+            double doubleLon = double.Parse(eventoItem.Position.Longitude, NumberStyles.Float, CultureInfo.InvariantCulture);
             switch (Device.RuntimePlatform)
             {
                 case Device.iOS:
@@ -622,6 +627,10 @@ namespace Associazioni
                     loadingPage.IsVisible = false;
                 });
             }
+            else
+            {
+                await Navigation.PopAsync(App.needAnimation());
+            }
         }
 
         private void share()
@@ -668,7 +677,6 @@ namespace Associazioni
             {
                 Padding = new Thickness(0, 1, 0, 1)
             };
-            for (int i = 0; i < eventoItem.Organizers.Count; i++)
             {
                 Image websiteImage = new Image
                 {

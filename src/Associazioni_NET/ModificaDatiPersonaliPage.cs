@@ -358,9 +358,9 @@ namespace Associazioni
 		}
 
 		void ModificaDati(){
-			user.FirstName = userNameLabel.Text.ToString();
-			user.LastName = userSurnameLabel.Text.ToString();
-			user.Email = emailUserLabel.Text.ToString();
+			user.FirstName = userNameLabel.Text;
+			user.LastName = userSurnameLabel.Text;
+			user.Email = emailUserLabel.Text;
 			if (userFiscalLabel.Text != null) {
 				user.CodiceFiscale = userFiscalLabel.Text.ToString ();
 			}

@@ -133,6 +133,15 @@ namespace Associazioni
                     await Navigation.PopAsync();
                 }
             }
+            else
+            {
+                Device.BeginInvokeOnMainThread(() =>
+                {
+                    loadingIndicator.IsEnabled = false;
+                    loadingIndicator.IsRunning = false;
+                    loadingPage.IsVisible = false;
+                });
+            }
 
         }
 

@@ -47,6 +47,12 @@ namespace Associazioni
         {
             lat = await Utils.getDeviceLatitude();
             longi = await Utils.getDeviceLongitude();
+
+            //posizione arrivata dopo la costruzione: aggiungo la distanza
+            if (Count == 1 && !string.IsNullOrEmpty(lat) && !string.IsNullOrEmpty(longi))
+            {
+                Add(new FilterItem() { Text = "DISTANZA", sezione = 1, id = 2, isChecked = Realm.GetInstance().All<FiltriUtente>().AsEnumerable().First().OrdineEventi.Equals("2") });
+            }
         }
 
     }

@@ -379,6 +379,10 @@ namespace Associazioni
 
 					DisplayAlert("Attenzione", "Errore in fase di login. Riprovare.", "Ok");
 				}
+			} else {
+				loadingIndicator.IsEnabled = false;
+				loadingIndicator.IsRunning = false;
+				loadingPage.IsVisible = false;
 			}
 		}
 	}

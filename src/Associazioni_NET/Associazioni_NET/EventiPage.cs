@@ -146,7 +146,8 @@ namespace Associazioni
 			//list
 			this.listData = new ObservableCollection<EventiListItem>();
 			this.searchData = new ObservableCollection<EventiListItem>();
-			this.catSelezionate = new List<string>();
+			this.catSelezionate = prefUtente.CategorieEventi.Split(',').ToList();
+			ordinaSelezionato = prefUtente.OrdineEventi;
 
 			EventHandler<SelectedItemChangedEventArgs> ListEventiCell_Tapped = EventiCell_Tapped;
 			EventHandler<SelectedItemChangedEventArgs> SearchListEventiCell_Tapped = SearchEventiCell_Tapped;
@@ -400,7 +401,7 @@ namespace Associazioni
 			bool associazioniSeguite = false;
 			if (prefUtente != null)
 			{
-				associazioniSeguite = prefUtente.CategorieEventi.Contains("0");
+				associazioniSeguite = prefUtente.CategorieEventi.Split(',').Contains("0");
 			}
 			associazioniSeguiteItem = new FilterItem { Text = "ASSOCIAZIONI SEGUITE/ISCRITTO", sezione = 2, id = 0, isChecked = associazioniSeguite };
 
@@ -473,7 +474,7 @@ namespace Associazioni
 			}
 			filtraData.Add(new FilterItem { Text = "CATEGORIE PREFERITE", sezione = 2, id = -3, isChecked = prefEventi });
 
-			foreach (EventoCategory e in Utils.getEventiCategories())
+			foreach (EventoCategory e in Utils.getEventiCategories() ?? new List<EventoCategory>())
 			{
 				var count = 0;
 				foreach (string s in prefUtente.CategorieEventi.Split(','))
@@ -570,6 +571,10 @@ namespace Associazioni
 						catSelezionate.Clear();
 						//deselect others
 						filtraData.Where(x => x.id != -1).Select(z => z.isChecked = false).ToList();
+						realm.Write(() =>
+						{
+							prefUtente.CategorieEventiPreferite = false;
+						});
 					}
 					else if (item.id == -3)
 					{
@@ -709,7 +714,7 @@ namespace Associazioni
 		{
 			testoDaCercare = Uri.EscapeUriString(testoDaCercare);
 			searchedList = await Services.searchEventi(testoDaCercare, da.ToString(), a.ToString(), null);
-			if (searchedList != null)
+			if (searchedList != null && testoDaCercare == Uri.EscapeUriString(this.testoDaCercare))
 			{
 				foreach (EventiListItem o in searchedList)
 				{
@@ -724,8 +729,6 @@ namespace Associazioni
 
 		public async void loadEventi(bool showLoadingPage)
 		{
-			listData.Clear();
-
 			if (showLoadingPage)
 			{
 				Device.BeginInvokeOnMainThread(() =>
@@ -738,6 +741,7 @@ namespace Associazioni
 			}
 
 			var eventi = await Services.readEventiList(prefUtente.OrdineEventi, prefUtente.CategorieEventi, assoID, null, null);
+			listData.Clear();
 
 			if (eventi != null && eventi.events != null && eventi.events.Count > 0 && string.IsNullOrEmpty(eventi.message))
 			{

@@ -419,7 +419,7 @@ namespace Associazioni {
                 loadingPage.FadeTo(1, 0);
             });
 
-            profilo = await Services.readProfilo();
+            profilo = await Services.readProfilo() ?? profilo;
             if (profilo == null) {
                 return;
             }

@@ -26,10 +26,11 @@ namespace Associazioni
                 associazioneCategory.Text = category.Name;
             }
             else
-                associazioneCategory.Text = "TEST";
+                associazioneCategory.Text = "";
 
-            associazioneImage.Source = item.Image + "?w=128&h=142f=0";
+            associazioneImage.Source = item.Image + "?w=128&h=142&f=0";
 
+            figliStack.Children.Clear();
             if(item.Users.Count() > 1)
             {
                 for (var i = 1; i < item.Users.Count(); i ++)

@@ -784,7 +784,7 @@ namespace Associazioni
                 associazioneTitolo.Text = associazione.Name;
 
                 //Logo
-                associazioneLogo.Source = baseUrl + "/" + associazione.Image + "?w=" + 342 + "&h=" + 402 + "&f=0";
+                associazioneLogo.Source = await Services.getBaseUrl() + "/" + associazione.Image + "?w=" + 342 + "&h=" + 402 + "&f=0";
 
                 //Check
                 checkImage.IsVisible = associazione.UserType == 1 || associazione.UserType == 2 ? true : false;
@@ -856,6 +856,10 @@ namespace Associazioni
                     loadingPage.FadeTo(0, 0);
                     loadingPage.IsVisible = false;
                 });
+            }
+            else
+            {
+                await Navigation.PopAsync(App.needAnimation());
             }
 
         }

@@ -337,6 +337,10 @@ namespace Associazioni
             {
                 componenteDaAggiornare.Email = userEmailLabel.Text.ToString();
             }
+            else
+            {
+                componenteDaAggiornare.Email = null;
+            }
             componenteDaAggiornare.FirstName = userNameLabel.Text.ToString();
             componenteDaAggiornare.LastName = userSurnameLabel.Text.ToString();
             componenteDaAggiornare.CodiceFiscale = userFiscalLabel.Text.ToString();

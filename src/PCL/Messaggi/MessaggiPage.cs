@@ -299,6 +299,15 @@ namespace Associazioni
 					loadingPage.IsVisible = false;
 				});
 			}
+			else
+			{
+				Device.BeginInvokeOnMainThread(() =>
+				{
+					loadingIndicator.IsEnabled = false;
+					loadingIndicator.IsRunning = false;
+					loadingPage.IsVisible = false;
+				});
+			}
 		}
 
     }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Threading.Tasks;
 
 using Xamarin.Forms;
 using Associazioni_PCL;
@@ -31,14 +32,14 @@ namespace Associazioni
                 cell.eventoImageMask.Source = pIndex % 2 == 0 ? "event_list_mask" : "event_list_mask_alternate";
             }
         }
-        public void OrdinaEFiltra(string assoId,string ordina, string filtra)
+        public async void OrdinaEFiltra(string assoId,string ordina, string filtra)
         {
             BeginRefresh();
-            loadEventi(assoId, ordina, filtra);
+            await loadEventi(assoId, ordina, filtra);
             EndRefresh();
         }
 
-        async void loadEventi(string assoId, string ordina, string categorie)
+        async Task loadEventi(string assoId, string ordina, string categorie)
         {
             var response = await Services.readEventiList(ordina, categorie, assoId);
             if (response != null)
@@ -64,18 +65,18 @@ namespace Associazioni
         public Label eventoChildren;
         public Image checkImage;
         public Label eventoDistance;
-        protected override void OnBindingContextChanged()
+        protected override async void OnBindingContextChanged()
         {
           
 
-            getBaseUrl();
+            await getBaseUrl();
             var evento = (EventiListItem)BindingContext;
             if(evento == null)
             {
                 base.OnBindingContextChanged();
                 return;
             }
-            eventoImage.Source = baseUrl + "/" + evento.Image + "?w=128&h=142f=0";
+            eventoImage.Source = baseUrl + "/" + evento.Image + "?w=128&h=142&f=0";
 
             if(evento.Distance != null && evento.Distance.Trim().Length > 0)
             {
@@ -283,7 +284,7 @@ namespace Associazioni
             View = stack;
         }
 
-        async void getBaseUrl()
+        async Task getBaseUrl()
         {
             baseUrl = await Services.getBaseUrl();
         }

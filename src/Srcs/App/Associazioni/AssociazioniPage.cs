@@ -106,13 +106,15 @@ namespace Associazioni
                 });
                 prefUtente = nuoviFiltri;
             }
+            catSelezionate = prefUtente.CategorieAssociazioni.Split(',').ToList();
+            ordinaSelezionato = prefUtente.OrdineAssociazioni;
 
             associazioniSeguiteItem = new FilterItem()
             {
                 Text = "ASSOCIAZIONI SEGUITE/ISCRITTO",
                 sezione = 2,
                 id = 0,
-                isChecked = prefUtente.CategorieAssociazioni.Contains("0")
+                isChecked = prefUtente.CategorieAssociazioni.Split(',').Contains("0")
             };
 
             EventHandler filterHandler = new EventHandler(FilterCell_Tapped);
@@ -371,7 +373,7 @@ namespace Associazioni
 
             List<AssociazioneCategory> catAssList = Utils.getAssociazioniCategories();
 
-            foreach (AssociazioneCategory item in catAssList)
+            foreach (AssociazioneCategory item in catAssList ?? new List<AssociazioneCategory>())
             {
                 int corrispondenze = 0;
 
@@ -555,7 +557,7 @@ namespace Associazioni
         {
             testoDaCercare = Uri.EscapeUriString(testoDaCercare);
             searchedList = await Services.searchAssociazioni(testoDaCercare, da.ToString(), a.ToString());
-            if (searchedList != null)
+            if (searchedList != null && testoDaCercare == Uri.EscapeUriString(this.testoDaCercare))
             {
                 foreach (AssociazioniListItem associazione in searchedList)
                 {
@@ -583,12 +585,20 @@ namespace Associazioni
                 popolaFiltri();
                 loadAssociazioni(true);
             }
+            else
+            {
+                Device.BeginInvokeOnMainThread(() =>
+                {
+                    loadingIndicator.IsEnabled = false;
+                    loadingIndicator.IsRunning = false;
+                    loadingPage.IsVisible = false;
+                });
+            }
 
         }
 
         public async void loadAssociazioni(bool showLoadingPage)
         {
-            listData.Clear();
             if (showLoadingPage)
             {
                 Device.BeginInvokeOnMainThread(() =>
@@ -601,6 +611,7 @@ namespace Associazioni
             }
 
             List<AssociazioniListItem> associazioniList = await Services.readAssociazioniList(prefUtente.OrdineAssociazioni, prefUtente.CategorieAssociazioni);
+            listData.Clear();
 
 
             if (associazioniList != null && associazioniList.Count > 0)
@@ -730,6 +741,18 @@ namespace Associazioni
             {
                 lat = await Utils.getDeviceLatitude();
                 longi = await Utils.getDeviceLongitude();
+
+                //posizione arrivata dopo la costruzione: aggiungo la distanza
+                if (Count == 1 && (!String.IsNullOrEmpty(lat)) && (!String.IsNullOrEmpty(longi)))
+                {
+                    Add(new FilterItem()
+                    {
+                        Text = "DISTANZA",
+                        sezione = 1,
+                        id = 2,
+                        isChecked = Realm.GetInstance().All<FiltriUtente>().AsEnumerable().First().OrdineAssociazioni.Equals("2")
+                    });
+                }
             }
         }
 

@@ -123,7 +123,7 @@ namespace Associazioni
                 var image = new Image();
                 image.HeightRequest = 250;
                 image.Aspect = Aspect.AspectFill;
-                image.Source = baseUrl + "/" + pic + "?w=" + display.Width.ToString() + "&h=" + 250.ToString() + "f=0";
+                image.Source = baseUrl + "/" + pic + "?w=" + display.Width.ToString() + "&h=" + 250.ToString() + "&f=0";
 
                 RelativeLayout linkLabelBlock = new RelativeLayout();
                 linkLabelBlock.BackgroundColor = Color.FromRgba(255, 255, 255, 153);
@@ -174,7 +174,7 @@ namespace Associazioni
 
                 var data = (JObject)block.data;
 
-                var url = baseUrl + "/" + data["url"].Value<string>() + "?w=" + display.Width.ToString() + "&h=" + 250.ToString() + "f=0";
+                var url = baseUrl + "/" + data["url"].Value<string>() + "?w=" + display.Width.ToString() + "&h=" + 250.ToString() + "&f=0";
 
                 Image image = new Image()
                 {
@@ -201,7 +201,7 @@ namespace Associazioni
 
                 IList<ContentImage> images = JsonConvert.DeserializeObject<IList<ContentImage>>(data["photos"].ToString());
 
-                var url = baseUrl + "/" + images[0].url + "?w=" + display.Width.ToString() + "&h=" + 250.ToString() + "f=0";
+                var url = baseUrl + "/" + images[0].url + "?w=" + display.Width.ToString() + "&h=" + 250.ToString() + "&f=0";
 
                 Image galleryImage = new Image()
                 {
@@ -663,7 +663,7 @@ namespace Associazioni
                 }).Wait();
             }
 
-            foreach (AssociazioneCategory c in associazioniCategories)
+            foreach (AssociazioneCategory c in associazioniCategories ?? new List<AssociazioneCategory>())
             {
                 if (c.ID == categoryID)
                     return c;

@@ -35,6 +35,7 @@ namespace Associazioni
         bool showComponents = false;
 
         StackLayout associazioniLayout;
+        ScrollView associazioniScrollView;
         FigliListItem utenteLocale;
         ObservableCollection<AssociazioniListItem> associazioniListData;
         List<FigliListItem> figli;
@@ -71,7 +72,7 @@ namespace Associazioni
                 associazioniLayout.Children.Add(addAssociazioneLayout(item));
             }
 
-            var associazioniScrollView = new ScrollView { HorizontalOptions = LayoutOptions.FillAndExpand, VerticalOptions = LayoutOptions.FillAndExpand, Content = associazioniLayout };
+            associazioniScrollView = new ScrollView { HorizontalOptions = LayoutOptions.FillAndExpand, VerticalOptions = LayoutOptions.FillAndExpand, Content = associazioniLayout };
             #endregion
 
             #region Search
@@ -252,7 +253,7 @@ namespace Associazioni
                 HeightRequest = 65,
                 WidthRequest = 60,
                 Aspect = Aspect.AspectFill,
-                Source = baseUrl + asso.Image + "?w=128&h=142f=0",
+                Source = baseUrl + "/" + asso.Image + "?w=128&h=142&f=0",
             };
 
             var statusIcon = new Image { Aspect = Aspect.AspectFit };
@@ -393,12 +394,12 @@ namespace Associazioni
             if (componente.Status == (int)UserAssociationStatus.WAITINGATTESTATION)
             {
                 childEmail.TextColor = Color.FromRgb(136, 136, 136);
-                childEmail.Text = componente.CustomEmail;
+                childEmail.Text = "In attesa di conferma...";
             }
             else
             {
                 childEmail.TextColor = Color.FromRgb(201, 144, 54);
-                childEmail.Text = "In attesa di conferma...";
+                childEmail.Text = componente.CustomEmail;
             }
 
             var childDataLayout = new StackLayout { Spacing = 0, Orientation = StackOrientation.Vertical, HorizontalOptions = LayoutOptions.FillAndExpand, VerticalOptions = LayoutOptions.CenterAndExpand, Children = { childNameLabel, childEmail } };
@@ -431,6 +432,8 @@ namespace Associazioni
                         associazioniListData.Add(item);
                         associazioniLayout.Children.Add(addAssociazioneLayout(item));
                     }
+                    noMsg.IsVisible = false;
+                    associazioniScrollView.IsVisible = true;
 
                     Device.BeginInvokeOnMainThread(() =>
                                                    {
@@ -451,6 +454,15 @@ namespace Associazioni
                                                    });
                     await DisplayAlert("Attenzione", "Errore nel salvataggio dell'associazione modificata. Riprovare.", "Ok");
                 }
+            }
+            else
+            {
+                Device.BeginInvokeOnMainThread(() =>
+                {
+                    loadingIndicator.IsEnabled = false;
+                    loadingIndicator.IsRunning = false;
+                    loadingPage.IsVisible = false;
+                });
             }
         }
 
@@ -491,7 +503,7 @@ namespace Associazioni
         {
             testoDaCercare = Uri.EscapeUriString(testoDaCercare);
             searchedList = await Services.searchAssociazioni(testoDaCercare, da.ToString(), a.ToString(), null);
-            if (searchedList != null)
+            if (searchedList != null && testoDaCercare == Uri.EscapeUriString(this.testoDaCercare))
             {
                 foreach (var item in searchedList)
                 {
