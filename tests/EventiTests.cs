@@ -94,7 +94,8 @@ namespace Associazioni.Tests
 			t.Tocca("EVENTI");
 			t.Tocca("Filtro");
 			t.Tocca("SPORT");
-			Assert.Equal(new[] { "2", "0,1" }, new[] { Realm.GetInstance().All<FiltriUtente>().First().OrdineEventi, Realm.GetInstance().All<FiltriUtente>().First().CategorieEventi });
+			var filtri = Realm.GetInstance().All<FiltriUtente>().First();
+			Assert.Equal(new[] { "2", "0,1" }, new[] { filtri.OrdineEventi, filtri.CategorieEventi });
 		}
 
 		// Rule of the searches: the next page is asked as the rows appear, until the server has no more.

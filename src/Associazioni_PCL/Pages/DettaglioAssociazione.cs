@@ -5,6 +5,7 @@ using Plugin.Share;
 using Plugin.Share.Abstractions;
 using System;
 using System.Net;
+using System.Threading.Tasks;
 using Xamarin.Forms;
 
 namespace Associazioni
@@ -784,7 +785,8 @@ namespace Associazioni
                 associazioneTitolo.Text = associazione.Name;
 
                 //Logo
-                associazioneLogo.Source = await Services.getBaseUrl() + "/" + associazione.Image + "?w=" + 342 + "&h=" + 402 + "&f=0";
+                await getBaseUrl();
+                associazioneLogo.Source = baseUrl + "/" + associazione.Image + "?w=" + 342 + "&h=" + 402 + "&f=0";
 
                 //Check
                 checkImage.IsVisible = associazione.UserType == 1 || associazione.UserType == 2 ? true : false;
@@ -957,7 +959,7 @@ namespace Associazioni
 
         }
 
-        private async void getBaseUrl()
+        private async Task getBaseUrl()
         {
             baseUrl = await Services.getBaseUrl();
         }
