@@ -1,4 +1,4 @@
-// Jobs 10-12 and 19-22: log in (email, Facebook), recover the password, log out, side menu, push device, no connection; and the request signature.
+// Log in (email, Facebook), recover the password, log out, side menu, push device, no connection; and the request signature.
 using System;
 using System.Linq;
 using System.Security.Cryptography;
@@ -10,7 +10,7 @@ namespace Associazioni.Tests
 {
 	public class AccessoTests
 	{
-		// Job 10: log in with email and password, the profile replaces the login form.
+		// Log in with email and password, the profile replaces the login form.
 		[Fact]
 		public void Login_conEmailEPassword()
 		{
@@ -23,7 +23,7 @@ namespace Associazioni.Tests
 			Assert.DoesNotContain("ACCEDI", t.Schermo);
 		}
 
-		// Rule of job 10: empty fields, a wrong password and no connection are warned, and the user stays logged out on the login form.
+		// Empty fields, a wrong password and no connection are warned, and the user stays logged out on the login form.
 		[Fact]
 		public void Login_campiVuotiEPasswordSbagliata()
 		{
@@ -39,7 +39,7 @@ namespace Associazioni.Tests
 			t.ToccaSenzaRete("ACCEDI");
 		}
 
-		// Job 11: recover the password from the popup; the server answers that the email was sent.
+		// Recover the password from the popup; the server answers that the email was sent.
 		[Fact]
 		public void RecuperaPassword_conEmail()
 		{
@@ -51,7 +51,7 @@ namespace Associazioni.Tests
 			Assert.Contains("ACCEDI", t.Do("Ok"));
 		}
 
-		// Rule of job 11: an empty or malformed email is warned in the popup; with no connection the app says so and stays on the login.
+		// An empty or malformed email is warned in the popup; with no connection the app says so and stays on the login.
 		[Fact]
 		public void RecuperaPassword_emailControllata()
 		{
@@ -69,7 +69,7 @@ namespace Associazioni.Tests
 			Assert.Contains("ACCEDI", t.Do("OK"));
 		}
 
-		// Job 12: log in with Facebook after the consents; the server holds the new user with its Facebook id and marketing consent.
+		// Log in with Facebook after the consents; the server holds the new user with its Facebook id and marketing consent.
 		[Fact]
 		public void Login_conFacebook()
 		{
@@ -89,7 +89,7 @@ namespace Associazioni.Tests
 			Assert.True((bool)utente["AcceptMarketing"]);
 		}
 
-		// Rule of job 12: the required consents are asked before Facebook; with no Facebook identity the user stays logged out.
+		// The required consents are asked before Facebook; with no Facebook identity the user stays logged out.
 		[Fact]
 		public void LoginFacebook_consensiRichiestiEAnnullato()
 		{
@@ -106,7 +106,7 @@ namespace Associazioni.Tests
 			Assert.DoesNotContain("LOGOUT", t.Schermo);
 		}
 
-		// Job 19: log out with the profile's button and from the side menu: the login form comes back.
+		// Log out with the profile's button and from the side menu: the login form comes back.
 		[Fact]
 		public void Logout_dalProfiloEDalMenu()
 		{
@@ -120,7 +120,7 @@ namespace Associazioni.Tests
 			Assert.Contains("Login", t.Do("menu"));
 		}
 
-		// Job 20: the side menu shows Login when logged out, Profilo and Logout when logged in; Info opens its page.
+		// The side menu shows Login when logged out, Profilo and Logout when logged in; Info opens its page.
 		[Fact]
 		public void MenuLaterale_secondoLoginEInfo()
 		{
@@ -139,7 +139,7 @@ namespace Associazioni.Tests
 			Assert.Contains("Pagina Info", t.Tocca("Info"));
 		}
 
-		// Job 21: after the login the app registers the device for the user (the server's request log).
+		// After the login the app registers the device for the user (the server's request log).
 		[Fact]
 		public void Login_registraDispositivoPush()
 		{
@@ -148,7 +148,7 @@ namespace Associazioni.Tests
 			Assert.True(t.Registrato("POST /api/appuser/RegisterDevice user=" + Telefono.Mario));
 		}
 
-		// Job 22: with no connection the app says so and the list stays empty; online again, the list comes back; a detail that can't load goes back to its list.
+		// With no connection the app says so and the list stays empty; online again, the list comes back; a detail that can't load goes back to its list.
 		[Fact]
 		public void SenzaConnessione_avviso()
 		{
@@ -166,7 +166,7 @@ namespace Associazioni.Tests
 			Assert.Contains("== ASSOCIAZIONI ==", t.ToccaSenzaRete("Polisportiva Lario"));
 		}
 
-		// Rule of job 22: no connection at the first launch's "avanti": the app says so and the Home is usable, online again the list comes after the log in.
+		// No connection at the first launch's "avanti": the app says so and the Home is usable, online again the list comes after the log in.
 		[Fact]
 		public void SenzaConnessione_primoAvvio()
 		{

@@ -1,4 +1,4 @@
-// Jobs 2-5: the associations list with its filter/order panel and pull to refresh, the search, the detail, follow/unfollow and join; and the filter rules they rest on.
+// The associations list with its filter/order panel and pull to refresh, the search, the detail, follow/unfollow and join; and the filter rules they rest on.
 using System.Linq;
 using System.Text.RegularExpressions;
 using Associazioni_PCL;
@@ -20,7 +20,7 @@ namespace Associazioni.Tests
 
 		static bool Segue(int id) => Telefono.Chiedi("/api/appuser/ShowUserProfile", "user", Telefono.Mario)["followed"].Any(a => (int)a["ID"] == id);
 
-		// Job 2: a category of the filter panel narrows the list and is kept in FiltriUtente; pull to refresh shows what the server now holds; with no position the order is by name only.
+		// A category of the filter panel narrows the list and is kept in FiltriUtente; pull to refresh shows what the server now holds; with no position the order is by name only.
 		[Fact]
 		public void ListaAssociazioni_filtroERefresh()
 		{
@@ -36,7 +36,7 @@ namespace Associazioni.Tests
 			Assert.Equal(new[] { "Polisportiva Lario" }, Righe(t.Tocca("ALFABETICO")));
 		}
 
-		// Rule of job 2: single categories add up and uncheck TUTTE, TUTTE clears them, followed "0", none left is all; order by name or distance; the saved ones still count after a restart.
+		// Single categories add up and uncheck TUTTE, TUTTE clears them, followed "0", none left is all; order by name or distance; the saved ones still count after a restart.
 		[Fact]
 		public void FiltriAssociazioni_tutteCategorieSeguiteOrdine()
 		{
@@ -65,7 +65,7 @@ namespace Associazioni.Tests
 			Assert.Equal(new[] { "Amici del Lago", "Circolo Culturale Manzoni", "Coro Le Grigne", "Croce Azzurra Valsassina", "Polisportiva Lario" }, Righe(t.Tocca("ALFABETICO")));
 		}
 
-		// Job 3: search associations: the matches show in order (the next page, asked as they appear, is empty: no more rows), a tap opens one.
+		// Search associations: the matches show in order (the next page, asked as they appear, is empty: no more rows), a tap opens one.
 		[Fact]
 		public void CercaAssociazioni_eApreLaTrovata()
 		{
@@ -79,7 +79,7 @@ namespace Associazioni.Tests
 			Assert.Contains("Soccorso e trasporto sanitario in Valsassina", t.Do(riga.Groups[1].Value));
 		}
 
-		// Job 4: the detail's blocks (text, gallery, video, link, contacts), share, and the floating menu (its messages, its events, map, navigator).
+		// The detail's blocks (text, gallery, video, link, contacts), share, and the floating menu (its messages, its events, map, navigator).
 		[Fact]
 		public void DettaglioAssociazione_blocchiMenuECondividi()
 		{
@@ -105,7 +105,7 @@ namespace Associazioni.Tests
 			Assert.Contains("* URI aperto: geo:0,0?q=Via+Marco+d%27Oggiono+12+Lecco+Italia", t.Tocca("NAVIGATORE"));
 		}
 
-		// Job 5: follow, unfollow, then join ("COLLEGATI") an association; the server holds each step.
+		// Follow, unfollow, then join ("COLLEGATI") an association; the server holds each step.
 		[Fact]
 		public void SeguiEIscriviti_associazione()
 		{
@@ -123,7 +123,7 @@ namespace Associazioni.Tests
 			Assert.Contains(iscritte, a => (int)a["ID"] == 1 && a["Users"].Any(u => (int)u["Status"] == (int)UserAssociationStatus.PENDING));
 		}
 
-		// Rule of job 5: logged out, SEGUI and COLLEGATI ask to log in first: "Annulla" stays on the detail, "Login" opens the login form.
+		// Logged out, SEGUI and COLLEGATI ask to log in first: "Annulla" stays on the detail, "Login" opens the login form.
 		[Fact]
 		public void SeguiDaSloggato_chiedeIlLogin()
 		{

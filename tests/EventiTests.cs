@@ -1,4 +1,4 @@
-// Jobs 1 and 6-8: the first launch's categories, the events list with its filter/order panel and search, the event detail, the favourite categories; and the rules they rest on.
+// The first launch's categories, the events list with its filter/order panel and search, the event detail, the favourite categories; and the rules they rest on.
 using System.Linq;
 using System.Text.RegularExpressions;
 using Associazioni_PCL;
@@ -21,7 +21,7 @@ namespace Associazioni.Tests
 
 		static bool Partecipa(int id) => Telefono.Chiedi("/api/appuser/ShowUserProfile", "user", Telefono.Mario)["events"].Any(e => (int)e["ID"] == id);
 
-		// Job 1: first launch: the categories intro, a category chosen, "avanti" to the Home; the choice and the login are kept when the app starts again.
+		// First launch: the categories intro, a category chosen, "avanti" to the Home; the choice and the login are kept when the app starts again.
 		[Fact]
 		public void PrimoAvvio_sceltaCategorieEAvanti()
 		{
@@ -39,7 +39,7 @@ namespace Associazioni.Tests
 			Assert.Contains("Mario Rossi", t.Tocca("PROFILO"));
 		}
 
-		// Rule of jobs 1 and 8: with no category chosen, "avanti" and "salva" warn and stay on the categories; the favourites stay.
+		// With no category chosen, "avanti" and "salva" warn and stay on the categories; the favourites stay.
 		[Fact]
 		public void Categorie_nessunaScelta_avvisa()
 		{
@@ -56,7 +56,7 @@ namespace Associazioni.Tests
 			Assert.Equal(new[] { "Sport" }, Preferite);
 		}
 
-		// Job 6: the events list; the favourite categories of the filter panel narrow it (kept in FiltriUtente), with no position the order is by date only, and the search finds an event.
+		// The events list; the favourite categories of the filter panel narrow it (kept in FiltriUtente), with no position the order is by date only, and the search finds an event.
 		[Fact]
 		public void ListaEventi_filtroECerca()
 		{
@@ -71,7 +71,7 @@ namespace Associazioni.Tests
 			Assert.Contains("Lettura a più voci dei capitoli sul lago.", t.Tocca("Lettura dei Promessi Sposi |"));
 		}
 
-		// Rule of job 6: a category takes its sub-categories and unchecks TUTTI and the favourites, the favourites clear the categories, followed "0", order by date or distance; the saved ones still count after a restart.
+		// A category takes its sub-categories and unchecks TUTTI and the favourites, the favourites clear the categories, followed "0", order by date or distance; the saved ones still count after a restart.
 		[Fact]
 		public void FiltriEventi_tuttiPreferiteSeguiteOrdine()
 		{
@@ -113,7 +113,7 @@ namespace Associazioni.Tests
 			Assert.Equal(13, tutti.Distinct().Count());
 		}
 
-		// Job 7: an event's detail: price, ticket info, organizer, parent and sub-events; take part then cancel (the server holds it); calendar, map, navigator, share.
+		// An event's detail: price, ticket info, organizer, parent and sub-events; take part then cancel (the server holds it); calendar, map, navigator, share.
 		[Fact]
 		public void DettaglioEvento_partecipaCalendarioMappa()
 		{
@@ -139,7 +139,7 @@ namespace Associazioni.Tests
 			Assert.Contains("== EVENTO ==\n[1] Search\nRegata dei ragazzi", t.Tocca("Regata dei ragazzi").Replace("\r", ""));
 		}
 
-		// Rule of job 7: a free event says so, and logged out "PARTECIPA" asks to log in first ("Login" opens the login form).
+		// A free event says so, and logged out "PARTECIPA" asks to log in first ("Login" opens the login form).
 		[Fact]
 		public void PartecipaDaSloggato_chiedeIlLogin()
 		{
@@ -151,7 +151,7 @@ namespace Associazioni.Tests
 			Assert.Contains("ACCEDI", t.Schermo);
 		}
 
-		// Job 8: change the favourite event categories from "Impostazioni" and "salva"; the favourites filter follows.
+		// Change the favourite event categories from "Impostazioni" and "salva"; the favourites filter follows.
 		[Fact]
 		public void ImpostazioniCategorie_salva()
 		{

@@ -1,4 +1,4 @@
-// Job 9: the messages (the list of all, a detail, the unread badge) and what a logged-out user sees; one association's list is in AssociazioniTests (job 4).
+// The messages (the list of all, a detail, the unread badge) and what a logged-out user sees; one association's list is in AssociazioniTests (the detail's menu).
 using Xunit;
 
 namespace Associazioni.Tests
@@ -7,7 +7,7 @@ namespace Associazioni.Tests
 	{
 		static int NonLetti() => (int)Telefono.Chiedi("/api/messages/count", "user", Telefono.Mario)["count"];
 
-		// Job 9: after log in the tab shows the unread count; the list has the followed and joined associations' messages, a detail read is no longer new (the server holds it); with no connection the list is not left loading.
+		// After log in the tab shows the unread count; the list has the followed and joined associations' messages, a detail read is no longer new (the server holds it); with no connection the list is not left loading.
 		[Fact]
 		public void Messaggi_badgeListaEDettaglio()
 		{
@@ -28,7 +28,7 @@ namespace Associazioni.Tests
 			t.ToccaSenzaRete("MESSAGGI");
 		}
 
-		// Rule of job 9: logged out there are no messages and no badge, only the invitation to register.
+		// Logged out there are no messages and no badge, only the invitation to register.
 		[Fact]
 		public void MessaggiDaSloggato_invitoARegistrarsi()
 		{

@@ -1,4 +1,4 @@
-// Jobs 15-18: the profile (counts, your events, followed and joined associations), personal data, password, family members.
+// The profile (counts, your events, followed and joined associations), personal data, password, family members.
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -23,7 +23,7 @@ namespace Associazioni.Tests
 		// The GESTISCI just above MODIFICA DATI PERSONALI: the joined associations' (the first one is the followed ones').
 		static string GestisciIscritte(Telefono t) => t.Do((t.Numero("MODIFICA DATI PERSONALI") - 1).ToString());
 
-		// Job 15: the profile counts the events you take part in, the associations you follow and those you joined, as the server holds them; with no connection it keeps them.
+		// The profile counts the events you take part in, the associations you follow and those you joined, as the server holds them; with no connection it keeps them.
 		[Fact]
 		public void Profilo_conteggi()
 		{
@@ -38,7 +38,7 @@ namespace Associazioni.Tests
 			Assert.Contains("Mario Rossi", t.Schermo);
 		}
 
-		// Job 15: the events you take part in, cancelled from there: the list, the server and the count follow.
+		// The events you take part in, cancelled from there: the list, the server and the count follow.
 		[Fact]
 		public void Profilo_cancellaPartecipazioneDaiTuoiEventi()
 		{
@@ -51,7 +51,7 @@ namespace Associazioni.Tests
 			Assert.Contains("PARTECIPERAI A" + A_capo + "0", t.Do("back"));
 		}
 
-		// Job 15: followed associations: the notifications switch, then unfollow.
+		// Followed associations: the notifications switch, then unfollow.
 		[Fact]
 		public void Profilo_associazioniSeguite_notificheESmettiDiSeguire()
 		{
@@ -64,7 +64,7 @@ namespace Associazioni.Tests
 			Assert.Contains("SEGUI" + A_capo + "0", t.Do("back"));
 		}
 
-		// Job 15: joined associations: with none yet, add one found by search, choosing who belongs in the family popup.
+		// Joined associations: with none yet, add one found by search, choosing who belongs in the family popup.
 		[Fact]
 		public void Profilo_associazioniIscritte_aggiungiDallaRicerca()
 		{
@@ -82,7 +82,7 @@ namespace Associazioni.Tests
 			Assert.Contains("SEI ISCRITTO A" + A_capo + "1", t.Do("back"));
 		}
 
-		// Job 15: joined associations: a confirmed member shows the email, one added by the members popup waits for confirmation (no connection: the page is not left loading); the switch turns notifications off.
+		// Joined associations: a confirmed member shows the email, one added by the members popup waits for confirmation (no connection: the page is not left loading); the switch turns notifications off.
 		[Fact]
 		public void Profilo_associazioniIscritte_componentiENotifiche()
 		{
@@ -100,7 +100,7 @@ namespace Associazioni.Tests
 			Assert.False((bool)Profilo()["associazioni"][0]["Users"][0]["EnableNotifications"]);
 		}
 
-		// Job 16: edit personal data (name, phone, marketing consent), saved and shown on the profile.
+		// Edit personal data (name, phone, marketing consent), saved and shown on the profile.
 		[Fact]
 		public void ModificaDatiPersonali_salvati()
 		{
@@ -115,7 +115,7 @@ namespace Associazioni.Tests
 			Assert.True((bool)utente["AcceptMarketing"]);
 		}
 
-		// Rule of job 16: a user with no surname saved edits another field: the change is saved.
+		// A user with no surname saved edits another field: the change is saved.
 		[Fact]
 		public void ModificaDatiPersonali_senzaCognome()
 		{
@@ -128,7 +128,7 @@ namespace Associazioni.Tests
 			Assert.Equal("333 7654321", (string)Profilo()["user"]["Phone"]);
 		}
 
-		// Rule of job 16: an email already used by another user is refused by the server and warned; nothing is saved.
+		// An email already used by another user is refused by the server and warned; nothing is saved.
 		[Fact]
 		public void ModificaDatiPersonali_emailGiaUsata()
 		{
@@ -141,7 +141,7 @@ namespace Associazioni.Tests
 			Assert.Equal("mario.rossi@example.com", (string)Profilo()["user"]["Email"]);
 		}
 
-		// Job 17: change the password; the server then takes the new one only.
+		// Change the password; the server then takes the new one only.
 		[Fact]
 		public void ModificaPassword_cambiata()
 		{
@@ -157,7 +157,7 @@ namespace Associazioni.Tests
 			Assert.Equal("wrong", (string)Telefono.Chiedi("/api/appuser/Login", "usr", "mario.rossi@example.com", "pwd", "password1")["Login"]);
 		}
 
-		// Rules of job 17: empty fields, new passwords that differ, a wrong old password, no connection are warned; the password stays.
+		// Empty fields, new passwords that differ, a wrong old password, no connection are warned; the password stays.
 		[Fact]
 		public void ModificaPassword_controlli()
 		{
@@ -179,7 +179,7 @@ namespace Associazioni.Tests
 			Assert.Equal("correct", (string)Telefono.Chiedi("/api/appuser/Login", "usr", "mario.rossi@example.com", "pwd", "password1")["Login"]);
 		}
 
-		// Job 18: add a family member, then link it to an association when asked.
+		// Add a family member, then link it to an association when asked.
 		[Fact]
 		public void ComponentiFamiglia_aggiungiECollega()
 		{
@@ -199,7 +199,7 @@ namespace Associazioni.Tests
 			Assert.Contains("Anna Rossi | RSSNNA10A41E507Q", t.Do("back"));
 		}
 
-		// Job 18: edit a family member (no connection: the list is not left loading).
+		// Edit a family member (no connection: the list is not left loading).
 		[Fact]
 		public void ComponentiFamiglia_modifica()
 		{
@@ -218,7 +218,7 @@ namespace Associazioni.Tests
 			Assert.Equal(new[] { Luca, "Lucio", "lucio.rossi@example.com" }, new[] { (string)luca["ID"], (string)luca["FirstName"], (string)luca["Email"] });
 		}
 
-		// Job 18: remove a family member with the row's "Elimina" action.
+		// Remove a family member with the row's "Elimina" action.
 		[Fact]
 		public void ComponentiFamiglia_elimina()
 		{
@@ -228,7 +228,7 @@ namespace Associazioni.Tests
 			Assert.Empty(Profilo()["family"]);
 		}
 
-		// Rules of job 18: missing fields, a malformed email, a wrong codice fiscale are warned, and nothing reaches the server.
+		// Missing fields, a malformed email, a wrong codice fiscale are warned, and nothing reaches the server.
 		[Fact]
 		public void AggiungiComponente_controlli()
 		{

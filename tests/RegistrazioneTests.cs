@@ -1,4 +1,4 @@
-// Jobs 13-14: register (personal data, family members, consents), then the associations you belong to.
+// Register (personal data, family members, consents), then the associations you belong to.
 using System.Linq;
 using Xunit;
 
@@ -36,7 +36,7 @@ namespace Associazioni.Tests
 			t.Tocca("checkbox_empty_dark");
 		}
 
-		// Job 13: personal data, family members added, edited and removed, consents; the server holds the user and the family.
+		// Personal data, family members added, edited and removed, consents; the server holds the user and the family.
 		[Fact]
 		public void Registrazione_datiPersonaliEFamiglia()
 		{
@@ -67,7 +67,7 @@ namespace Associazioni.Tests
 			Assert.Equal(new[] { "Giuliana VRDGLI10A41E507X" }, profilo["family"].Select(f => (string)f["FirstName"] + " " + (string)f["CodiceFiscale"]));
 		}
 
-		// Rule of job 13: missing fields or consents, a malformed email, a short or unmatched password and an email already registered are warned.
+		// Missing fields or consents, a malformed email, a short or unmatched password and an email already registered are warned.
 		[Fact]
 		public void Registrazione_controlliDatiPersonali()
 		{
@@ -97,7 +97,7 @@ namespace Associazioni.Tests
 			Assert.Contains("CONTINUA", t.Do("OK"));
 		}
 
-		// Job 14: step 2, an association found by search, the family popup chooses who belongs, then finish: the server holds the membership.
+		// Step 2, an association found by search, the family popup chooses who belongs, then finish: the server holds the membership.
 		[Fact]
 		public void Registrazione_associazioniEFine()
 		{
