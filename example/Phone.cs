@@ -86,7 +86,7 @@ namespace Associazioni
 					props["user_id"] = r.UserID;
 					await Application.Current.SavePropertiesAsync();
 					App.needToUpdateEventi = true;
-					App.needToUpdateAssocizioni = true;
+					App.needToUpdateAssociazioni = true;
 					App.needToUpdateMessaggi = true;
 					if (props.ContainsKey("PushDeviceTokenUpdated") && Convert.ToBoolean(props["PushDeviceTokenUpdated"]) && props.ContainsKey("PushDeviceToken"))
 						App.registerDeviceForPushNotifications(props["PushDeviceToken"].ToString());

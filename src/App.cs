@@ -9,7 +9,7 @@ namespace Associazioni
     public class App : Application
     {
         public static bool needToUpdateEventi;
-        public static bool needToUpdateAssocizioni;
+        public static bool needToUpdateAssociazioni;
         public static bool needToUpdateMessaggi;
         public static int messagesCount;
 

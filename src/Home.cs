@@ -88,7 +88,7 @@ namespace Associazioni
                 Application.Current.SavePropertiesAsync();
                 App.changeProfiloPage(1);
                 App.needToUpdateEventi = true;
-                App.needToUpdateAssocizioni = true;
+                App.needToUpdateAssociazioni = true;
                 App.needToUpdateMessaggi = true;
                 return;
             }

@@ -45,7 +45,7 @@ namespace Associazioni.Tests
 			// A new device: no position nor categories kept by Utils from the last test's.
 			foreach (var campo in new[] { "latitude", "longitude", "associazioniCategories", "eventiCategories" })
 				typeof(Utils).GetField(campo, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
-			App.needToUpdateEventi = App.needToUpdateAssocizioni = App.needToUpdateMessaggi = false;
+			App.needToUpdateEventi = App.needToUpdateAssociazioni = App.needToUpdateMessaggi = false;
 			Phone = new Phone(Server, posizione, false, facebook);
 			Schermo = Phone.Screen();
 			if (categorie && Schermo.Contains("avanti"))

@@ -214,7 +214,7 @@ namespace Associazioni
 				{
 					if (await DisplayAlert("Attenzione", "Vuoi collegare questo componente della tua famiglia a qualche associazione?", "Si", "No"))
 					{
-						var True = new ProfiloAssociaizoniIscrittePage(profile.user, profile.associazioni, response.family);
+						var True = new ProfiloAssociazioniIscrittePage(profile.user, profile.associazioni, response.family);
 						Navigation.PushAsync(True, App.needAnimation());
 					}
 

@@ -437,10 +437,10 @@ namespace Associazioni
 			};
 
 
-			var categoriaAssoicazone = Utils.getAssociazioneCategory (asso.CategoryID);
+			var categoriaAssociazione = Utils.getAssociazioneCategory (asso.CategoryID);
 
-			if (categoriaAssoicazone != null) {
-				categoriaAssociazioneLabel.Text = categoriaAssoicazone.Name;
+			if (categoriaAssociazione != null) {
+				categoriaAssociazioneLabel.Text = categoriaAssociazione.Name;
 			}
 
 			var categoriaLayout = new StackLayout () {

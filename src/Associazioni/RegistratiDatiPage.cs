@@ -145,7 +145,7 @@ namespace Associazioni
 				IsPassword = true,
 				FontFamily = Device.OnPlatform("Rubik-Regular", "Rubik-Regular.ttf#Rubik-Regular", null)
 			};
-			var repeatPasswordlStackLayout = new StackLayout
+			var repeatPasswordStackLayout = new StackLayout
 			{
 				Padding = new Thickness(20, 0, 20, 0),
 				BackgroundColor = Color.FromRgb(240, 242, 243),
@@ -168,7 +168,7 @@ namespace Associazioni
 				Children = { datiAccessoLabelView,
 					mailStackLayout, mailDivider,
 					passwordStackLayout, passwordDivider,
-					repeatPasswordlStackLayout }
+					repeatPasswordStackLayout }
 			};
 
 			var datiPersonaliLabel = new Label
@@ -384,7 +384,7 @@ namespace Associazioni
 				Text = "Aggiungi tutti i componenti della tua famiglia e collegali alle associazioni: resta aggiornato sulle comunicazioni e gli eventi riservati."
 			};
 
-			var figiStackLayout = new StackLayout
+			var figliStackLayout = new StackLayout
 			{
 				Orientation = StackOrientation.Vertical,
 				Spacing = 10,
@@ -592,16 +592,16 @@ namespace Associazioni
 				Children = { checkMarketing, marketingView }
 			};
 
-			var checkAssociaizoniPrivacy = new Image { Source = isAssociazioniPrivacyCheck ? "checkbox_full_dark" : "checkbox_empty_dark", HorizontalOptions = LayoutOptions.Center, VerticalOptions = LayoutOptions.Center };
+			var checkAssociazioniPrivacy = new Image { Source = isAssociazioniPrivacyCheck ? "checkbox_full_dark" : "checkbox_empty_dark", HorizontalOptions = LayoutOptions.Center, VerticalOptions = LayoutOptions.Center };
 
-			checkAssociaizoniPrivacy.GestureRecognizers.Add(new TapGestureRecognizer
+			checkAssociazioniPrivacy.GestureRecognizers.Add(new TapGestureRecognizer
 			{
 				Command = new Command(() =>
 				{
 					isAssociazioniPrivacyCheck = !isAssociazioniPrivacyCheck;
 
 					// Update layout
-					checkAssociaizoniPrivacy.Source = isAssociazioniPrivacyCheck ? "checkbox_full_dark" : "checkbox_empty_dark";
+					checkAssociazioniPrivacy.Source = isAssociazioniPrivacyCheck ? "checkbox_full_dark" : "checkbox_empty_dark";
 				}),
 			});
 
@@ -628,7 +628,7 @@ namespace Associazioni
 				Spacing = 8,
 				Orientation = StackOrientation.Horizontal,
 				HorizontalOptions = LayoutOptions.FillAndExpand,
-				Children = { checkAssociaizoniPrivacy, privacyAssociazioniView }
+				Children = { checkAssociazioniPrivacy, privacyAssociazioniView }
 			};
 
 			var datiUtenteStackLayout = new StackLayout{
@@ -647,7 +647,7 @@ namespace Associazioni
                 Orientation = StackOrientation.Vertical,
                 Spacing = 0,
 				HorizontalOptions = LayoutOptions.FillAndExpand,
-				Children = { datiAccessoStackLayout, datiPersonalStackLayout, figiStackLayout, listContent, datiUtenteStackLayout }
+				Children = { datiAccessoStackLayout, datiPersonalStackLayout, figliStackLayout, listContent, datiUtenteStackLayout }
 			};
 
 			var registratiDatiPage = new ScrollView
@@ -728,7 +728,7 @@ namespace Associazioni
 					await Application.Current.SavePropertiesAsync();
 
 					App.needToUpdateEventi = true;
-					App.needToUpdateAssocizioni = true;
+					App.needToUpdateAssociazioni = true;
 					App.needToUpdateMessaggi = true;
 
 					if(Application.Current.Properties.ContainsKey("PushDeviceTokenUpdated") && Convert.ToBoolean(Application.Current.Properties["PushDeviceTokenUpdated"]) && Application.Current.Properties.ContainsKey("PushDeviceToken")) {

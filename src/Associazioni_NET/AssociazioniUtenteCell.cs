@@ -270,7 +270,7 @@ namespace Associazioni
             var unfollowResponse = await Services.unfollowAssociazione((BindingContext as AssociazioniListItem).ID, true);
             if (unfollowResponse != null)
             {
-                App.needToUpdateAssocizioni = true;
+                App.needToUpdateAssociazioni = true;
 
                 var followedAssociazioniList = (Parent as AssociazioniUtenteListView).data;
 

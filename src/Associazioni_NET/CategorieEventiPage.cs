@@ -100,8 +100,8 @@ namespace Associazioni_PCL
             title.SetBinding(Label.TextProperty, "title");
             eventsNum.SetBinding(Label.TextProperty, "eventsNum");
 
-            RelativeLayout shander = new RelativeLayout();
-            shander.BackgroundColor = Color.FromRgba(0, 0, 0, 179);
+            RelativeLayout shader = new RelativeLayout();
+            shader.BackgroundColor = Color.FromRgba(0, 0, 0, 179);
 
             rootLayout.Children.Add(
                 categoryImage,
@@ -111,7 +111,7 @@ namespace Associazioni_PCL
                 Constraint.RelativeToParent((parent) => { return parent.Height; }));
 
             rootLayout.Children.Add(
-                shander,
+                shader,
                 Constraint.Constant(0),
                 Constraint.Constant(0),
                 Constraint.RelativeToParent((parent) => { return parent.Width; }),

@@ -154,7 +154,7 @@ namespace Associazioni
 			}
 			userFiscalLabel.TextChanged += Entry_TextChanged;
 
-			var codiceFIscale = new StackLayout {
+			var codiceFiscale = new StackLayout {
 				Padding = new Thickness (20, 60, 20, 0),
 				BackgroundColor = Color.White, 
 				HeightRequest = 40,
@@ -327,7 +327,7 @@ namespace Associazioni
 					Spacing = 0,
 					HorizontalOptions = LayoutOptions.FillAndExpand,
 					VerticalOptions = LayoutOptions.Start,
-					Children = { nome,divider1,cognome,divider2, email, divider3, codiceFIscale,divider4,telefono,divider5, privacyStack,labelsMarketing,acceptStack}
+					Children = { nome,divider1,cognome,divider2, email, divider3, codiceFiscale,divider4,telefono,divider5, privacyStack,labelsMarketing,acceptStack}
 				};
 			} else {
 				dati = new StackLayout {
@@ -336,7 +336,7 @@ namespace Associazioni
 					Spacing = 0,
 					HorizontalOptions = LayoutOptions.FillAndExpand,
 					VerticalOptions = LayoutOptions.Start,
-					Children = { nome,divider1,cognome,divider2, email, divider3, codiceFIscale,divider4,telefono,divider5, changePwdStack,privacyStack,labelsMarketing,acceptStack}
+					Children = { nome,divider1,cognome,divider2, email, divider3, codiceFiscale,divider4,telefono,divider5, changePwdStack,privacyStack,labelsMarketing,acceptStack}
 				};
 			}
 

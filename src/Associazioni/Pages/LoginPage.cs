@@ -154,7 +154,7 @@ namespace Associazioni
 				FontSize = 13
 			};
 
-			StackLayout passwordPerduaLayout = new StackLayout
+			StackLayout passwordPersaLayout = new StackLayout
 			{
 				Padding = new Thickness(0, 8, 0, 8),
 				Orientation = StackOrientation.Vertical,
@@ -177,7 +177,7 @@ namespace Associazioni
 				FontFamily = Device.OnPlatform(iOS: "Rubik-Regular", Android: "Rubik-Regular.ttf#Rubik-Regular", WinPhone: null)
 			};
 
-			Button registrostiButton = new Button
+			Button registratiButton = new Button
 			{
 				BackgroundColor = Color.Transparent,
 				HeightRequest = 46,
@@ -205,7 +205,7 @@ namespace Associazioni
 				Spacing = 4,
 				Children = {
 					ancoraNoAccountLabel,
-					registrostiButton
+					registratiButton
 				}
 			};
 
@@ -220,7 +220,7 @@ namespace Associazioni
 					emailLayout,
 					pwdLayout,
 					accediButton,
-					passwordPerduaLayout,
+					passwordPersaLayout,
 					accediFBButton
 				}
 			};
@@ -351,7 +351,7 @@ namespace Associazioni
 					await Xamarin.Forms.Application.Current.SavePropertiesAsync();
 
 					App.needToUpdateEventi = true;
-					App.needToUpdateAssocizioni = true;
+					App.needToUpdateAssociazioni = true;
 					App.needToUpdateMessaggi = true;
 
 					if (Xamarin.Forms.Application.Current.Properties.ContainsKey("PushDeviceTokenUpdated") &&

@@ -208,7 +208,7 @@ namespace Associazioni
 			{
 			};
 
-			var searchHeadr = new Label
+			var searchHeader = new Label
 			{
 				HeightRequest = 40,
 				FontSize = 14,
@@ -222,7 +222,7 @@ namespace Associazioni
 			{
 				showSearch();
 			};
-			searchHeadr.GestureRecognizers.Add(searchTapGestureRecognizer);
+			searchHeader.GestureRecognizers.Add(searchTapGestureRecognizer);
 
 			searchList.ItemAppearing += (sender, e) =>
 			{

@@ -170,11 +170,11 @@ namespace Associazioni {
                 FontSize = 12
             };
             followedButton.Clicked += (object sender, EventArgs e) => {
-                var asociazioniPage = new ProfiloAssociazioniPage(profilo.followed);
-                asociazioniPage.Disappearing += (s, es) => {
+                var associazioniPage = new ProfiloAssociazioniPage(profilo.followed);
+                associazioniPage.Disappearing += (s, es) => {
                     OnAppearing();
                 };
-                Navigation.PushAsync(asociazioniPage, App.needAnimation());
+                Navigation.PushAsync(associazioniPage, App.needAnimation());
             };
 
             var followedLayout = new StackLayout {
@@ -228,7 +228,7 @@ namespace Associazioni {
             personaliButton.Clicked += (object sender, EventArgs e) => {
                 if (profilo.user.Email != null && profilo.user.CodiceFiscale != null) {
                     var profiloAssociazioniIscrittePage = 
-                        new ProfiloAssociaizoniIscrittePage(profilo.user, profilo.associazioni, profilo.family);
+                        new ProfiloAssociazioniIscrittePage(profilo.user, profilo.associazioni, profilo.family);
                     profiloAssociazioniIscrittePage.Disappearing += (s, se) => {
                         OnAppearing();
                     };
@@ -329,7 +329,7 @@ namespace Associazioni {
                 Application.Current.SavePropertiesAsync();
                 App.changeProfiloPage(1);
                 App.needToUpdateEventi = true;
-                App.needToUpdateAssocizioni = true;
+                App.needToUpdateAssociazioni = true;
                 App.needToUpdateMessaggi = true;
             };
 
@@ -357,7 +357,7 @@ namespace Associazioni {
                 VerticalOptions = LayoutOptions.EndAndExpand,
             };
 
-            var loadinglabel = new Label {
+            var loadingLabel = new Label {
                 TextColor = Color.White,
                 FontSize = 16,
                 VerticalOptions = LayoutOptions.StartAndExpand,
@@ -372,7 +372,7 @@ namespace Associazioni {
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 VerticalOptions = LayoutOptions.FillAndExpand,
                 Orientation = StackOrientation.Vertical,
-                Children = { loadingIndicator, loadinglabel }
+                Children = { loadingIndicator, loadingLabel }
             };
 
             var mainPage = new RelativeLayout {

@@ -457,8 +457,8 @@ namespace Associazioni
             messaggiTapRecognizer.Tapped += (s, e) =>
             {
 
-                var AnnotherPage = new MessaggiPage(associazione.ID.ToString());
-                this.Navigation.PushAsync(AnnotherPage, App.needAnimation());
+                var messaggiPage = new MessaggiPage(associazione.ID.ToString());
+                this.Navigation.PushAsync(messaggiPage, App.needAnimation());
             };
             messaggiLayout.GestureRecognizers.Add(messaggiTapRecognizer);
 
@@ -498,8 +498,8 @@ namespace Associazioni
             var eventiTapRecognizer = new TapGestureRecognizer();
             eventiTapRecognizer.Tapped += (s, e) =>
             {
-                var AnnotherPage = new EventiPage(associazione.ID.ToString());
-                this.Navigation.PushAsync(AnnotherPage, App.needAnimation());
+                var eventiPage = new EventiPage(associazione.ID.ToString());
+                this.Navigation.PushAsync(eventiPage, App.needAnimation());
             };
             eventiLayout.GestureRecognizers.Add(eventiTapRecognizer);
 
@@ -540,8 +540,8 @@ namespace Associazioni
             {
                 if (associazione.Position != null && associazione.Position.Latitude != null && associazione.Position.Latitude.Length > 0 && associazione.Position.Longitude != null && associazione.Position.Longitude.Length > 0)
                 {
-                    var AnnotherPage = new Mappa(associazione);
-                    this.Navigation.PushAsync(AnnotherPage, App.needAnimation());
+                    var mappaPage = new Mappa(associazione);
+                    this.Navigation.PushAsync(mappaPage, App.needAnimation());
                 }else
                 {
                     DisplayAlert("Attenzione", "Posizione dell'associazione non disponibile. Riprovare.", "OK");

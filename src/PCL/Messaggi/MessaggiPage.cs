@@ -52,7 +52,7 @@ namespace Associazioni
 			{
 			};
 
-			Label anulla = new Label
+			Label annulla = new Label
 			{
 				HeightRequest = 40,
 				FontSize = 14,
@@ -61,12 +61,12 @@ namespace Associazioni
 				VerticalOptions = LayoutOptions.Center,
 				Text = "annulla"
 			};
-			TapGestureRecognizer anullaGR = new TapGestureRecognizer();
-			anullaGR.Tapped += (s, e) =>
+			TapGestureRecognizer annullaGR = new TapGestureRecognizer();
+			annullaGR.Tapped += (s, e) =>
 			{
 				showSearch();
 			};
-			anulla.GestureRecognizers.Add(anullaGR);
+			annulla.GestureRecognizers.Add(annullaGR);
 			RelativeLayout relativeLayout2 = new RelativeLayout()
 			{
 				HeightRequest = 50,

@@ -664,9 +664,9 @@ namespace Associazioni
             }
             else
             {
-                if (App.needToUpdateAssocizioni)
+                if (App.needToUpdateAssociazioni)
                 {
-                    App.needToUpdateAssocizioni = false;
+                    App.needToUpdateAssociazioni = false;
                     Device.BeginInvokeOnMainThread(() =>
                     {
                         popolaFiltri();

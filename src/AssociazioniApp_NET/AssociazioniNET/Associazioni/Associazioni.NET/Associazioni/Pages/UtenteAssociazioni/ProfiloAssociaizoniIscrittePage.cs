@@ -16,7 +16,7 @@ using Xamarin.Forms;
 
 namespace Associazioni
 {
-    public class ProfiloAssociaizoniIscrittePage : ContentPage, ISalvaComponentiAssociazione
+    public class ProfiloAssociazioniIscrittePage : ContentPage, ISalvaComponentiAssociazione
     {
         #region Vars
         StackLayout searchLayout;
@@ -47,7 +47,7 @@ namespace Associazioni
 
         #endregion
 
-        public ProfiloAssociaizoniIscrittePage(FigliListItem user, List<AssociazioniListItem> listaAsso, List<FigliListItem> listaFigli)
+        public ProfiloAssociazioniIscrittePage(FigliListItem user, List<AssociazioniListItem> listaAsso, List<FigliListItem> listaFigli)
         {
             Title = "Sei iscritto a " + listaAsso.Count + " associazioni";
 
