@@ -52,7 +52,7 @@ namespace Associazioni
 
 			ToolbarItems.Add(addButton);
 
-			var profLabel = new Label
+			var descrizioneLabel = new Label
 			{
 				FontSize = 14,
 				HorizontalOptions = LayoutOptions.FillAndExpand,
@@ -64,27 +64,27 @@ namespace Associazioni
 				Text = "Aggiungi tutti i componenti della tua famiglia e collegali alle associazioni: resta aggiornato sulle comunicazioni e gli eventi riservati.",
 			};
 
-			var spaceSpacer = new ContentView
+			var descrizioneView = new ContentView
 			{
 				BackgroundColor = Color.FromRgb(240, 242, 243),
 				Padding = new Thickness(20, 35, 20, 35),
 				HorizontalOptions = LayoutOptions.FillAndExpand,
-				Content = profLabel,
+				Content = descrizioneLabel,
 			};
 
-			var portfolioSep = new StackLayout
+			var listDivider = new StackLayout
 			{
 				BackgroundColor = Color.FromRgb(240, 242, 243),
 				HeightRequest = 1,
 				HorizontalOptions = LayoutOptions.FillAndExpand,
 			};
-			var sep = new StackLayout
+			var listLayout = new StackLayout
 			{
 				Spacing = 0,
 				Orientation = StackOrientation.Vertical,
 				HorizontalOptions = LayoutOptions.FillAndExpand,
 				VerticalOptions = LayoutOptions.FillAndExpand,
-				Children = { portfolioSep, list }
+				Children = { listDivider, list }
 			};
 
 			var stackVert = new StackLayout
@@ -95,7 +95,7 @@ namespace Associazioni
 				HorizontalOptions = LayoutOptions.FillAndExpand,
 
 			   
-				Children = { spaceSpacer,sep }
+				Children = { descrizioneView,listLayout }
 			};
 			var scrollView = new ScrollView
 			{
@@ -167,19 +167,19 @@ namespace Associazioni
 
 		void addButtonTapped()
 		{
-			var True = new AggiungiComponenteFamigliaPage(null, this);
-			True.Disappearing += (s, er) =>
+			var aggiungiPage = new AggiungiComponenteFamigliaPage(null, this);
+			aggiungiPage.Disappearing += (s, er) =>
 			{
 				OnAppearing();
 			};
-			Navigation.PushAsync(True,App.needAnimation());
+			Navigation.PushAsync(aggiungiPage,App.needAnimation());
 		}
 		void Cell_Tapped(object sender, SelectedItemChangedEventArgs e)
 		{
 			if (list.SelectedItem != null)
 			{
-				var invia = new AggiungiComponenteFamigliaPage((sender as FigliListView).SelectedItem as FigliListItem, this);
-				Navigation.PushAsync(invia,App.needAnimation());
+				var modificaPage = new AggiungiComponenteFamigliaPage((sender as FigliListView).SelectedItem as FigliListItem, this);
+				Navigation.PushAsync(modificaPage,App.needAnimation());
 			}
 			list.SelectedItem = null;
 		}
@@ -214,8 +214,8 @@ namespace Associazioni
 				{
 					if (await DisplayAlert("Attenzione", "Vuoi collegare questo componente della tua famiglia a qualche associazione?", "Si", "No"))
 					{
-						var True = new ProfiloAssociazioniIscrittePage(profile.user, profile.associazioni, response.family);
-						Navigation.PushAsync(True, App.needAnimation());
+						var profiloAssociazioniIscrittePage = new ProfiloAssociazioniIscrittePage(profile.user, profile.associazioni, response.family);
+						Navigation.PushAsync(profiloAssociazioniIscrittePage, App.needAnimation());
 					}
 
 				}

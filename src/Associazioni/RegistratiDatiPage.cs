@@ -412,7 +412,7 @@ namespace Associazioni
                 Children = { divider }
             };
 
-			var baloon = new Image
+			var addComponenteImage = new Image
 			{
 				Source = "ic_add_rounded",
 				HeightRequest = 46,
@@ -422,7 +422,7 @@ namespace Associazioni
 				VerticalOptions = LayoutOptions.Center
 			};
 
-			baloon.GestureRecognizers.Add(new TapGestureRecognizer
+			addComponenteImage.GestureRecognizers.Add(new TapGestureRecognizer
 			{
 				Command = new Command(() =>
 				{
@@ -638,7 +638,7 @@ namespace Associazioni
                 Orientation = StackOrientation.Vertical,
 				HorizontalOptions = LayoutOptions.FillAndExpand,
 				VerticalOptions = LayoutOptions.Center,
-                Children = { baloon, checkboxPrivacy, marketingStackLayout, checkboxAssociazioniPrivacy, continuaButton }
+                Children = { addComponenteImage, checkboxPrivacy, marketingStackLayout, checkboxAssociazioniPrivacy, continuaButton }
 			};
 
 			var registratiDatiStack = new StackLayout

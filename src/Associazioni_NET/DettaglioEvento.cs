@@ -514,7 +514,7 @@ namespace Associazioni
                 {
                     centerLayout.Children.Add(stackTicketInfo());
                 }
-                bool flag = false;
+                bool childrenAdded = false;
                 bool elementAdded = false;
                 for (int i = 0; i < eventoItem.Contents.Count; i++)
                 {
@@ -526,7 +526,7 @@ namespace Associazioni
                         }
                         blockStack.Children.Add(stackOrganizer());
                         blockStack.Children.Add(Utils.getBlock(eventoItem.Contents[i], Navigation, listener));
-                        flag = true;
+                        childrenAdded = true;
                     }
                     else
                     {
@@ -538,7 +538,7 @@ namespace Associazioni
                 {
                     mainStack.Children.Add(stackFather());
                 }
-                if (!flag)
+                if (!childrenAdded)
                 {
                     if ((eventoItem.Website != null) && (eventoItem.Website.Length > 0))
                     {

@@ -231,7 +231,7 @@ namespace Associazioni
 
 			var checkPrivacy = new Image{Source = "checkbox_full_dark",HorizontalOptions = LayoutOptions.Center, VerticalOptions = LayoutOptions.Center, IsEnabled=false, Opacity=0.3};
 
-			var label1 = new HtmlLabelPrivacy {
+			var privacyView = new HtmlLabelPrivacy {
 				FontSize = 12,
 				HorizontalOptions = LayoutOptions.CenterAndExpand,
 				TextColor = Color.White,
@@ -245,14 +245,14 @@ namespace Associazioni
 				var navPage = new NavigationPage (informativaPage);
 				Navigation.PushModalAsync (navPage, App.needAnimation());
 			};
-			label1.GestureRecognizers.Add(labelPrivacyTapped);
+			privacyView.GestureRecognizers.Add(labelPrivacyTapped);
 
 			var privacyStack = new StackLayout {
 				Margin = new Thickness(16, 16, 16, 16),
 				Spacing = 8,
 				Orientation = StackOrientation.Horizontal,
 				HorizontalOptions = LayoutOptions.FillAndExpand,
-				Children = {checkPrivacy,label1}
+				Children = {checkPrivacy,privacyView}
 			};
 
 			var checkMarketing = new Image{Source = isMarketingCheck ? "checkbox_full_dark" : "checkbox_empty_dark", HorizontalOptions = LayoutOptions.Center, VerticalOptions = LayoutOptions.Center};
@@ -267,7 +267,7 @@ namespace Associazioni
 			};
 			checkMarketing.GestureRecognizers.Add (checkMarketingTapped);
 
-			var label2 = new HtmlLabelPrivacy {
+			var marketingView = new HtmlLabelPrivacy {
 				FontSize = 12,
 				HorizontalOptions = LayoutOptions.CenterAndExpand,
 				TextColor = Color.White,
@@ -282,19 +282,19 @@ namespace Associazioni
 				var navPage = new NavigationPage (informativaPage);
 				Navigation.PushModalAsync (navPage, App.needAnimation());
 			};
-			label2.GestureRecognizers.Add(labelMarketingTapped);
+			marketingView.GestureRecognizers.Add(labelMarketingTapped);
 
 			var labelsMarketing = new StackLayout() {
 				Margin = new Thickness(16, 16, 16, 16),
 				Spacing = 8,
 				Orientation = StackOrientation.Horizontal,
 				HorizontalOptions = LayoutOptions.FillAndExpand,
-				Children = {checkMarketing,label2}
+				Children = {checkMarketing,marketingView}
 			};
 
 			var checkImage = new Image{Source = "checkbox_full_dark",  HorizontalOptions = LayoutOptions.Center, VerticalOptions = LayoutOptions.Center, IsEnabled=false, Opacity=0.3};
 
-			var label3 = new HtmlLabelPrivacy {
+			var privacyAssociazioniView = new HtmlLabelPrivacy {
 				FontSize = 12,
 				HorizontalOptions = LayoutOptions.CenterAndExpand,
 				TextColor = Color.White,
@@ -308,14 +308,14 @@ namespace Associazioni
 				var navPage = new NavigationPage (informativaPage);
 				Navigation.PushModalAsync (navPage, App.needAnimation());
 			};
-			label3.GestureRecognizers.Add(labelTapped);
+			privacyAssociazioniView.GestureRecognizers.Add(labelTapped);
 
 			var acceptStack = new StackLayout() {
 				Margin = new Thickness(16, 16, 16, 16),
 				Spacing = 8,
 				Orientation = StackOrientation.Horizontal,
 				HorizontalOptions = LayoutOptions.FillAndExpand,
-				Children = {checkImage,label3}
+				Children = {checkImage,privacyAssociazioniView}
 			};
 
 			StackLayout dati = new StackLayout() { };

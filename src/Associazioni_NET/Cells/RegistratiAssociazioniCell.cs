@@ -37,15 +37,15 @@ namespace Associazioni
                 {
 					var user = item.Users[i];
 
-					var componenteEquipe = new FigliListItem();
+					var componente = new FigliListItem();
 
 
-					componenteEquipe.ID = user.ID;
-					componenteEquipe.Email = user.CustomEmail;
-					componenteEquipe.FirstName = user.FirstName;
-					componenteEquipe.LastName = user.LastName;
+					componente.ID = user.ID;
+					componente.Email = user.CustomEmail;
+					componente.FirstName = user.FirstName;
+					componente.LastName = user.LastName;
 
-					figliStack.Children.Add(getChildrenLayout(componenteEquipe));
+					figliStack.Children.Add(getChildrenLayout(componente));
                 }
             }
 

@@ -12,7 +12,7 @@ namespace Associazioni
     public class MessaggiPage : ContentPage
     {
         MessaggiListView messaggiList;
-        FilterTableView list2;
+        FilterTableView filterList;
         bool isFilterVisible;
         StackLayout searchLayout;
 		bool isSearchVisible;
@@ -67,20 +67,20 @@ namespace Associazioni
 				showSearch();
 			};
 			annulla.GestureRecognizers.Add(annullaGR);
-			RelativeLayout relativeLayout2 = new RelativeLayout()
+			RelativeLayout searchTopLayout = new RelativeLayout()
 			{
 				HeightRequest = 50,
 				VerticalOptions = LayoutOptions.Start,
 				BackgroundColor = Color.Transparent
 			};
-			relativeLayout2.Children.Add(searchBar,
+			searchTopLayout.Children.Add(searchBar,
 											Constraint.Constant(8),
 											Constraint.RelativeToParent(parent => { return parent.Height / 2 - 17; }),
 											Constraint.RelativeToParent(parent => { return parent.Width - 16; }));
 			searchLayout = new StackLayout
 			{
 				VerticalOptions = LayoutOptions.FillAndExpand,
-				Children = { relativeLayout2 }
+				Children = { searchTopLayout }
 			};
 
 			searchLayout.BackgroundColor = Color.FromRgba(17, 17, 17, 230);
@@ -111,12 +111,12 @@ namespace Associazioni
             messaggiList.ItemsSource = listData;
             EventHandler handler = Cell_Tapped;
             var headerNames = new List<string>() { "Filtra per" };
-            ObservableCollection<FilterItem> filter2 = new FiltraPerMessaggi();
+            ObservableCollection<FilterItem> filtraData = new FiltraPerMessaggi();
             var items = new ObservableCollection<ObservableCollection<FilterItem>>
             {
-                filter2
+                filtraData
             };
-            list2 = new FilterTableView(handler, headerNames, items)
+            filterList = new FilterTableView(handler, headerNames, items)
             {
                 BackgroundColor = Color.FromHex("#EE777777")
             };
@@ -181,7 +181,7 @@ namespace Associazioni
            
 			searchLayout.TranslationY = -2000;
 			isSearchVisible = false;
-            list2.TranslationY = -2000;
+            filterList.TranslationY = -2000;
             isFilterVisible = false;
 
 			loadMessaggi();
@@ -211,12 +211,12 @@ namespace Associazioni
             if (isFilterVisible)
             {
                 isFilterVisible = false;
-                list2.TranslateTo(0, -2000, 500);
+                filterList.TranslateTo(0, -2000, 500);
                 return;
             }
 
             isFilterVisible = true;
-            list2.TranslateTo(0, 0, 500);
+            filterList.TranslateTo(0, 0, 500);
         }
 
 		private void showSearch()

@@ -98,12 +98,12 @@ namespace Associazioni
 		{
 			if (list.SelectedItem != null)
 			{
-				var True = new DettaglioAssociazione((list.SelectedItem as AssociazioniListItem).ID);
-				True.Disappearing += (s, er) =>
+				var dettaglioAssociazione = new DettaglioAssociazione((list.SelectedItem as AssociazioniListItem).ID);
+				dettaglioAssociazione.Disappearing += (s, er) =>
 				{
 					OnAppearing();
 				};
-				Navigation.PushAsync(True, App.needAnimation());
+				Navigation.PushAsync(dettaglioAssociazione, App.needAnimation());
 			}
 			list.SelectedItem = null;
 		}

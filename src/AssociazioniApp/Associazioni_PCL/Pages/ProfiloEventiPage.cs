@@ -51,12 +51,12 @@ namespace Associazioni
 		{
 			if (list.SelectedItem != null)
 			{
-				var True = new DettaglioEvento((list.SelectedItem as EventiListItem).ID, true.ToString(), this);
-				True.Disappearing += (s, er) =>
+				var dettaglioEvento = new DettaglioEvento((list.SelectedItem as EventiListItem).ID, true.ToString(), this);
+				dettaglioEvento.Disappearing += (s, er) =>
 				{
 					OnAppearing();
 				};
-				Navigation.PushAsync(True, App.needAnimation());
+				Navigation.PushAsync(dettaglioEvento, App.needAnimation());
 			}
 			list.SelectedItem = null;
 		}

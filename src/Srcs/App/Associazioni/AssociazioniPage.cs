@@ -190,10 +190,10 @@ namespace Associazioni
             searchList.ItemAppearing += delegate (object sender, ItemVisibilityEventArgs e)
             {
                 var item = (AssociazioniListItem)e.Item;
-                int brkElementList = searchData.Count - reloadLimit;
-                if (brkElementList > 0 && brkElementList < searchData.Count && !searchFinished)
+                int reloadIndex = searchData.Count - reloadLimit;
+                if (reloadIndex > 0 && reloadIndex < searchData.Count && !searchFinished)
                 {
-                    if (item.Equals(searchData[brkElementList]))
+                    if (item.Equals(searchData[reloadIndex]))
                     {
                         searchStart += offset;
                         searchEnd += offset;
