@@ -13,7 +13,7 @@ namespace Associazioni
             contactImage.HeightRequest = 20;
             contactImage.WidthRequest = 20;
 
-            var buttonLayout = new StackLayout
+            var contactImageLayout = new StackLayout
             {
                 Padding = new Thickness(0, 0, 8, 0),
                 WidthRequest = 20,
@@ -73,7 +73,7 @@ namespace Associazioni
                 Orientation = StackOrientation.Horizontal,
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 VerticalOptions = LayoutOptions.Center,
-                Children = { buttonLayout, contactLayout, goToLinkImage }
+                Children = { contactImageLayout, contactLayout, goToLinkImage }
             };
 
             var separatorLayout = new StackLayout {

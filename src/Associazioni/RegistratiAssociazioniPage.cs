@@ -64,11 +64,11 @@ namespace Associazioni
 			searchList = new CercaAssociazioniListView(ListViewCachingStrategy.RecycleElement,searchData);
 			searchList.ItemAppearing += (sender, e) =>
 			{
-				var evt = (AssociazioniListItem)e.Item;
+				var associazione = (AssociazioniListItem)e.Item;
 				var indexToAdd = searchData.Count - reloadLimit;
 				if (indexToAdd > 0 && indexToAdd < searchData.Count) {
 					
-					if (!searchFinished && evt.Equals (searchData [indexToAdd]))
+					if (!searchFinished && associazione.Equals (searchData [indexToAdd]))
 					{
 						searchStart += offset;
 						searchEnd += offset;
@@ -379,9 +379,9 @@ namespace Associazioni
 
 				if (this.searchedList != null && testoDaCercare == this.testoDaCercare) 
 				{
-					foreach (var newAssText in this.searchedList)
+					foreach (var associazioneTrovata in this.searchedList)
 					{
-						this.searchData.Add (newAssText);
+						this.searchData.Add (associazioneTrovata);
 					}
 
 					if (this.searchedList.Count == 0) 
@@ -477,15 +477,15 @@ namespace Associazioni
 
 			if (this.showComponents == true && asso.Users != null && asso.Users.Count > 0) {
 				for (int i = 0; i < asso.Users.Count; i++) {
-					var tempAss = asso.Users [i];
+					var user = asso.Users [i];
 
-					var tempUtenti = new FigliListItem();
-					tempUtenti.ID = tempAss.ID;
-					tempUtenti.Email = tempAss.CustomEmail;
-					tempUtenti.FirstName = tempAss.FirstName;
-					tempUtenti.LastName = tempAss.LastName;
+					var componente = new FigliListItem();
+					componente.ID = user.ID;
+					componente.Email = user.CustomEmail;
+					componente.FirstName = user.FirstName;
+					componente.LastName = user.LastName;
 
-					textLayout.Children.Add (this.getChildrenLayout (tempUtenti));
+					textLayout.Children.Add (this.getChildrenLayout (componente));
 				}
 			}
 
@@ -524,9 +524,9 @@ namespace Associazioni
 				Children = {allLayout,separator}
 			};
 
-			var tapGestureRecognizerShowMap = new TapGestureRecognizer ();
-			tapGestureRecognizerShowMap.NumberOfTapsRequired = 1;
-			tapGestureRecognizerShowMap.Tapped += (s, e) => 
+			var tapGestureRecognizerShowComponenti = new TapGestureRecognizer ();
+			tapGestureRecognizerShowComponenti.NumberOfTapsRequired = 1;
+			tapGestureRecognizerShowComponenti.Tapped += (s, e) => 
 			{
 
 				if (this.showComponents == true)
@@ -548,7 +548,7 @@ namespace Associazioni
 
 
 			};
-			allLayout.GestureRecognizers.Add (tapGestureRecognizerShowMap);
+			allLayout.GestureRecognizers.Add (tapGestureRecognizerShowComponenti);
 
 			mainLayout.BindingContext = new Tag { tag = asso.ID};
 

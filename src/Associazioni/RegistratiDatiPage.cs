@@ -307,7 +307,7 @@ namespace Associazioni
 				Children = { cFiscaleLabel, userFiscalEntry, sottoAnniLogo }
 			};
 
-			var telephoneDivider = new StackLayout
+			var cFiscaleDivider = new StackLayout
 			{
 				BackgroundColor = Color.FromRgb(240, 242, 243),
 				HeightRequest = 1,
@@ -344,7 +344,7 @@ namespace Associazioni
 				Children = { telefonoLabel, userTelephoneEntry }
 			};
 
-			var padding = new StackLayout
+			var telefonoDivider = new StackLayout
 			{
 				BackgroundColor = Color.FromRgb(240, 242, 243),
 				HeightRequest = 1,
@@ -361,8 +361,8 @@ namespace Associazioni
 				Children = { datiPersonalLabelView,
 					nomeStackLayout, nomeDivider ,
 					cognomeStackLayout, cognomeDivider,
-					cFiscaleStackLayout, telephoneDivider,
-					telefonoStackLayout, padding }
+					cFiscaleStackLayout, cFiscaleDivider,
+					telefonoStackLayout, telefonoDivider }
 			};
 
 			var figliTitolo = new Label {
@@ -495,16 +495,16 @@ namespace Associazioni
                 };
 
 				List<RegistrazioneDatiUtente> familiari = new List<RegistrazioneDatiUtente>();
-				foreach(FigliListItem children in figliListData) {
+				foreach(FigliListItem figlio in figliListData) {
 					RegistrazioneDatiUtente familiare = new RegistrazioneDatiUtente();
-					familiare.FirstName = children.FirstName;
-					familiare.LastName = children.LastName;
-					familiare.CodiceFiscale = children.CodiceFiscale;
+					familiare.FirstName = figlio.FirstName;
+					familiare.LastName = figlio.LastName;
+					familiare.CodiceFiscale = figlio.CodiceFiscale;
 					familiare.Email = null;
 					familiare.Password = null;
 					familiare.Phone = null;
-                    if(!string.IsNullOrEmpty(children.Email)) {
-						familiare.Email = children.Email;
+                    if(!string.IsNullOrEmpty(figlio.Email)) {
+						familiare.Email = figlio.Email;
 					}
 					familiari.Add(familiare);
 				}
@@ -811,7 +811,7 @@ namespace Associazioni
 			};
 			cFiscaleValue.Text = componente.CodiceFiscale.ToUpper();
 
-			var firstLabel = new StackLayout{
+			var labelsLayout = new StackLayout{
 				Spacing = 8,
 				Orientation = StackOrientation.Vertical,
 				HorizontalOptions = LayoutOptions.FillAndExpand,
@@ -855,10 +855,10 @@ namespace Associazioni
 				Orientation = StackOrientation.Horizontal,
 				HorizontalOptions = LayoutOptions.FillAndExpand,
 				VerticalOptions = LayoutOptions.Center,
-				Children = { imgStacklayout, firstLabel, deleteElement }
+				Children = { imgStacklayout, labelsLayout, deleteElement }
 			};
 
-			StackLayout content = new StackLayout
+			StackLayout divider = new StackLayout
 			{
 				BackgroundColor = Color.FromRgb(240, 242, 243),
 				HeightRequest = 1,
@@ -874,7 +874,7 @@ namespace Associazioni
 				HorizontalOptions = LayoutOptions.FillAndExpand,
 				VerticalOptions = LayoutOptions.FillAndExpand,
 				HeightRequest = 74,
-				Children = { rowLayout, content }
+				Children = { rowLayout, divider }
 			};
 
 			wrapperLayout.BindingContext = componente.CodiceFiscale;

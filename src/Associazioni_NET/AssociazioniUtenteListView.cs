@@ -32,17 +32,17 @@ namespace Associazioni
         {
             base.SetupContent(pContent, pIndex);
 
-            var layout = pContent as AssociazioniUtenteCell;
+            var cell = pContent as AssociazioniUtenteCell;
 
-            if (layout != null)
+            if (cell != null)
             {
-                layout.View.BackgroundColor = (pIndex % 2 == 0) ? Color.White : Color.FromRgb(240, 242, 243);
+                cell.View.BackgroundColor = (pIndex % 2 == 0) ? Color.White : Color.FromRgb(240, 242, 243);
 
-                layout.associazioneImageMask.Source = (pIndex % 2 == 0) ? "event_list_mask" : "event_list_mask_alternate";
+                cell.associazioneImageMask.Source = (pIndex % 2 == 0) ? "event_list_mask" : "event_list_mask_alternate";
 
                 if (isFromSubscription)
                 {
-                    layout.topLabel.FormattedText = new FormattedString
+                    cell.topLabel.FormattedText = new FormattedString
                     {
                         Spans =
                         {
@@ -60,14 +60,14 @@ namespace Associazioni
                             },
                         }
                     };
-                    layout.checkImage.Source = "ic_pending";
-                    layout.deleteImage.IsVisible = false;
+                    cell.checkImage.Source = "ic_pending";
+                    cell.deleteImage.IsVisible = false;
                 }
                 else
                 {
-                    layout.topLabel.TextColor = Color.FromRgb(201, 144, 54);
-                    layout.checkImage.Source = "ic_check";
-                    layout.deleteImage.IsVisible = true;
+                    cell.topLabel.TextColor = Color.FromRgb(201, 144, 54);
+                    cell.checkImage.Source = "ic_check";
+                    cell.deleteImage.IsVisible = true;
                 }
 
             }

@@ -93,7 +93,7 @@ namespace Associazioni
                 Children = { associazioneCategory, bullet, distance }
             };
 
-            var cell = new StackLayout
+            var layout = new StackLayout
             {
                 Padding = new Thickness(16, 0, 16, 0),
                 Spacing = 8,
@@ -103,7 +103,7 @@ namespace Associazioni
                 Children = { associazioneName, categoryDistanceView }
             };
 
-            View = cell;
+            View = layout;
         }
 
 

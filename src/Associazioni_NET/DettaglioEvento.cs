@@ -26,7 +26,7 @@ namespace Associazioni
         private Label eventoDate;
         private Image eventoImage;
         private Image eventoImageMask;
-        private Label eventoTipologia;
+        private Label eventoOra;
         private Label eventoDistanza;
 
         private StackLayout blockStack;
@@ -119,9 +119,9 @@ namespace Associazioni
                 Children = { eventoName, eventoDate, imageRelative }
             };
 
-            Label eventoTipologiaTitolo = new Label { Text = "DALLE ORE", FontSize = 12, HorizontalOptions = LayoutOptions.CenterAndExpand, VerticalOptions = LayoutOptions.CenterAndExpand, TextColor = Color.FromRgb(201, 144, 54), FontFamily = Device.OnPlatform("Rubik-Regular", "Rubik-Regular.ttf#Rubik-Regular", null) };
-            eventoTipologia = new Label { FontSize = 26, HorizontalOptions = LayoutOptions.CenterAndExpand, VerticalOptions = LayoutOptions.CenterAndExpand, TextColor = Color.FromRgb(201, 144, 54), FontFamily = Device.OnPlatform("Rubik-Light", "Rubik-Light.ttf#Rubik-Light", null) };
-            StackLayout eventoTipologiaStack = new StackLayout
+            Label eventoOraTitolo = new Label { Text = "DALLE ORE", FontSize = 12, HorizontalOptions = LayoutOptions.CenterAndExpand, VerticalOptions = LayoutOptions.CenterAndExpand, TextColor = Color.FromRgb(201, 144, 54), FontFamily = Device.OnPlatform("Rubik-Regular", "Rubik-Regular.ttf#Rubik-Regular", null) };
+            eventoOra = new Label { FontSize = 26, HorizontalOptions = LayoutOptions.CenterAndExpand, VerticalOptions = LayoutOptions.CenterAndExpand, TextColor = Color.FromRgb(201, 144, 54), FontFamily = Device.OnPlatform("Rubik-Light", "Rubik-Light.ttf#Rubik-Light", null) };
+            StackLayout eventoOraStack = new StackLayout
             {
                 BackgroundColor = Color.FromRgb(240, 242, 243),
                 Padding = new Thickness(16, 16, 16, 16),
@@ -129,7 +129,7 @@ namespace Associazioni
                 Orientation = StackOrientation.Vertical,
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 VerticalOptions = LayoutOptions.FillAndExpand,
-                Children = { eventoTipologiaTitolo, eventoTipologia }
+                Children = { eventoOraTitolo, eventoOra }
             };
 
             Label eventoDistanzaTitolo = new Label { Text = "DISTANZA", FontSize = 12, HorizontalOptions = LayoutOptions.CenterAndExpand, VerticalOptions = LayoutOptions.CenterAndExpand, TextColor = Color.FromRgb(0, 59, 70), FontFamily = Device.OnPlatform("Rubik-Regular", "Rubik-Regular.ttf#Rubik-Regular", null) };
@@ -153,7 +153,7 @@ namespace Associazioni
                 VerticalOptions = LayoutOptions.FillAndExpand
             };
             oraDistanzaLayout.Children.Add(
-                eventoTipologiaStack,
+                eventoOraStack,
                 Constraint.Constant(0),
                 Constraint.Constant(1),
                 Constraint.RelativeToParent((parent) =>
@@ -481,7 +481,7 @@ namespace Associazioni
             {
                 eventoName.Text = eventoItem.Title;
                 eventoDate.Text = eventoItem.Date;
-                eventoTipologia.Text = eventoItem.Hour;
+                eventoOra.Text = eventoItem.Hour;
                 if ((eventoItem.Distance != null) && (eventoItem.Distance.Length > 0))
                 {
                     eventoDistanza.Text = eventoItem.Distance.Split(new[] { ',' })[0] + " km";
@@ -818,11 +818,11 @@ namespace Associazioni
             Label headerLabel = new Label { FontSize = 26, TextColor = Color.FromRgb(0, 59, 70), HorizontalTextAlignment = TextAlignment.Center, BackgroundColor = Color.White, FontFamily = Device.OnPlatform("Rubik-Light", "Rubik-Light.ttf#Rubik-Light", null) };
             headerLabel.Text = "Sottoevento di";
             layout.Children.Add(headerLabel);
-            Image countryMaskImage = new Image { Aspect = Aspect.AspectFit, Source = "event_list_mask" };
-            Image countryImage = new Image { WidthRequest = 60, HeightRequest = 65, Aspect = Aspect.AspectFill };
+            Image parentMaskImage = new Image { Aspect = Aspect.AspectFit, Source = "event_list_mask" };
+            Image parentImage = new Image { WidthRequest = 60, HeightRequest = 65, Aspect = Aspect.AspectFill };
             if (eventoItem.Parent.Image != null)
             {
-                countryImage.Source = baseUrl + "/" + eventoItem.Parent.Image;
+                parentImage.Source = baseUrl + "/" + eventoItem.Parent.Image;
             }
             RelativeLayout imageRelative = new RelativeLayout
             {
@@ -838,13 +838,13 @@ namespace Associazioni
                 IsVisible = eventoItem.Parent.Subscribed
             };                      
             imageRelative.Children.Add(
-                countryImage,
+                parentImage,
                 Constraint.Constant(2),
                 Constraint.Constant(3),
                 Constraint.Constant(60),
                 Constraint.Constant(65));
             imageRelative.Children.Add(
-                countryMaskImage,
+                parentMaskImage,
                 Constraint.Constant(0),
                 Constraint.Constant(0),
                 Constraint.Constant(64),
@@ -855,10 +855,10 @@ namespace Associazioni
                 Constraint.Constant(0),
                 Constraint.Constant(24),
                 Constraint.Constant(24));
-            Label eventDescriptionLabel = new Label { FontSize = 13, TextColor = Color.FromRgb(0, 59, 70), HorizontalOptions = LayoutOptions.Start, FontFamily = Device.OnPlatform("Rubik-Light", "Rubik-Light.ttf#Rubik-Light", null) };
+            Label eventDateLabel = new Label { FontSize = 13, TextColor = Color.FromRgb(0, 59, 70), HorizontalOptions = LayoutOptions.Start, FontFamily = Device.OnPlatform("Rubik-Light", "Rubik-Light.ttf#Rubik-Light", null) };
             if (eventoItem.Parent.Date != null)
             {
-                eventDescriptionLabel.Text = eventoItem.Parent.Date;
+                eventDateLabel.Text = eventoItem.Parent.Date;
             }
             Image timeImage = new Image { Aspect = Aspect.AspectFit, Source = "ic_clock", HorizontalOptions = LayoutOptions.EndAndExpand };
             Label timeLabel = new Label { FontSize = 13, TextColor = Color.FromRgba(0, 59, 70, 128), FontFamily = Device.OnPlatform("Rubik-Regular", "Rubik-Regular.ttf#Rubik-Regular", null) };
@@ -866,12 +866,12 @@ namespace Associazioni
             {
                 timeLabel.Text = eventoItem.Parent.Hour;
             }
-            StackLayout eventDescriptionLayout = new StackLayout
+            StackLayout eventDateLayout = new StackLayout
             {
                 Spacing = 4,
                 Orientation = StackOrientation.Horizontal,
                 HorizontalOptions = LayoutOptions.FillAndExpand,
-                Children = { eventDescriptionLabel, timeImage, timeLabel }
+                Children = { eventDateLabel, timeImage, timeLabel }
             };
             Label titleLabel = new Label { FontSize = 16, TextColor = Color.FromRgb(0, 59, 70), FontFamily = Device.OnPlatform("Rubik-Light", "Rubik-Light.ttf#Rubik-Light", null) };
             if (eventoItem.Parent.Title != null)
@@ -915,7 +915,7 @@ namespace Associazioni
                 Spacing = 8,
                 Orientation = StackOrientation.Vertical,
                 HorizontalOptions = LayoutOptions.FillAndExpand,
-                Children = { eventDescriptionLayout, titleLayout, distanceLayout }
+                Children = { eventDateLayout, titleLayout, distanceLayout }
             };
             StackLayout mainRowLayout = new StackLayout
             {

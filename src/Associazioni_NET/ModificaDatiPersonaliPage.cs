@@ -9,11 +9,11 @@ namespace Associazioni
 		FigliListItem user;
 		ToolbarItem saveItem;
 		IModificaDatiUtente listener;
-		Entry userNameLabel;
-		Entry userSurnameLabel;
-		Entry emailUserLabel;
-		Entry userFiscalLabel;
-		Entry userTelephoneLabel;
+		Entry userNameEntry;
+		Entry userSurnameEntry;
+		Entry userEmailEntry;
+		Entry userFiscalEntry;
+		Entry userTelephoneEntry;
 		bool isMarketingCheck;
 
 		public ModificaDatiPersonaliPage (FigliListItem utente, IModificaDatiUtente parent)
@@ -40,15 +40,15 @@ namespace Associazioni
 				FontFamily = Device.OnPlatform("Rubik-Regular", "Rubik-Regular.ttf#Rubik-Regular", null),
 			};
 
-			userNameLabel = new Entry {
+			userNameEntry = new Entry {
 				FontSize = 16,
 				HorizontalOptions = LayoutOptions.FillAndExpand,
 				TextColor = Color.FromRgb(136,136,136),
 				Placeholder = "Inserisci il tuo nome",
 				FontFamily = Device.OnPlatform("Rubik-Regular", "Rubik-Regular.ttf#Rubik-Regular", null),
 			};
-			userNameLabel.Text = user.FirstName;
-			userNameLabel.TextChanged += Entry_TextChanged;
+			userNameEntry.Text = user.FirstName;
+			userNameEntry.TextChanged += Entry_TextChanged;
 
 			var nome = new StackLayout {
 				BackgroundColor = Color.White, 
@@ -57,7 +57,7 @@ namespace Associazioni
 				Orientation = StackOrientation.Horizontal,
 				VerticalOptions = LayoutOptions.Fill,
 				HorizontalOptions = LayoutOptions.FillAndExpand,
-				Children = { nomeLabel, userNameLabel}
+				Children = { nomeLabel, userNameEntry}
 			};
 
 			var divider1 = new StackLayout {
@@ -75,14 +75,14 @@ namespace Associazioni
 				FontFamily = Device.OnPlatform("Rubik-Regular", "Rubik-Regular.ttf#Rubik-Regular", null),
 			};
 
-			userSurnameLabel = new Entry {
+			userSurnameEntry = new Entry {
 				FontSize = 16,
 				HorizontalOptions = LayoutOptions.FillAndExpand,
 				TextColor = Color.FromRgb(136,136,136),
 				FontFamily = Device.OnPlatform("Rubik-Regular", "Rubik-Regular.ttf#Rubik-Regular", null),
 			};
-			userSurnameLabel.Text = user.LastName;
-			userSurnameLabel.TextChanged += Entry_TextChanged;
+			userSurnameEntry.Text = user.LastName;
+			userSurnameEntry.TextChanged += Entry_TextChanged;
 
 			var cognome = new StackLayout {
 				Padding = new Thickness (20, 0, 20, 0),
@@ -91,7 +91,7 @@ namespace Associazioni
 				Orientation = StackOrientation.Horizontal,
 				VerticalOptions = LayoutOptions.Fill,
 				HorizontalOptions = LayoutOptions.FillAndExpand,
-				Children = { cognomeLabel, userSurnameLabel}
+				Children = { cognomeLabel, userSurnameEntry}
 			};
 
 			var divider2 = new StackLayout {
@@ -109,14 +109,14 @@ namespace Associazioni
 				FontFamily = Device.OnPlatform("Rubik-Regular", "Rubik-Regular.ttf#Rubik-Regular", null),
 			};
 
-			emailUserLabel = new Entry {
+			userEmailEntry = new Entry {
 				FontSize = 16,
 				HorizontalOptions = LayoutOptions.FillAndExpand,
 				TextColor = Color.FromRgb(136,136,136),
 				FontFamily = Device.OnPlatform("Rubik-Regular", "Rubik-Regular.ttf#Rubik-Regular", null),
 			};
-			emailUserLabel.Text = user.Email;
-			emailUserLabel.TextChanged += Entry_TextChanged;
+			userEmailEntry.Text = user.Email;
+			userEmailEntry.TextChanged += Entry_TextChanged;
 
 			var email = new StackLayout {
 				Padding = new Thickness (20, 0, 20, 0),
@@ -125,7 +125,7 @@ namespace Associazioni
 				Orientation = StackOrientation.Horizontal,
 				VerticalOptions = LayoutOptions.Fill,
 				HorizontalOptions = LayoutOptions.FillAndExpand,
-				Children = { emailLabel, emailUserLabel}
+				Children = { emailLabel, userEmailEntry}
 			};
 
 			var divider3 = new StackLayout {
@@ -143,16 +143,16 @@ namespace Associazioni
 				FontFamily = Device.OnPlatform("Rubik-Regular", "Rubik-Regular.ttf#Rubik-Regular", null),
 			};
 
-			userFiscalLabel = new Entry {
+			userFiscalEntry = new Entry {
 				FontSize = 16,
 				HorizontalOptions = LayoutOptions.FillAndExpand,
 				TextColor = Color.FromRgb(136,136,136),
 				FontFamily = Device.OnPlatform("Rubik-Regular", "Rubik-Regular.ttf#Rubik-Regular", null),
 			};
 			if (user.CodiceFiscale != null) {
-				userFiscalLabel.Text = user.CodiceFiscale.ToUpper();
+				userFiscalEntry.Text = user.CodiceFiscale.ToUpper();
 			}
-			userFiscalLabel.TextChanged += Entry_TextChanged;
+			userFiscalEntry.TextChanged += Entry_TextChanged;
 
 			var codiceFiscale = new StackLayout {
 				Padding = new Thickness (20, 60, 20, 0),
@@ -161,7 +161,7 @@ namespace Associazioni
 				Orientation = StackOrientation.Horizontal,
 				VerticalOptions = LayoutOptions.Fill,
 				HorizontalOptions = LayoutOptions.FillAndExpand,
-				Children = { codiceFiscaleLabel, userFiscalLabel}
+				Children = { codiceFiscaleLabel, userFiscalEntry}
 			};
 
 			var divider4 = new StackLayout {
@@ -179,14 +179,14 @@ namespace Associazioni
 				FontFamily = Device.OnPlatform("Rubik-Regular", "Rubik-Regular.ttf#Rubik-Regular", null),
 			};
 
-			userTelephoneLabel = new Entry {
+			userTelephoneEntry = new Entry {
 				FontSize = 16,
 				HorizontalOptions = LayoutOptions.FillAndExpand,
 				TextColor = Color.FromRgb(136,136,136),
 				FontFamily = Device.OnPlatform("Rubik-Regular", "Rubik-Regular.ttf#Rubik-Regular", null),
 			};
-			userTelephoneLabel.Text = user.Phone;
-			userTelephoneLabel.TextChanged += Entry_TextChanged;
+			userTelephoneEntry.Text = user.Phone;
+			userTelephoneEntry.TextChanged += Entry_TextChanged;
 
 			var telefono = new StackLayout {
 				Padding = new Thickness (20, 0, 20, 0),
@@ -195,7 +195,7 @@ namespace Associazioni
 				Orientation = StackOrientation.Horizontal,
 				VerticalOptions = LayoutOptions.Fill,
 				HorizontalOptions = LayoutOptions.FillAndExpand,
-				Children = { telefonoLabel, userTelephoneLabel}
+				Children = { telefonoLabel, userTelephoneEntry}
 			};
 
 			var divider5 = new StackLayout {
@@ -358,14 +358,14 @@ namespace Associazioni
 		}
 
 		void ModificaDati(){
-			user.FirstName = userNameLabel.Text;
-			user.LastName = userSurnameLabel.Text;
-			user.Email = emailUserLabel.Text;
-			if (userFiscalLabel.Text != null) {
-				user.CodiceFiscale = userFiscalLabel.Text.ToString ();
+			user.FirstName = userNameEntry.Text;
+			user.LastName = userSurnameEntry.Text;
+			user.Email = userEmailEntry.Text;
+			if (userFiscalEntry.Text != null) {
+				user.CodiceFiscale = userFiscalEntry.Text.ToString ();
 			}
-			if (userTelephoneLabel.Text != null) {
-				user.Phone = userTelephoneLabel.Text.ToString();
+			if (userTelephoneEntry.Text != null) {
+				user.Phone = userTelephoneEntry.Text.ToString();
 			}
 			user.AcceptMarketing = isMarketingCheck;
 			listener.DatiUtenteModificati (user);

@@ -63,7 +63,7 @@ namespace Associazioni
             };
 
 
-            Image crossImage = new Image
+            Image emailIconImg = new Image
             {
                 HeightRequest = 46,
                 Aspect = Aspect.Fill,
@@ -96,7 +96,7 @@ namespace Associazioni
                 TextColor = Color.FromRgb(0, 59, 70)
             };
 
-            RelativeLayout passwordCRelativeLayout = new RelativeLayout
+            RelativeLayout emailLayout = new RelativeLayout
             {
                 Padding = new Thickness(32, 0, 32, 16),
                 HeightRequest = 46,
@@ -105,21 +105,21 @@ namespace Associazioni
             };
             
 
-            passwordCRelativeLayout.Children.Add(
+            emailLayout.Children.Add(
             emailContainer,
             Constraint.Constant(32),
             Constraint.Constant(0),
             Constraint.RelativeToParent((par) => { return par.Width - 64; }),
             Constraint.Constant(46));
 
-            passwordCRelativeLayout.Children.Add(
-            crossImage,
+            emailLayout.Children.Add(
+            emailIconImg,
             Constraint.Constant(32),
             Constraint.Constant(0),
             Constraint.Constant(46),
             Constraint.Constant(46));
 
-            passwordCRelativeLayout.Children.Add(
+            emailLayout.Children.Add(
             userEmailEntry,
             Constraint.Constant(88),
             Constraint.Constant(0),
@@ -158,7 +158,7 @@ namespace Associazioni
                 parentPage.recoverPassword(userEmailEntry.Text);
             };
 
-            ContentView regButtonContainer = new ContentView
+            ContentView recoverButtonContainer = new ContentView
             {
                 Padding = new Thickness(32, 0, 32, 32),
                 HorizontalOptions = LayoutOptions.FillAndExpand,
@@ -176,7 +176,7 @@ namespace Associazioni
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 Children = {
                     recoveringContainer,
-                    passwordCRelativeLayout, regButtonContainer
+                    emailLayout, recoverButtonContainer
                 }
             };
             StackLayout stackLayout = new StackLayout

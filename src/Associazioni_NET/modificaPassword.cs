@@ -6,9 +6,9 @@ namespace Associazioni
 {
     public class ModificaPasswordPage : ContentPage
     {
-        Entry userVecchiaPasswordLabel;
-        Entry userPasswordLabel;
-        Entry userRipetiPasswordLabel;
+        Entry userVecchiaPasswordEntry;
+        Entry userPasswordEntry;
+        Entry userRipetiPasswordEntry;
         StackLayout loadingPage;
         ActivityIndicator loadingIndicator;
         public ModificaPasswordPage()
@@ -25,22 +25,22 @@ namespace Associazioni
             var infoStack = new StackLayout { BackgroundColor = Color.FromRgb(240, 242, 243), Padding = new Thickness(30, 20, 30, 20), Spacing = 16, Orientation = StackOrientation.Vertical, HorizontalOptions = LayoutOptions.FillAndExpand, Children = { iconaLock, infoLabel }, };
 
             var vecchiaPasswordLabel = new Label { WidthRequest = 140, FontSize = 12, TextColor = Color.FromRgb(0, 59, 70), VerticalTextAlignment = TextAlignment.Center, Text = "VECCHIA PASSWORD", FontFamily = Device.OnPlatform<string>("Rubik-Regular", "Rubik-Regular.ttf#Rubik-Regular", null) };
-            userVecchiaPasswordLabel = new Entry { FontSize = 16, HorizontalOptions = LayoutOptions.FillAndExpand, IsPassword = true, TextColor = Color.FromRgb(0, 59, 70), FontFamily = Device.OnPlatform<string>("Rubik-Regular", "Rubik-Regular.ttf#Rubik-Regular", null) }; 
-            var vecchiaPswStackLayout = new StackLayout { Padding = new Thickness(20, 0, 20, 0), HeightRequest = 40, Orientation = StackOrientation.Horizontal, VerticalOptions = LayoutOptions.Fill, HorizontalOptions = LayoutOptions.FillAndExpand, Children = { vecchiaPasswordLabel, userVecchiaPasswordLabel } };
+            userVecchiaPasswordEntry = new Entry { FontSize = 16, HorizontalOptions = LayoutOptions.FillAndExpand, IsPassword = true, TextColor = Color.FromRgb(0, 59, 70), FontFamily = Device.OnPlatform<string>("Rubik-Regular", "Rubik-Regular.ttf#Rubik-Regular", null) }; 
+            var vecchiaPswStackLayout = new StackLayout { Padding = new Thickness(20, 0, 20, 0), HeightRequest = 40, Orientation = StackOrientation.Horizontal, VerticalOptions = LayoutOptions.Fill, HorizontalOptions = LayoutOptions.FillAndExpand, Children = { vecchiaPasswordLabel, userVecchiaPasswordEntry } };
 
-            var vecchiaPasswordStackLayout = new StackLayout { BackgroundColor = Color.FromRgb(240, 242, 243), HeightRequest = 1, HorizontalOptions = LayoutOptions.FillAndExpand };
+            var vecchiaPasswordDivider = new StackLayout { BackgroundColor = Color.FromRgb(240, 242, 243), HeightRequest = 1, HorizontalOptions = LayoutOptions.FillAndExpand };
 
             var passwordLabel = new Label { WidthRequest = 140, FontSize = 12, TextColor = Color.FromRgb(0, 59, 70), VerticalTextAlignment = TextAlignment.Center, Text = "NUOVA PASSWORD", FontFamily = Device.OnPlatform<string>("Rubik-Regular", "Rubik-Regular.ttf#Rubik-Regular", null) };
-            userPasswordLabel = new Entry { FontSize = 16, HorizontalOptions = LayoutOptions.FillAndExpand, IsPassword = true, TextColor = Color.FromRgb(0, 59, 70), FontFamily = Device.OnPlatform<string>("Rubik-Regular", "Rubik-Regular.ttf#Rubik-Regular", null) };
-            var pswStackLayout = new StackLayout { Padding = new Thickness(20, 0, 20, 0), HeightRequest = 40, Orientation = StackOrientation.Horizontal, VerticalOptions = LayoutOptions.Fill, HorizontalOptions = LayoutOptions.FillAndExpand, Children = { passwordLabel, userPasswordLabel } };
+            userPasswordEntry = new Entry { FontSize = 16, HorizontalOptions = LayoutOptions.FillAndExpand, IsPassword = true, TextColor = Color.FromRgb(0, 59, 70), FontFamily = Device.OnPlatform<string>("Rubik-Regular", "Rubik-Regular.ttf#Rubik-Regular", null) };
+            var pswStackLayout = new StackLayout { Padding = new Thickness(20, 0, 20, 0), HeightRequest = 40, Orientation = StackOrientation.Horizontal, VerticalOptions = LayoutOptions.Fill, HorizontalOptions = LayoutOptions.FillAndExpand, Children = { passwordLabel, userPasswordEntry } };
 
-            var passwordStackLayout = new StackLayout { BackgroundColor = Color.FromRgb(240, 242, 243), HeightRequest = 1, HorizontalOptions = LayoutOptions.FillAndExpand };
+            var passwordDivider = new StackLayout { BackgroundColor = Color.FromRgb(240, 242, 243), HeightRequest = 1, HorizontalOptions = LayoutOptions.FillAndExpand };
 
             var ripetiPasswordLabel = new Label { WidthRequest = 140, FontSize = 12, TextColor = Color.FromRgb(0, 59, 70), VerticalTextAlignment = TextAlignment.Center, Text = "RIPETI PASSWORD", FontFamily = Device.OnPlatform<string>("Rubik-Regular", "Rubik-Regular.ttf#Rubik-Regular", null) };
-            userRipetiPasswordLabel = new Entry { FontSize = 16, HorizontalOptions = LayoutOptions.FillAndExpand, IsPassword = true, TextColor = Color.FromRgb(0, 59, 70), FontFamily = Device.OnPlatform<string>("Rubik-Regular", "Rubik-Regular.ttf#Rubik-Regular", null) };
-            var ripetiPswStackLayout = new StackLayout { Padding = new Thickness(20, 0, 20, 0), HeightRequest = 40, Orientation = StackOrientation.Horizontal, VerticalOptions = LayoutOptions.Fill, HorizontalOptions = LayoutOptions.FillAndExpand, Children = { ripetiPasswordLabel, userRipetiPasswordLabel } };
+            userRipetiPasswordEntry = new Entry { FontSize = 16, HorizontalOptions = LayoutOptions.FillAndExpand, IsPassword = true, TextColor = Color.FromRgb(0, 59, 70), FontFamily = Device.OnPlatform<string>("Rubik-Regular", "Rubik-Regular.ttf#Rubik-Regular", null) };
+            var ripetiPswStackLayout = new StackLayout { Padding = new Thickness(20, 0, 20, 0), HeightRequest = 40, Orientation = StackOrientation.Horizontal, VerticalOptions = LayoutOptions.Fill, HorizontalOptions = LayoutOptions.FillAndExpand, Children = { ripetiPasswordLabel, userRipetiPasswordEntry } };
 
-            var ripetiPasswordStackLayout = new StackLayout { BackgroundColor = Color.FromRgb(240, 242, 243), HeightRequest = 1, HorizontalOptions = LayoutOptions.FillAndExpand };
+            var ripetiPasswordDivider = new StackLayout { BackgroundColor = Color.FromRgb(240, 242, 243), HeightRequest = 1, HorizontalOptions = LayoutOptions.FillAndExpand };
 
             //loading page
             loadingIndicator = new ActivityIndicator { Color = Color.White, HeightRequest = 36, WidthRequest = 36, VerticalOptions = LayoutOptions.EndAndExpand };
@@ -65,7 +65,7 @@ namespace Associazioni
                 Orientation = StackOrientation.Vertical,
                 Spacing = 0,
                 HorizontalOptions = LayoutOptions.FillAndExpand,
-                Children = { infoStack, vecchiaPswStackLayout, vecchiaPasswordStackLayout, pswStackLayout, passwordStackLayout, ripetiPswStackLayout, ripetiPasswordStackLayout }
+                Children = { infoStack, vecchiaPswStackLayout, vecchiaPasswordDivider, pswStackLayout, passwordDivider, ripetiPswStackLayout, ripetiPasswordDivider }
             };
 
             var grid = new RelativeLayout
@@ -97,12 +97,12 @@ namespace Associazioni
 
         async void cambiaPassword()
         {
-            if(String.IsNullOrEmpty(userVecchiaPasswordLabel.Text) || String.IsNullOrEmpty(userPasswordLabel.Text) || String.IsNullOrEmpty(userRipetiPasswordLabel.Text)){
+            if(String.IsNullOrEmpty(userVecchiaPasswordEntry.Text) || String.IsNullOrEmpty(userPasswordEntry.Text) || String.IsNullOrEmpty(userRipetiPasswordEntry.Text)){
                 await DisplayAlert("Attenzione", "Tutti i campi sono richiesti.", "Ok");
                 return;
             }
 
-            if(!userPasswordLabel.Text.Equals(userRipetiPasswordLabel.Text))
+            if(!userPasswordEntry.Text.Equals(userRipetiPasswordEntry.Text))
             {
                 await DisplayAlert("Attenzione", "Le nuove password inserite non coincidono.", "Ok");
                 return;
@@ -116,7 +116,7 @@ namespace Associazioni
                 loadingPage.FadeTo(1, 0);
             });
 
-            ModificaPasswordResponse response = await Services.cambiaPassword(userVecchiaPasswordLabel.Text, userPasswordLabel.Text);
+            ModificaPasswordResponse response = await Services.cambiaPassword(userVecchiaPasswordEntry.Text, userPasswordEntry.Text);
             if(response != null)
             {
                 Device.BeginInvokeOnMainThread(() =>

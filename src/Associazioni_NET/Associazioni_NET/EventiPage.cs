@@ -46,7 +46,7 @@ namespace Associazioni
 		ObservableCollection<FilterItem> ordinaData;
 		ObservableCollection<FilterItem> filtraData;
 
-		TestViewModel pullToRefreshModel;
+		PullToRefreshViewModel pullToRefreshModel;
 		FilterItem associazioniSeguiteItem;
 
 		FiltriUtente prefUtente;
@@ -62,7 +62,7 @@ namespace Associazioni
 		public EventiPage(string associazioneID)
 		{
 			assoID = associazioneID;
-			pullToRefreshModel = new TestViewModel(this);
+			pullToRefreshModel = new PullToRefreshViewModel(this);
 			this.BindingContext = pullToRefreshModel;
 
 			this.Title = "Eventi";
@@ -70,10 +70,10 @@ namespace Associazioni
 			firstLaunch = true;
 
 			Realm realm = Realm.GetInstance();
-			var user = realm.All<FiltriUtente>();
-			if (user.Count() > 0)
+			var filtri = realm.All<FiltriUtente>();
+			if (filtri.Count() > 0)
 			{
-				this.prefUtente = user.AsEnumerable().First();
+				this.prefUtente = filtri.AsEnumerable().First();
 			}
 			else
 			{
@@ -88,10 +88,10 @@ namespace Associazioni
 						CategorieAssociazioni = "-1"
 					});
 				});
-				user = realm.All<FiltriUtente>();
-				if (user.Count() > 0)
+				filtri = realm.All<FiltriUtente>();
+				if (filtri.Count() > 0)
 				{
-					this.prefUtente = user.AsEnumerable().First();
+					this.prefUtente = filtri.AsEnumerable().First();
 				}
 			}
 
@@ -156,10 +156,10 @@ namespace Associazioni
 
 			//filterlist
 
-			var filtriController = new List<string>();
-			filtriController.Add("ORDINA PER");
+			var filterHeaders = new List<string>();
+			filterHeaders.Add("ORDINA PER");
 
-			filtriController.Add("FILTRA PER");
+			filterHeaders.Add("FILTRA PER");
 
 			ordinaData = new OrdinaPerEventi();
 			filtraData = new ObservableCollection<FilterItem>();
@@ -171,7 +171,7 @@ namespace Associazioni
 			};
 
 
-			filterList = new FilterTableView(FilterListEventiCell_Tapped, filtriController, filterListData);
+			filterList = new FilterTableView(FilterListEventiCell_Tapped, filterHeaders, filterListData);
 			filterList.BackgroundColor = Color.Transparent;
 
 			this.filterLayout = new StackLayout() { Children = { filterList } };
@@ -293,8 +293,8 @@ namespace Associazioni
 
 			};
 
-			refreshView.SetBinding<TestViewModel>(PullToRefreshLayout.IsRefreshingProperty, vm => vm.IsBusy, BindingMode.OneWay);
-			refreshView.SetBinding<TestViewModel>(PullToRefreshLayout.RefreshCommandProperty, vm => vm.RefreshCommand);
+			refreshView.SetBinding<PullToRefreshViewModel>(PullToRefreshLayout.IsRefreshingProperty, vm => vm.IsBusy, BindingMode.OneWay);
+			refreshView.SetBinding<PullToRefreshViewModel>(PullToRefreshLayout.RefreshCommandProperty, vm => vm.RefreshCommand);
 
 			contentLayout.Children.Add(refreshView,
 										   Constraint.Constant(0),

@@ -187,7 +187,7 @@ namespace Associazioni {
                 Children = { followedLabel, seguiAssociazioniNumberLabel, seguiAssociazioniLabel, followedButton }
             };
 
-            var personaliLabel = new Label {
+            var iscrittoLabel = new Label {
                 FontSize = 12,
                 HorizontalOptions = LayoutOptions.CenterAndExpand,
                 VerticalOptions = LayoutOptions.Start,
@@ -214,7 +214,7 @@ namespace Associazioni {
                 FontFamily = Device.OnPlatform<string>("Rubik-Light", "Rubik-Light.ttf#Rubik-Light", null)
             };
 
-            var personaliButton = new Button {
+            var iscrittoButton = new Button {
                 BackgroundColor = Color.FromRgb(34, 144, 169),
                 HeightRequest = 46,
                 HorizontalOptions = LayoutOptions.FillAndExpand,
@@ -225,7 +225,7 @@ namespace Associazioni {
                 BorderRadius = 23,
                 FontSize = 12
             };
-            personaliButton.Clicked += (object sender, EventArgs e) => {
+            iscrittoButton.Clicked += (object sender, EventArgs e) => {
                 if (profilo.user.Email != null && profilo.user.CodiceFiscale != null) {
                     var profiloAssociazioniIscrittePage = 
                         new ProfiloAssociazioniIscrittePage(profilo.user, profilo.associazioni, profilo.family);
@@ -238,14 +238,14 @@ namespace Associazioni {
                 }
             };
 
-            var personaliLayout = new StackLayout {
+            var iscrittoLayout = new StackLayout {
                 BackgroundColor = Color.FromRgb(240, 242, 243),
                 Padding = new Thickness(16,16,16,16),
                 Spacing = 8,
                 Orientation = StackOrientation.Vertical,
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 VerticalOptions = LayoutOptions.FillAndExpand,
-                Children = { personaliLabel, associazioniNumberLabel, associazioniLabel, personaliButton }
+                Children = { iscrittoLabel, associazioniNumberLabel, associazioniLabel, iscrittoButton }
             };
 
             var middleLayout = new RelativeLayout {
@@ -265,7 +265,7 @@ namespace Associazioni {
                         })
                     },
                     {
-                        personaliLayout,
+                        iscrittoLayout,
                         Constraint.RelativeToParent((parent) => {
                             return parent.Width * 0.5 + 0.5;
                         }),

@@ -7,7 +7,7 @@ namespace Associazioni
 {
     public class RegistratiAssociazioniCell : ViewCell
     {
-        public Image eventoImageMask;
+        public Image associazioneImageMask;
         public Label associazioneCategory;
         public Image associazioneImage;
         public StackLayout figliStack;
@@ -54,7 +54,7 @@ namespace Associazioni
 
 		public RegistratiAssociazioniCell()
         {
-            eventoImageMask = new Image
+            associazioneImageMask = new Image
             {
                 Aspect = Aspect.AspectFill,
                 Source = "event_list_mask",
@@ -67,7 +67,7 @@ namespace Associazioni
 				Aspect = Aspect.AspectFill,
 			};
 
-			var scanImageLayout = new AbsoluteLayout
+			var associazioneImageLayout = new AbsoluteLayout
 			{
 				HeightRequest = 71,
 				WidthRequest = 64,
@@ -75,14 +75,14 @@ namespace Associazioni
 				HorizontalOptions = LayoutOptions.Center
 			};
 
-			AbsoluteLayout.SetLayoutBounds(eventoImageMask, new Rectangle(0.5, 0.5, 1, 1));
-			AbsoluteLayout.SetLayoutFlags(eventoImageMask, AbsoluteLayoutFlags.All);
+			AbsoluteLayout.SetLayoutBounds(associazioneImageMask, new Rectangle(0.5, 0.5, 1, 1));
+			AbsoluteLayout.SetLayoutFlags(associazioneImageMask, AbsoluteLayoutFlags.All);
 
 			AbsoluteLayout.SetLayoutBounds(associazioneImage, new Rectangle(0.5, 0.5, 62, 61));
 			AbsoluteLayout.SetLayoutFlags(associazioneImage, AbsoluteLayoutFlags.PositionProportional);
 
-			scanImageLayout.Children.Add(associazioneImage);
-			scanImageLayout.Children.Add(eventoImageMask);
+			associazioneImageLayout.Children.Add(associazioneImage);
+			associazioneImageLayout.Children.Add(associazioneImageMask);
 
             associazioneCategory = new Label
             {
@@ -92,7 +92,7 @@ namespace Associazioni
 											   "Rubik-Regular.ttf#Rubik-Regular", null),
             };
 
-            var nomeAssociazioneStack = new StackLayout
+            var categoriaStack = new StackLayout
             {
                 Padding = new Thickness(0,0,0,0),
                 Spacing = 8,
@@ -100,7 +100,7 @@ namespace Associazioni
                 HorizontalOptions = LayoutOptions.FillAndExpand,
             };
 
-            nomeAssociazioneStack.Children.Add(associazioneCategory);
+            categoriaStack.Children.Add(associazioneCategory);
 
             Label associazioneLabel = new Label
             {
@@ -111,14 +111,14 @@ namespace Associazioni
             };
             associazioneLabel.SetBinding(Label.TextProperty, "Name");
 
-            var categoriaStack = new StackLayout
+            var nomeAssociazioneStack = new StackLayout
             {
                 Spacing = 8,
                 Orientation = StackOrientation.Horizontal,
                 HorizontalOptions = LayoutOptions.FillAndExpand
             };
 
-			categoriaStack.Children.Add(associazioneLabel);
+			nomeAssociazioneStack.Children.Add(associazioneLabel);
 
             figliStack = new StackLayout
             {
@@ -138,8 +138,8 @@ namespace Associazioni
 				VerticalOptions = LayoutOptions.Center
 			};
 
-            detailLayout.Children.Add(nomeAssociazioneStack);
             detailLayout.Children.Add(categoriaStack);
+            detailLayout.Children.Add(nomeAssociazioneStack);
             detailLayout.Children.Add(figliStack);
 
 			var mainLayout = new StackLayout
@@ -152,7 +152,7 @@ namespace Associazioni
 				VerticalOptions = LayoutOptions.Center
 			};
 
-			mainLayout.Children.Add(scanImageLayout);
+			mainLayout.Children.Add(associazioneImageLayout);
 			mainLayout.Children.Add(detailLayout);
 
 			var separatorLine = new StackLayout
@@ -198,7 +198,7 @@ namespace Associazioni
 
             imageChildrenLayout.Children.Add(childrenImage);
 
-			var event_title = new Label
+			var childNameLabel = new Label
 			{
 				HorizontalOptions = LayoutOptions.Start,
 				VerticalOptions = LayoutOptions.Fill,
@@ -209,9 +209,9 @@ namespace Associazioni
 											   "Rubik-Regular.ttf#Rubik-Regular", null)
 			};
 
-			event_title.Text = componente.FirstName + " " + componente.LastName;
+			childNameLabel.Text = componente.FirstName + " " + componente.LastName;
 
-			var event_email = new Label
+			var childEmailLabel = new Label
 			{
 				HorizontalOptions = LayoutOptions.Start,
 				VerticalOptions = LayoutOptions.Fill,
@@ -223,7 +223,7 @@ namespace Associazioni
 											   "Rubik-Regular.ttf#Rubik-Regular", null)
 			};
 
-			event_email.Text = componente.Email;
+			childEmailLabel.Text = componente.Email;
 
 			var detailLayout = new StackLayout
 			{
@@ -233,8 +233,8 @@ namespace Associazioni
 				VerticalOptions = LayoutOptions.CenterAndExpand
 			};
 
-			detailLayout.Children.Add(event_title);
-			detailLayout.Children.Add(event_email);
+			detailLayout.Children.Add(childNameLabel);
+			detailLayout.Children.Add(childEmailLabel);
 
 			var mainLayout = new StackLayout
 			{

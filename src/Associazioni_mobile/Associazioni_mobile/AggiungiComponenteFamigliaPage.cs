@@ -15,10 +15,10 @@ namespace Associazioni
 
         FigliListItem componenteDaAggiornare;
 
-        Entry userEmailLabel;
-        Entry userNameLabel;
-        Entry userSurnameLabel;
-        Entry userFiscalLabel;
+        Entry userEmailEntry;
+        Entry userNameEntry;
+        Entry userSurnameEntry;
+        Entry userFiscalEntry;
 
         const string emailRegex = @"^(?("")("".+?(?<!\\)""@)|(([0-9a-z]((\.(?!\.))|[-!#\$%&'\*\+/=\?\^`\{\}\|~\w])*)(?<=[0-9a-z])@))" +
             @"(?(\[)(\[(\d{1,3}\.){3}\d{1,3}\])|(([0-9a-z][-\w]*[0-9a-z]*\.)+[a-z0-9][\-a-z0-9]{0,22}[a-z0-9]))$";
@@ -83,7 +83,7 @@ namespace Associazioni
             };
 
 
-            userNameLabel = new Entry
+            userNameEntry = new Entry
             {
                 FontSize = 16,
                 HorizontalOptions = LayoutOptions.FillAndExpand,
@@ -93,7 +93,7 @@ namespace Associazioni
 
             };
 
-            userNameLabel.TextChanged += Entry_TextChanged;
+            userNameEntry.TextChanged += Entry_TextChanged;
 
             StackLayout firstNameStackLyt = new StackLayout
             {
@@ -105,7 +105,7 @@ namespace Associazioni
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 Children = {
                     userNameTitle,
-                    userNameLabel
+                    userNameEntry
                 }
             };
 
@@ -128,7 +128,7 @@ namespace Associazioni
             };
 
 
-            userSurnameLabel = new Entry
+            userSurnameEntry = new Entry
             {
                 FontSize = 16,
                 HorizontalOptions = LayoutOptions.FillAndExpand,
@@ -138,7 +138,7 @@ namespace Associazioni
 
             };
 
-            userSurnameLabel.TextChanged += Entry_TextChanged;
+            userSurnameEntry.TextChanged += Entry_TextChanged;
 
             StackLayout surnameStackLyt = new StackLayout
             {
@@ -150,7 +150,7 @@ namespace Associazioni
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 Children = {
                     userSurnameTitle,
-                    userSurnameLabel
+                    userSurnameEntry
                 }
             };
 
@@ -173,7 +173,7 @@ namespace Associazioni
             };
 
 
-            userFiscalLabel = new Entry
+            userFiscalEntry = new Entry
             {
                 FontSize = 16,
                 HorizontalOptions = LayoutOptions.FillAndExpand,
@@ -183,7 +183,7 @@ namespace Associazioni
 
             };
 
-            userFiscalLabel.TextChanged += Entry_TextChanged;
+            userFiscalEntry.TextChanged += Entry_TextChanged;
 
             Image information = new Image
             {
@@ -209,7 +209,7 @@ namespace Associazioni
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 Children = {
                     userFiscalTitle,
-                    userFiscalLabel,
+                    userFiscalEntry,
                     information
                 }
             };
@@ -233,7 +233,7 @@ namespace Associazioni
             };
 
 
-            userEmailLabel = new Entry
+            userEmailEntry = new Entry
             {
                 FontSize = 16,
                 HorizontalOptions = LayoutOptions.FillAndExpand,
@@ -243,7 +243,7 @@ namespace Associazioni
 
             };
 
-            userEmailLabel.TextChanged += Entry_TextChanged;
+            userEmailEntry.TextChanged += Entry_TextChanged;
 
             StackLayout emailStackLyt = new StackLayout
             {
@@ -255,7 +255,7 @@ namespace Associazioni
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 Children = {
                     userEmailTitle,
-                    userEmailLabel
+                    userEmailEntry
                 }
             };
 
@@ -292,10 +292,10 @@ namespace Associazioni
             };
 
             if (componente != null) {
-                userEmailLabel.Text = componente.Email;
-                userNameLabel.Text = componente.FirstName;
-                userSurnameLabel.Text = componente.LastName;
-                userFiscalLabel.Text = componente.CodiceFiscale.ToUpper();
+                userEmailEntry.Text = componente.Email;
+                userNameEntry.Text = componente.FirstName;
+                userSurnameEntry.Text = componente.LastName;
+                userFiscalEntry.Text = componente.CodiceFiscale.ToUpper();
             }
 
 			Content = mainContainer;
@@ -311,20 +311,20 @@ namespace Associazioni
 
         private void saveComponente()
         {
-            if (string.IsNullOrEmpty(userNameLabel.Text) || string.IsNullOrEmpty(userSurnameLabel.Text) || string.IsNullOrEmpty(userFiscalLabel.Text))
+            if (string.IsNullOrEmpty(userNameEntry.Text) || string.IsNullOrEmpty(userSurnameEntry.Text) || string.IsNullOrEmpty(userFiscalEntry.Text))
             {
                 DisplayAlert("Attenzione", "Alcuni campi richiesti sono vuoti", "Ok");
                 return;
             }
-            if (!string.IsNullOrEmpty(userEmailLabel.Text))
+            if (!string.IsNullOrEmpty(userEmailEntry.Text))
             {
-                if (!Regex.IsMatch(userEmailLabel.Text, emailRegex, RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(250)))
+                if (!Regex.IsMatch(userEmailEntry.Text, emailRegex, RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(250)))
                 {
                     DisplayAlert("Attenzione", "Email non valida. Inserire un'email valida.", "OK");
                     return;
                 }
             }
-            if (!Regex.IsMatch(userFiscalLabel.Text, codiceFiscaleRegex, RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(250)))
+            if (!Regex.IsMatch(userFiscalEntry.Text, codiceFiscaleRegex, RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(250)))
             {
                 DisplayAlert("Attenzione", "Il codice fiscale inserito non è valido.", "OK");
                 return;
@@ -333,17 +333,17 @@ namespace Associazioni
             {
                 parentView.removeChildren(componenteDaAggiornare);
             }
-            if (!string.IsNullOrEmpty(userEmailLabel.Text))
+            if (!string.IsNullOrEmpty(userEmailEntry.Text))
             {
-                componenteDaAggiornare.Email = userEmailLabel.Text.ToString();
+                componenteDaAggiornare.Email = userEmailEntry.Text.ToString();
             }
             else
             {
                 componenteDaAggiornare.Email = null;
             }
-            componenteDaAggiornare.FirstName = userNameLabel.Text.ToString();
-            componenteDaAggiornare.LastName = userSurnameLabel.Text.ToString();
-            componenteDaAggiornare.CodiceFiscale = userFiscalLabel.Text.ToString();
+            componenteDaAggiornare.FirstName = userNameEntry.Text.ToString();
+            componenteDaAggiornare.LastName = userSurnameEntry.Text.ToString();
+            componenteDaAggiornare.CodiceFiscale = userFiscalEntry.Text.ToString();
 
             parentView.addChildren(componenteDaAggiornare);
 

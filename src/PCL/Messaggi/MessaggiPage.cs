@@ -109,7 +109,7 @@ namespace Associazioni
             messaggiList = new MessaggiListView();
 			messaggiList.ItemSelected += MessaggiCell_Tapped;
             messaggiList.ItemsSource = listData;
-            EventHandler handler = Cell_Tapped;
+            EventHandler handler = FilterCell_Tapped;
             var headerNames = new List<string>() { "Filtra per" };
             ObservableCollection<FilterItem> filtraData = new FiltraPerMessaggi();
             var items = new ObservableCollection<ObservableCollection<FilterItem>>
@@ -235,14 +235,14 @@ namespace Associazioni
 
         void MessaggiCell_Tapped(object sender, SelectedItemChangedEventArgs e)
         {
-            var cell = (MessaggiListView)sender;
-            MessaggiDetailItem item = (MessaggiDetailItem)cell.SelectedItem;
+            var listView = (MessaggiListView)sender;
+            MessaggiDetailItem item = (MessaggiDetailItem)listView.SelectedItem;
 
             if (item != null)
             {
-                cell.ItemsSource = null;
+                listView.ItemsSource = null;
                 listData[listData.IndexOf(item)].forceRead = true;
-                cell.ItemsSource = listData;
+                listView.ItemsSource = listData;
 
                 var page = new DettaglioMessaggioPage(item);
                 Navigation.PushAsync(page, App.needAnimation());
@@ -251,7 +251,7 @@ namespace Associazioni
 			messaggiList.SelectedItem = null;
         }
 
-        void Cell_Tapped(object sender, EventArgs e)
+        void FilterCell_Tapped(object sender, EventArgs e)
         {
         }
 

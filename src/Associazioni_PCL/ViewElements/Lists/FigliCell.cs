@@ -31,7 +31,7 @@ namespace Associazioni
 		}
 		public FigliCell()
 		{
-			var figlio = new Image
+			var figlioImage = new Image
 			{
 				HeightRequest = 40,
 				WidthRequest = 40,
@@ -45,7 +45,7 @@ namespace Associazioni
 				Orientation = StackOrientation.Vertical,
 				VerticalOptions = LayoutOptions.CenterAndExpand,
 				HorizontalOptions = LayoutOptions.Start,
-				Children = { figlio }
+				Children = { figlioImage }
 			};
 			figlioName = new Label
 			{

@@ -39,7 +39,7 @@ namespace Associazioni
         ObservableCollection<FilterItem> filtraData;
         ActivityIndicator loadingIndicator;
         StackLayout loadingPage;
-        TestViewModel pullToRefreshModel;
+        PullToRefreshViewModel pullToRefreshModel;
         FilterItem associazioniSeguiteItem = null;
         FiltriUtente prefUtente = null;
         bool firstLaunch = true;
@@ -48,7 +48,7 @@ namespace Associazioni
 
         public AssociazioniPage()
         {
-            pullToRefreshModel = new TestViewModel(this);
+            pullToRefreshModel = new PullToRefreshViewModel(this);
             this.BindingContext = pullToRefreshModel;
 
             listData = new ObservableCollection<AssociazioniListItem>();
@@ -233,8 +233,8 @@ namespace Associazioni
                 RefreshColor = Color.FromRgb(0, 59, 70)
 
             };
-            refreshView.SetBinding<TestViewModel>(PullToRefreshLayout.IsRefreshingProperty, vm => vm.IsBusy, BindingMode.OneWay);
-            refreshView.SetBinding<TestViewModel>(PullToRefreshLayout.RefreshCommandProperty, vm => vm.RefreshCommand);
+            refreshView.SetBinding<PullToRefreshViewModel>(PullToRefreshLayout.IsRefreshingProperty, vm => vm.IsBusy, BindingMode.OneWay);
+            refreshView.SetBinding<PullToRefreshViewModel>(PullToRefreshLayout.RefreshCommandProperty, vm => vm.RefreshCommand);
 
 
             this.noAssociazioniLabel = new Label()

@@ -4,14 +4,14 @@ using Xamarin.Forms;
 
 namespace Associazioni
 {
-    public class TestViewModel : INotifyPropertyChanged
+    public class PullToRefreshViewModel : INotifyPropertyChanged
     {
         public event PropertyChangedEventHandler PropertyChanged;
 
         Page page;
         bool isBusy;
 
-        public TestViewModel(Page page)
+        public PullToRefreshViewModel(Page page)
         {
             this.page = page;
             RefreshCommand = new Command(() =>

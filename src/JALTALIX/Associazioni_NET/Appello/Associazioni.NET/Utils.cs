@@ -402,9 +402,9 @@ namespace Associazioni
 
                 JArray jsonArray = ((JArray)block.data);
 
-                int itemShowSize = jsonArray.Count;
+                int sottoeventiCount = jsonArray.Count;
 
-                if (itemShowSize > 0)
+                if (sottoeventiCount > 0)
                 {
                     Label subEventLabel = new Label
                     {
@@ -415,15 +415,15 @@ namespace Associazioni
                         FontFamily = Device.OnPlatform("Rubik-Light", "Rubik-Light.ttf#Rubik-Light", null)
                     };
 
-                    if (itemShowSize == 1)
+                    if (sottoeventiCount == 1)
                         subEventLabel.Text = "Scopri il sottoevento";
                     else
-                        subEventLabel.Text = "Scopri i " + itemShowSize + " sottoeventi";
+                        subEventLabel.Text = "Scopri i " + sottoeventiCount + " sottoeventi";
 
                     childrenBlock.Children.Add(subEventLabel);
                 }
 
-                for (int i = 0; i < itemShowSize; i++)
+                for (int i = 0; i < sottoeventiCount; i++)
                 {
                     JToken single = jsonArray[i];
 
@@ -615,10 +615,10 @@ namespace Associazioni
 
                     childrenBlock.Children.Add(outerLayout);
 
-                    TapGestureRecognizer outerLayoutTapRecognized = new TapGestureRecognizer();
-                    outerLayoutTapRecognized.NumberOfTapsRequired = 1;
+                    TapGestureRecognizer outerLayoutTapRecognizer = new TapGestureRecognizer();
+                    outerLayoutTapRecognizer.NumberOfTapsRequired = 1;
 
-                    outerLayoutTapRecognized.Tapped += (s, e) =>
+                    outerLayoutTapRecognizer.Tapped += (s, e) =>
                     {
                         var selectedItem = (Tag)((StackLayout)s).BindingContext;
 
@@ -627,7 +627,7 @@ namespace Associazioni
                         navi.PushAsync(det_evento, App.needAnimation());
                     };
 
-                    outerLayout.GestureRecognizers.Add(outerLayoutTapRecognized);
+                    outerLayout.GestureRecognizers.Add(outerLayoutTapRecognizer);
                 }
 
 
