@@ -7,17 +7,13 @@ namespace Associazioni
     {
         public MenuListView()
         {
-            List<MenuItem> data = new MenuListData();
-
-            ItemsSource = data;
+            ItemsSource = new MenuListData();
             VerticalOptions = LayoutOptions.FillAndExpand;
             BackgroundColor = Color.Transparent;
             SeparatorVisibility = SeparatorVisibility.None;
 
             // define a cell template.
-            var cell = new DataTemplate(typeof(MenuCell));
-
-            ItemTemplate = cell;
+            ItemTemplate = new DataTemplate(typeof(MenuCell));
         }
     }
 }

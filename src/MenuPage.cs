@@ -10,7 +10,7 @@ namespace Associazioni
 
         public MenuPage()
         {
-            Icon = (FileImageSource)"settings.png";
+            Icon = "settings.png";
             Title = "menu";
             BackgroundColor = Color.FromHex("DDDDDD");
 

@@ -77,8 +77,7 @@ namespace Associazioni
 				}
 			};
 
-			EventHandler<SelectedItemChangedEventArgs> handler = Cell_Tapped;
-			searchList.ItemSelected += handler;
+			searchList.ItemSelected += Cell_Tapped;
 			searchList.BackgroundColor = Color.Transparent;
 
 			searchBar = new SearchBar {

@@ -45,7 +45,7 @@ namespace Associazioni
             isNotificationsEnabled = false;
             if (!string.IsNullOrEmpty(userId))
             {
-                var currentUser = (BindingContext as AssociazioniListItem).Users.Where(arg => arg.ID.ToUpper() == userId.ToUpper()).FirstOrDefault();
+                var currentUser = item.Users.Where(arg => arg.ID.ToUpper() == userId.ToUpper()).FirstOrDefault();
                 if (currentUser != null)
                 {
                     isNotificationsEnabled = currentUser.EnableNotifications;

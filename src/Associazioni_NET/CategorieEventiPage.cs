@@ -181,10 +181,8 @@ namespace Associazioni_PCL
                 });
             }
 
-            EventHandler<SelectedItemChangedEventArgs> cellTappedHandler = cellTapped;
-
             list = new CategorieEventiListView();
-            list.ItemSelected += cellTappedHandler;
+            list.ItemSelected += cellTapped;
             list.SeparatorVisibility = SeparatorVisibility.None;
 
             var rootLayout = new RelativeLayout();

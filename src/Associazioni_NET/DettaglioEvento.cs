@@ -491,7 +491,7 @@ namespace Associazioni
                     eventoDistanza.Text = "n.d.";
                 }
 
-                eventoImage.Source = baseUrl + "/" + eventoItem.Image + "?w=" + 280.ToString() + "&h=" + 336.ToString() + "&f=0";
+                eventoImage.Source = baseUrl + "/" + eventoItem.Image + "?w=280&h=336&f=0";
 
                 if (eventoItem.Subscribed)
                 {

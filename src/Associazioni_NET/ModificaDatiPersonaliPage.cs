@@ -362,10 +362,10 @@ namespace Associazioni
 			user.LastName = userSurnameEntry.Text;
 			user.Email = userEmailEntry.Text;
 			if (userFiscalEntry.Text != null) {
-				user.CodiceFiscale = userFiscalEntry.Text.ToString ();
+				user.CodiceFiscale = userFiscalEntry.Text;
 			}
 			if (userTelephoneEntry.Text != null) {
-				user.Phone = userTelephoneEntry.Text.ToString();
+				user.Phone = userTelephoneEntry.Text;
 			}
 			user.AcceptMarketing = isMarketingCheck;
 			listener.DatiUtenteModificati (user);

@@ -149,11 +149,6 @@ namespace Associazioni
 			this.catSelezionate = prefUtente.CategorieEventi.Split(',').ToList();
 			ordinaSelezionato = prefUtente.OrdineEventi;
 
-			EventHandler<SelectedItemChangedEventArgs> ListEventiCell_Tapped = EventiCell_Tapped;
-			EventHandler<SelectedItemChangedEventArgs> SearchListEventiCell_Tapped = SearchEventiCell_Tapped;
-
-			EventHandler FilterListEventiCell_Tapped = FilterCell_Tapped;
-
 			//filterlist
 
 			var filterHeaders = new List<string>();
@@ -171,7 +166,7 @@ namespace Associazioni
 			};
 
 
-			filterList = new FilterTableView(FilterListEventiCell_Tapped, filterHeaders, filterListData);
+			filterList = new FilterTableView(FilterCell_Tapped, filterHeaders, filterListData);
 			filterList.BackgroundColor = Color.Transparent;
 
 			this.filterLayout = new StackLayout() { Children = { filterList } };
@@ -188,7 +183,7 @@ namespace Associazioni
 			};
 
 			searchList = new CercaEventiListView(ListViewCachingStrategy.RecycleElement, searchData);
-			searchList.ItemSelected += SearchListEventiCell_Tapped;
+			searchList.ItemSelected += SearchEventiCell_Tapped;
 			searchList.BackgroundColor = Color.Transparent;
 
 			searchBar.SearchButtonPressed += (sender, e) =>
@@ -263,7 +258,7 @@ namespace Associazioni
 			//list
 
 			this.list = new EventiListView(ListViewCachingStrategy.RecycleElement, listData);
-			list.ItemSelected += ListEventiCell_Tapped;
+			list.ItemSelected += EventiCell_Tapped;
 
 			var contentLayout = new RelativeLayout();
 

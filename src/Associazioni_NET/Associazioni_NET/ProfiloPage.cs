@@ -455,13 +455,13 @@ namespace Associazioni {
         private void popolaUI() {
             userName.Text = profilo.user.FirstName + " " + profilo.user.LastName;
             userEmail.Text = profilo.user.Email;
-            seguiAssociazioniNumberLabel.Text = profilo.followed.Count.ToString() ?? "";
+            seguiAssociazioniNumberLabel.Text = profilo.followed.Count.ToString();
             seguiAssociazioniLabel.Text = profilo.followed.Count == 1 ? "associazione" : "associazioni";
 
-            associazioniNumberLabel.Text = profilo.associazioni.Count.ToString() ?? "";
+            associazioniNumberLabel.Text = profilo.associazioni.Count.ToString();
             associazioniLabel.Text = profilo.associazioni.Count == 1 ? "associazione" : "associazioni";
 
-            eventiLabel.Text = profilo.events.Count.ToString() ?? "";
+            eventiLabel.Text = profilo.events.Count.ToString();
 
             Device.BeginInvokeOnMainThread (() => {
                 loadingIndicator.IsEnabled = false;

@@ -789,7 +789,7 @@ namespace Associazioni
                 associazioneLogo.Source = baseUrl + "/" + associazione.Image + "?w=" + 342 + "&h=" + 402 + "&f=0";
 
                 //Check
-                checkImage.IsVisible = associazione.UserType == 1 || associazione.UserType == 2 ? true : false;
+                checkImage.IsVisible = associazione.UserType == 1 || associazione.UserType == 2;
                 
                 //Tipologia
                 AssociazioneCategory category = Utils.getAssociazioneCategory(associazione.CategoryID);
@@ -811,14 +811,14 @@ namespace Associazioni
 
 
                 //Seguito o iscritto non seguito o non seguito
-                this.isSubscribed = associazione.UserType == 2 ? true : false;
+                this.isSubscribed = associazione.UserType == 2;
                 if (this.isSubscribed)
                 {
                     changeSeguiUI();
                 }
                 else
                 {
-                    this.isFollowing = associazione.UserType == 1 ? true : false;
+                    this.isFollowing = associazione.UserType == 1;
                     changeFollowButton();
                 }
 

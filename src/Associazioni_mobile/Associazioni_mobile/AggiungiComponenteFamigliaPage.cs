@@ -335,15 +335,15 @@ namespace Associazioni
             }
             if (!string.IsNullOrEmpty(userEmailEntry.Text))
             {
-                componenteDaAggiornare.Email = userEmailEntry.Text.ToString();
+                componenteDaAggiornare.Email = userEmailEntry.Text;
             }
             else
             {
                 componenteDaAggiornare.Email = null;
             }
-            componenteDaAggiornare.FirstName = userNameEntry.Text.ToString();
-            componenteDaAggiornare.LastName = userSurnameEntry.Text.ToString();
-            componenteDaAggiornare.CodiceFiscale = userFiscalEntry.Text.ToString();
+            componenteDaAggiornare.FirstName = userNameEntry.Text;
+            componenteDaAggiornare.LastName = userSurnameEntry.Text;
+            componenteDaAggiornare.CodiceFiscale = userFiscalEntry.Text;
 
             parentView.addChildren(componenteDaAggiornare);
 

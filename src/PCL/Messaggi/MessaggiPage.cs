@@ -109,14 +109,13 @@ namespace Associazioni
             messaggiList = new MessaggiListView();
 			messaggiList.ItemSelected += MessaggiCell_Tapped;
             messaggiList.ItemsSource = listData;
-            EventHandler handler = FilterCell_Tapped;
             var headerNames = new List<string>() { "Filtra per" };
             ObservableCollection<FilterItem> filtraData = new FiltraPerMessaggi();
             var items = new ObservableCollection<ObservableCollection<FilterItem>>
             {
                 filtraData
             };
-            filterList = new FilterTableView(handler, headerNames, items)
+            filterList = new FilterTableView(FilterCell_Tapped, headerNames, items)
             {
                 BackgroundColor = Color.FromHex("#EE777777")
             };

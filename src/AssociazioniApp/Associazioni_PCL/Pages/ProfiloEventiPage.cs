@@ -37,14 +37,11 @@ namespace Associazioni
 
 
 
-			StackLayout parent = new StackLayout
+			Content = new StackLayout
 			{
 				Children = { list }
 
 			};
-
-
-			Content = parent;
 		}
 
 		void EventiCell_Tapped(object sender, SelectedItemChangedEventArgs e)

@@ -117,7 +117,6 @@ namespace Associazioni
                 isChecked = prefUtente.CategorieAssociazioni.Split(',').Contains("0")
             };
 
-            EventHandler filterHandler = new EventHandler(FilterCell_Tapped);
 
             List<String> filterHeaders = new List<string>
             {
@@ -133,7 +132,7 @@ namespace Associazioni
                 ordinaData, filtraData
             };
 
-            filterList = new FilterTableView(filterHandler, filterHeaders, collection);
+            filterList = new FilterTableView(FilterCell_Tapped, filterHeaders, collection);
             filterList.BackgroundColor = Color.Transparent;
             filterLayout = new StackLayout
             {

@@ -156,11 +156,9 @@ namespace Associazioni
                                      }),
                                      null);
 
-            var searchStackLayout = new StackLayout { VerticalOptions = LayoutOptions.FillAndExpand };
-            searchStackLayout.Children.Add(topbar);
-            searchStackLayout.Children.Add(searchList);
-
-            searchLayout = searchStackLayout;
+            searchLayout = new StackLayout { VerticalOptions = LayoutOptions.FillAndExpand };
+            searchLayout.Children.Add(topbar);
+            searchLayout.Children.Add(searchList);
             searchLayout.BackgroundColor = Color.FromRgba(17, 17, 17, 230);
             searchLayout.TranslationY = -2000;
             isSearchVisible = false;
